@@ -1,0 +1,233 @@
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Formats.Tar;
+using System.Text.Json;
+using System.Runtime.InteropServices;
+using AgentPlatform.Agents.Abstractions;
+using AgentPlatform.Agents.Acp;
+using AgentPlatform.Agents.OpenCode;
+using AgentPlatform.Connector.Application;
+using AgentPlatform.Connector.Identity;
+using AgentPlatform.Connector.Options;
+using AgentPlatform.Connector.Protocol;
+using AgentPlatform.Connector.Storage;
+using AgentPlatform.Connector.Support;
+using AgentPlatform.Contracts;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace AgentPlatform.Connector;
+
+public sealed partial class ConnectorRunner
+{
+    private async Task HandleGetHistoryAsync(CloudCommand command)
+    {
+        GetHistoryCommandPayload? payload;
+
+        try
+        {
+            payload = JsonSerializer.Deserialize<GetHistoryCommandPayload>(command.Payload, Json);
+        }
+        catch (JsonException)
+        {
+            return;
+        }
+
+        // Malformed or incomplete requests are dropped silently with no reply sent.
+        if (payload is null || string.IsNullOrWhiteSpace(payload.SessionExternalId))
+        {
+            return;
+        }
+
+        var (messages, toolCalls) = this.HistoryStore.GetSession(payload.SessionExternalId);
+
+        // The mirror only catches up when a run ends. Emit this turn's finished messages from
+        // the agent's live snapshot too, so the web sees user messages and progress promptly.
+        var agent = string.IsNullOrWhiteSpace(payload.AgentKind) ? null : this.FindAdapter(payload.AgentKind);
+        long snapshotInput = 0;
+        long snapshotOutput = 0;
+        long snapshotReasoning = 0;
+        long snapshotContextTokens = 0;
+        decimal snapshotCost = 0;
+        IReadOnlyList<ModelInfoPayload>? models = null;
+        var snapshotMessages = new List<HistoryMessage>();
+        string? snapshotDirectory = null;
+
+        // Snapshot and model listing fail independently: a snapshot error leaves usage at zero and
+        // adds no live rows, while models stay null if listing fails.
+        if (agent is not null)
+        {
+            try
+            {
+                var snapshot = await agent.GetSnapshotAsync(payload.SessionExternalId, this._runToken);
+                snapshotDirectory = snapshot.Session.Directory;
+                snapshotInput = snapshot.Session.Usage.Input;
+                snapshotOutput = snapshot.Session.Usage.Output;
+                snapshotReasoning = snapshot.Session.Usage.Reasoning;
+                snapshotContextTokens = snapshot.ContextTokens;
+                snapshotCost = snapshot.Session.Usage.Cost;
+
+                foreach (var message in snapshot.Messages)
+                {
+                    // Any role other than "user", in any casing, is stored as "assistant".
+                    var role = string.Equals(message.Role, "user", StringComparison.OrdinalIgnoreCase)
+                        ? "user" : "assistant";
+
+                    snapshotMessages.Add(new HistoryMessage(
+                        message.ExternalId, role, message.Content, message.OrderIndex, message.CreatedAt));
+                }
+            }
+            catch (Exception exception)
+            {
+                this.logger.LogDebug("Could not merge live snapshot for {Session}: {Message}",
+                    payload.SessionExternalId, exception.Message);
+            }
+
+            try
+            {
+                var list = await agent.ListModelsAsync(this._runToken);
+                models = list.Select(m => new ModelInfoPayload(
+                    m.ProviderId, m.ProviderName, m.ModelId, m.Name, m.Variants, m.ContextLimit)).ToList();
+            }
+            catch (Exception exception)
+            {
+                this.logger.LogDebug("Could not list models for {Session}: {Message}",
+                    payload.SessionExternalId, exception.Message);
+            }
+        }
+
+        var opencode = agent as OpenCodeAgentAdapter;
+        if (opencode is not null)
+        {
+            // Copied to locals so the background task captures fixed values rather than the
+            // payload.
+            var externalSessionId = payload.SessionExternalId;
+            var directory = snapshotDirectory;
+            // Title generation is fire-and-forget so the history reply is not held up; failures
+            // are only logged, and a blank title leaves the stored one unchanged.
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    var titled = await opencode.GenerateSessionTitleAsync(externalSessionId, directory, this._runToken);
+
+                    if (!string.IsNullOrWhiteSpace(titled))
+                    {
+                        this.HistoryStore.SetTitle(externalSessionId, titled.Trim());
+                    }
+                }
+                catch (Exception exception)
+                {
+                    this.logger.LogDebug("Could not generate title for {Session}: {Message}",
+                        externalSessionId, exception.Message);
+                }
+            }, this._runToken);
+        }
+
+        // Stored and snapshot rows are merged, sorted by creation time with the old order index as
+        // tiebreak, then renumbered 0..n-1, so three rows stamped t1, t1, t2 with indices 5, 2, 0
+        // become 1, 0, 2.
+        var merged = HistoryDedupe.MergeSnapshot(messages, snapshotMessages)
+            .OrderBy(message => message.CreatedAt)
+            .ThenBy(message => message.OrderIndex)
+            .Select((message, index) => message with { OrderIndex = index })
+            .ToList();
+
+        // Persist only the rows that came from the live snapshot.
+        var snapshotExternalIds = snapshotMessages.Select(message => message.ExternalId).ToHashSet(StringComparer.Ordinal);
+
+        // Upsert runs before CollapseUserMessages so the stored rows keep the renumbered indices
+        // of the uncollapsed list, not the indices sent to the client.
+        foreach (var message in merged)
+        {
+            if (!snapshotExternalIds.Contains(message.ExternalId))
+            {
+                continue;
+            }
+
+            this.HistoryStore.UpsertMessage(
+                payload.SessionExternalId,
+                message.ExternalId,
+                message.Role,
+                message.Content,
+                message.OrderIndex,
+                message.CreatedAt,
+                message.AuthorUserId,
+                message.AuthorName);
+        }
+
+        // Collapsing happens after persistence and before sealing, so the index bound into each
+        // message's AAD is its position in the list actually sent.
+        merged = HistoryDedupe.CollapseUserMessages(merged);
+
+        // The session counts as encrypted only when key material is found and flagged Encrypted; a
+        // missing key sends every entry as cleartext.
+        var isEncrypted = this.e2eeSessionKeys.TryGetByExternal(payload.SessionExternalId, out var historyKeyMaterial)
+            && historyKeyMaterial.Encrypted;
+
+        var historyKey = historyKeyMaterial;
+        // Falls back to the session id held with the key, then to Guid.Empty; whichever is chosen
+        // goes into the AAD.
+        var sessionId = payload.SessionId ?? historyKey?.SessionId ?? Guid.Empty;
+        var sender = this.e2eeSessionKeys.SenderDeviceId;
+
+        var messagePayloads = merged
+            .Select((message, index) =>
+            {
+                if (isEncrypted && !string.IsNullOrEmpty(message.Content))
+                {
+                    // The AAD ties the ciphertext to session, external ids, list position and
+                    // sender, so a sealed entry moved to another slot or session should fail to
+                    // open.
+                    var sealed_ = E2eeMessageSealing.Seal(historyKey!, new MessageAad(
+                        sessionId, payload.SessionExternalId, message.ExternalId, index, sender, message.Id), message.Content);
+
+                    // created_at never travels as cleartext anywhere on the encrypted path —
+                    // the API stamps it server-side and delivers it next to the ciphertext.
+                    return new HistoryMessagePayload(null, Nonce: sealed_.Nonce, Skipping: sealed_.Skipping,
+                        CipherText: sealed_.CipherText, Aad: sealed_.Aad, AuthorUserId: null, AuthorName: null);
+                }
+
+                // Cleartext entries without an author are attributed to this connector's device
+                // and public name; encrypted entries carry no author at all.
+                return new HistoryMessagePayload(
+                    message.Content, null, null, null, null,
+                    message.AuthorUserId ?? sender,
+                    message.AuthorName ?? this._publicName);
+            })
+            .ToList();
+
+        // Tool entries are indexed by their own list position, separate from message indices, and
+        // pass null as the message id in the AAD.
+        var toolPayloads = toolCalls.Select((tool, index) =>
+        {
+            if (isEncrypted && !string.IsNullOrEmpty(tool.Payload))
+            {
+                var sealed_ = E2eeMessageSealing.Seal(historyKey!, new MessageAad(
+                    sessionId, payload.SessionExternalId, tool.ExternalMessageId, index, sender, null), tool.Payload);
+
+                return new HistoryToolPayload(null, Nonce: sealed_.Nonce, Skipping: sealed_.Skipping,
+                    CipherText: sealed_.CipherText, Aad: sealed_.Aad);
+            }
+
+            return new HistoryToolPayload(tool.Payload);
+        }).ToList();
+
+        var result = new HistoryResultPayload(
+            payload.SessionId,
+            payload.SessionExternalId,
+            messagePayloads,
+            toolPayloads,
+            snapshotInput,
+            snapshotOutput,
+            snapshotReasoning,
+            snapshotCost,
+            snapshotContextTokens,
+            models);
+
+        await this.SendAsync("history.result", result, this._runToken);
+    }
+}
