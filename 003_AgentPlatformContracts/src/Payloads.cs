@@ -52,6 +52,29 @@ public sealed record SessionResyncPayload(
     IReadOnlyList<SessionResyncPermission> PendingPermissions,
     long ContextTokens = 0);
 
+/// <summary>One transcript entry of a <see cref="SessionResyncPayload"/>.</summary>
+public sealed record SessionResyncMessage(string ExternalId, string Role, string Content, int OrderIndex, DateTimeOffset CreatedAt);
+
+/// <summary>One tool invocation of a <see cref="SessionResyncPayload"/>.</summary>
+public sealed record SessionResyncTool(
+    string CallId,
+    string ToolName,
+    string InputSummary,
+    string Status,
+    DateTimeOffset StartedAt,
+    DateTimeOffset? CompletedAt,
+    int? ExitCode,
+    IReadOnlyList<string> AffectedPaths);
+
+/// <summary>A permission request of a <see cref="SessionResyncPayload"/> still awaiting an answer.</summary>
+public sealed record SessionResyncPermission(
+    string PermissionId,
+    string Action,
+    IReadOnlyList<string> Resources,
+    string? SourceToolCallId,
+    string? Message,
+    DateTimeOffset CreatedAt);
+
 /// <summary>
 /// Greeting the connector sends immediately after authentication succeeds. Carries the
 /// connector's current server time, heartbeat cadence, and — when the platform relay has

@@ -150,6 +150,18 @@ public static class HubMethodNames
 }
 
 /// <summary>
+/// What the cloud pushes to the connector on <see cref="HubMethodNames.ConnectorDispatch"/>. Type is one of
+/// <see cref="CloudCommandTypes"/>; the command id comes back in the connector's command.result.
+/// </summary>
+public sealed record CloudCommand(string Type, string CommandId, JsonElement Payload);
+
+/// <summary>
+/// What the connector sends on <see cref="HubMethodNames.ConnectorReceive"/>. Type is one of
+/// <see cref="ConnectorMessageTypes"/>.
+/// </summary>
+public sealed record ConnectorEnvelope(string Type, JsonElement Payload);
+
+/// <summary>
 /// The lowercase values are the wire form of a decision, so compare against these constants rather
 /// than against display text.
 /// </summary>
