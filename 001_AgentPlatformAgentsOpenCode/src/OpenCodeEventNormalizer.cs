@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using AgentPlatform.Contracts;
-using AgentPlatform.Contracts.Payloads;
+using static AgentPlatform.Contracts.Payloads;
 
 namespace AgentPlatform.Agents.OpenCode;
 

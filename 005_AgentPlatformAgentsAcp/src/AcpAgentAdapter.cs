@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Channels;
 using AgentPlatform.Agents.Abstractions;
 using AgentPlatform.Contracts;
-using AgentPlatform.Contracts.Payloads;
+using static AgentPlatform.Contracts.Payloads;
 using Microsoft.Extensions.Logging;
 using static AgentPlatform.Agents.Acp.AcpJson;
 
@@ -140,28 +140,45 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
     public bool HasKnownLogin => LoginCommands.ContainsKey(Kind);
 
     public AgentCapabilities Capabilities => new AgentCapabilities(
-        SupportsCreateSession: true,
-        SupportsSendPrompt: true,
-        SupportsListSessions: true,
-        SupportsLoadSession: true,
-        SupportsInterrupt: true,
-        SupportsPermissionRequests: true,
-        SupportsQuestions: false,
-        SupportsAttachments: false,
-        SupportsMidTurnUserMessages: true,
-        SupportsResume: true,
-        SupportsFork: false,
-        SupportsModelSelection: true,
-        SupportsVariantSelection: true,
-        SupportsLiveUpdates: true,
-        SupportsStructuredPatch: false,
-        SupportsPendingInteractionQueries: false,
-        false);
+        Sessions: true,
+        Interrupt: true,
+        Permissions: true,
+        Forms: false,
+        Attachments: false,
+        StatefulSessions: true,
+        StreamingText: true,
+        ReliableFileChangeEvents: false,
+        Compaction: false);
 
     public async Task<AgentHandshake> ProbeAsync(CancellationToken cancellationToken)
     {
         await EnsureConnectionAsync(cancellationToken);
         return _handshake;
+    }
+
+    /// <summary>True once the command answered the ACP <c>initialize</c> handshake.</summary>
+    public bool SupportsAcp => _handshake is not null;
+
+    /// <summary>Why the last <see cref="HealthAsync"/> failed; null after a healthy probe.</summary>
+    public string? HealthMessage { get; private set; }
+
+    /// <summary>A login process that exits with code 0 counts as logged in.</summary>
+    public static bool Ready(int exitCode) => exitCode == 0;
+
+    /// <summary>Starts the agent and runs the handshake; false, with <see cref="HealthMessage"/>, when it does not answer.</summary>
+    public async Task<bool> HealthAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            await ProbeAsync(cancellationToken);
+            HealthMessage = null;
+            return true;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            HealthMessage = ex.Message;
+            return false;
+        }
     }
 
     /// <summary>
@@ -212,7 +229,7 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
                 k.EndsWith("_TOKEN", StringComparison.OrdinalIgnoreCase) ||
                 k.EndsWith("_PAT", StringComparison.OrdinalIgnoreCase)))
         {
-            return AgentAuthStatus.Ready(detail: "Configurado por variables de entorno (sin login).");
+            return AgentAuthStatus.Ready(reason: "Configurado por variables de entorno (sin login).");
         }
 
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
@@ -223,7 +240,7 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
         {
             var junieDir = Path.Combine(home, ".junie", "dpapi_credentials");
             if (Directory.Exists(junieDir) && Directory.EnumerateFiles(junieDir).Any())
-                return AgentAuthStatus.Ready(detail: "Sesión de Junie detectada en el equipo.");
+                return AgentAuthStatus.Ready(reason: "Sesión de Junie detectada en el equipo.");
         }
         const string AcpSuffix = "-acp";
         // Exact Kind wins. Otherwise the "-acp" suffix is stripped, so "claude-acp" becomes
@@ -236,7 +253,7 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
         if (CredentialPaths.TryGetValue(credentialKey, out var files))
         {
             if (files.Any(f => File.Exists(Path.Combine(home, f))))
-                return AgentAuthStatus.Ready(detail: "Sesión detectada en el equipo.");
+                return AgentAuthStatus.Ready(reason: "Sesión detectada en el equipo.");
             // The login command here is looked up by the unstripped Kind, not by credentialKey.
             return AgentAuthStatus.LoginRequired(
                 $"No se encontró la sesión de {_options.DisplayName}. Inicia sesión para usarlo.",
@@ -272,7 +289,7 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
                 $"Requiere autenticación ({string.Join(", ", _authMethods)}).",
                 LoginCommandFor());
 
-        return AgentAuthStatus.Ready(detail: "Agente disponible.");
+        return AgentAuthStatus.Ready(reason: "Agente disponible.");
     }
 
     private string LoginCommandFor()
@@ -750,13 +767,13 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
                 // Failures become a durable Error event, since no caller is waiting on this task.
                 _events.Writer.TryWrite(new AgentEvent(
                     EventId: Guid.NewGuid().ToString("N"),
-                    Scope: sessionId,
-                    Sequence: 0,
+                    SessionId: sessionId,
+                    Seq: 0,
                     Timestamp: DateTimeOffset.UtcNow,
                     Kind: AgentEventKind.Error,
-                    IsDurable: true,
+                    Durable: true,
                     Payload: JsonSerializer.SerializeToElement(new ErrorPayload(ex.Message)),
-                    Encrypted: null));
+                    Envelope: null));
             }
         }, CancellationToken.None);
     }
@@ -1033,14 +1050,15 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
     private SessionRef ToRef(SessionState state) => new(
         ExternalId: state.SessionId,
         Title: string.IsNullOrWhiteSpace(state.Title) ? "Sesión" : state.Title,
-        ProjectDirectory: state.Cwd,
-        Mode: "build",
-        ModelId: null,
+        ProjectExternalId: state.Cwd,
+        Agent: Kind,
+        Model: "",
         Status: state.Status,
-        ActiveQuestionId: null,
+        Outcome: null,
         Usage: new TokenUsage(0, 0, 0, 0, 0, state.Cost),
         CreatedAt: state.CreatedAt,
-        UpdatedAt: state.UpdatedAt);
+        UpdatedAt: state.UpdatedAt)
+    { Directory = state.Cwd };
 
     private sealed class SessionState
     {

@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
 using AgentPlatform.Contracts;
-using AgentPlatform.Contracts.Payloads;
+using static AgentPlatform.Contracts.Payloads;
 
 namespace AgentPlatform.Agents.Acp;
 
@@ -233,8 +233,8 @@ public sealed class AcpEventNormalizer
         return new AgentEvent(
             EventId: Guid.NewGuid().ToString("N"),
             SessionId: sessionId,
-            Sequence: seq,
-            OccurredAt: DateTimeOffset.UtcNow,
+            Seq: seq,
+            Timestamp: DateTimeOffset.UtcNow,
             Kind: kind,
             Durable: durable,
             Payload: JsonSerializer.SerializeToElement(payload, payload.GetType(), Json));
@@ -263,7 +263,9 @@ public sealed class AcpEventNormalizer
         if (content.ValueKind == JsonValueKind.Object)
             return Str(content, "text");
         if (content.ValueKind == JsonValueKind.Array)
-            return string.Concat(content.EnumerateArray().Select(p => Str(p, "text")));
+            // Tool results nest their text one level down: [{type:"content",content:{type:"text",text}}].
+            return string.Concat(content.EnumerateArray().Select(p => Str(p, "text")
+                ?? (p.TryGetProperty("content", out var inner) && inner.ValueKind == JsonValueKind.Object ? Str(inner, "text") : null)));
         return null;
     }
 

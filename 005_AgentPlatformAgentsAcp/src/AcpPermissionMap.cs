@@ -12,7 +12,7 @@ namespace AgentPlatform.Agents.Acp;
 public static class AcpPermissionMap
 {
     /// <summary>
-    /// Rows are indexed by tier: 0 AllowOnce, 1 AllowAlways, 2 any other decision; each row lists
+    /// Rows are indexed by tier: 0 Approve, 1 Always, 2 any other decision; each row lists
     /// kinds in preference order.
     /// </summary>
     private static readonly string[][] Preference =
@@ -31,12 +31,12 @@ public static class AcpPermissionMap
         // tier.
         var tier = decision switch
         {
-            AgentPermissionDecision.AllowOnce => 0,
-            AgentPermissionDecision.AllowAlways => 1,
+            AgentPermissionDecision.Approve => 0,
+            AgentPermissionDecision.Always => 1,
             _ => 2,
         };
 
-        // Preference order wins over array order: for AllowOnce an allow_once anywhere beats an
+        // Preference order wins over array order: for Approve an allow_once anywhere beats an
         // earlier allow_always.
         foreach (var wanted in Preference[tier])
         {

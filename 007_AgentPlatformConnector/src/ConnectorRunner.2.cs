@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 using AgentPlatform.Agents.Abstractions;
 using AgentPlatform.Agents.Acp;
 using AgentPlatform.Contracts;
-using AgentPlatform.Contracts.Payloads;
+using static AgentPlatform.Contracts.Payloads;
 using AgentPlatform.Crypto;
 using AgentPlatform.Connector.Identity;
 

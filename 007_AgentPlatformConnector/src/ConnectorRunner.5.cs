@@ -11,7 +11,7 @@ using AgentPlatform.Agents.Acp;
 using AgentPlatform.Agents.OpenCode;
 using AgentPlatform.Connector.Security;
 using AgentPlatform.Contracts;
-using AgentPlatform.Contracts.Payloads;
+using static AgentPlatform.Contracts.Payloads;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using AgentPlatform.Agents.Abstractions;
 using AgentPlatform.Agents.Acp;
 using AgentPlatform.Contracts;
-using AgentPlatform.Contracts.Payloads;
+using static AgentPlatform.Contracts.Payloads;
 using AgentPlatform.Crypto;
 
 public sealed partial class ConnectorRunner

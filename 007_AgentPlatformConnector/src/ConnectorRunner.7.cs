@@ -5,7 +5,7 @@ using AgentPlatform.Agents.Acp;
 using AgentPlatform.Agents.OpenCode;
 using AgentPlatform.Connector.Identity;
 using AgentPlatform.Contracts;
-using AgentPlatform.Contracts.Payloads;
+using static AgentPlatform.Contracts.Payloads;
 using AgentPlatform.Crypto;
 using Microsoft.Extensions.Logging;
 

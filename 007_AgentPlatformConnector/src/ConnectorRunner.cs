@@ -14,7 +14,7 @@ using AgentPlatform.Agents.Acp;
 using AgentPlatform.Connector.Cloud;
 using AgentPlatform.Connector.Identity;
 using AgentPlatform.Contracts;
-using AgentPlatform.Contracts.Payloads;
+using static AgentPlatform.Contracts.Payloads;
 using AgentPlatform.Crypto;
 
 namespace AgentPlatform.Connector;

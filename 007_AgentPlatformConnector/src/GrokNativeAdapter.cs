@@ -8,7 +8,7 @@ using System.Threading.Channels;
 using AgentPlatform.Agents.Abstractions;
 using AgentPlatform.Agents.Acp;
 using AgentPlatform.Contracts;
-using AgentPlatform.Contracts.Payloads;
+using static AgentPlatform.Contracts.Payloads;
 using Microsoft.Extensions.Logging;
 
 namespace AgentPlatform.Connector;

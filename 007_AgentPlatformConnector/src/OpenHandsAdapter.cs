@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Text;
 using AgentPlatform.Agents.Abstractions;
 using AgentPlatform.Contracts;
-using AgentPlatform.Contracts.Payloads;
+using static AgentPlatform.Contracts.Payloads;
 using Microsoft.Extensions.Logging;
 
 namespace AgentPlatform.Connector;

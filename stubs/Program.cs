@@ -1,0 +1,17 @@
+// Stand-ins for the programs and servers outside this repository that the connector talks to.
+// The first argument names the stand-in; the rest are handed to it.
+using AgentPlatform.Stubs;
+
+var name = args.Length > 0 ? args[0] : string.Empty;
+var rest = args.Skip(1).ToArray();
+return name switch
+{
+    "acp" => await FakeAcpAgent.RunAsync(rest),
+    _ => Usage(),
+};
+
+static int Usage()
+{
+    Console.Error.WriteLine("usage: AgentPlatform.Stubs <acp> [args]");
+    return 2;
+}

@@ -1,0 +1,164 @@
+using AgentPlatform.Agents.Abstractions;
+using AgentPlatform.Agents.Acp;
+using AgentPlatform.Contracts;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace AgentPlatform.Tests.Acp;
+
+/// <summary>The ACP adapter as AddAcpAgents registers it, driving the stand-in ACP agent in stubs/.</summary>
+public sealed class AcpAgentTests : IAsyncDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("acp-test").FullName;
+    private readonly List<ServiceProvider> _providers = [];
+
+    private AcpAgentAdapter NewAdapter()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Acp:AutoDetect"] = "false",
+            ["Acp:Agents:0:Id"] = "fake-acp",
+            ["Acp:Agents:0:Command"] = "dotnet",
+            ["Acp:Agents:0:Args:0"] = EventLog.StubDll,
+            ["Acp:Agents:0:Args:1"] = "acp",
+            ["Acp:Agents:0:Directories:0"] = _dir,
+            ["Acp:Agents:0:Env:FAKE_STATE_DIR"] = Path.Combine(_dir, "state"),
+            ["Acp:Agents:0:Env:FAKE_API_KEY"] = "test",
+        }).Build();
+        var services = new ServiceCollection().AddLogging().AddAcpAgents(configuration);
+        var provider = services.BuildServiceProvider();
+        _providers.Add(provider);
+        return (AcpAgentAdapter)Assert.Single(provider.GetServices<IAgentAdapter>());
+    }
+
+    private async Task<(AcpAgentAdapter Adapter, EventLog Log, string Session)> StartAsync()
+    {
+        var adapter = NewAdapter();
+        var log = new EventLog(adapter);
+        var session = await adapter.CreateSessionAsync(new CreateSessionRequest(_dir, _dir, "prueba"), default);
+        return (adapter, log, session.ExternalId);
+    }
+
+    [Fact]
+    public async Task Prompt_StreamsTheReplyToTheEndOfTheTurn()
+    {
+        var (adapter, log, id) = await StartAsync();
+        await using var _ = log;
+
+        await adapter.SendPromptAsync(id, new PromptInput("hola mundo", null), default);
+
+        var done = await log.WaitAsync(id, AgentEventKind.SessionCompleted);
+        Assert.Equal("succeeded", done.Str("outcome"));
+        Assert.Equal("echo: hola mundo", log.Text(id, AgentEventKind.MessageDelta, "delta"));
+        Assert.Equal("echo: hola mundo", (await log.WaitAsync(id, AgentEventKind.MessageCompleted)).Str("text"));
+        Assert.StartsWith("planning 3 words", log.Text(id, AgentEventKind.ReasoningDelta, "delta"));
+        Assert.Equal("hola mundo", (await log.WaitAsync(id, AgentEventKind.SessionRenamed)).Str("title"));
+        Assert.Equal(3, (await log.WaitAsync(id, AgentEventKind.UsageContext)).Payload.GetProperty("contextTokens").GetInt64());
+        Assert.Equal(3, (await adapter.GetSnapshotAsync(id, default)).ContextTokens);
+    }
+
+    [Fact]
+    public async Task ToolResult_CarriesTheNestedContentText()
+    {
+        var (adapter, log, id) = await StartAsync();
+        await using var _ = log;
+        var file = Path.Combine(_dir, "leeme.txt");
+        await File.WriteAllLinesAsync(file, ["primera", "segunda"]);
+
+        await adapter.SendPromptAsync(id, new PromptInput("read: " + file, null), default);
+
+        var completed = await log.WaitAsync(id, AgentEventKind.ToolCompleted);
+        Assert.Equal("2 lines; first: primera", completed.Str("result"));
+    }
+
+    [Theory]
+    [InlineData(AgentPermissionDecision.Approve, true)]
+    [InlineData(AgentPermissionDecision.Reject, false)]
+    public async Task Permission_AnsweredDecidesWhetherTheToolRuns(AgentPermissionDecision decision, bool written)
+    {
+        var (adapter, log, id) = await StartAsync();
+        await using var _ = log;
+        var file = Path.Combine(_dir, "nuevo.txt");
+
+        await adapter.SendPromptAsync(id, new PromptInput($"write: {file} contenido", null), default);
+        var asked = await log.WaitAsync(id, AgentEventKind.PermissionRequested);
+        var permissionId = asked.Str("externalPermissionId");
+        Assert.Single(await adapter.ListPendingPermissionsAsync(id, _dir, default));
+
+        await adapter.ReplyPermissionAsync(id, permissionId, decision, _dir, default);
+
+        await log.WaitAsync(id, AgentEventKind.SessionCompleted);
+        Assert.Equal(written, File.Exists(file));
+        Assert.Single(log.Of(id, written ? AgentEventKind.ToolCompleted : AgentEventKind.ToolFailed));
+        Assert.Empty(await adapter.ListPendingPermissionsAsync(id, _dir, default));
+    }
+
+    [Fact]
+    public async Task Interrupt_EndsTheRunningTurnAsInterrupted()
+    {
+        var (adapter, log, id) = await StartAsync();
+        await using var _ = log;
+
+        await adapter.SendPromptAsync(id, new PromptInput("slow: 300 uno dos tres cuatro cinco seis siete", null), default);
+        await log.WaitAsync(id, AgentEventKind.MessageDelta);
+        Assert.Contains(id, await adapter.ListActiveSessionIdsAsync(default));
+        await adapter.InterruptAsync(id, default);
+
+        var done = await log.WaitAsync(id, AgentEventKind.SessionCompleted);
+        Assert.Equal("interrupted", done.Str("outcome"));
+        Assert.DoesNotContain("siete", log.Text(id, AgentEventKind.MessageDelta, "delta"));
+    }
+
+    [Fact]
+    public async Task ModelAndMode_AreListedAndSetThroughConfigOptions()
+    {
+        var (adapter, log, id) = await StartAsync();
+        await using var _ = log;
+        var models = await adapter.ListModelsAsync(default);
+        Assert.Equal(["fake/echo", "fake/upper"], models.Select(m => m.ModelId));
+        Assert.Equal(["low", "high"], models[0].Variants);
+        Assert.Equal(["build", "plan"], (await adapter.ListModesAsync(default)).Select(m => m.Id));
+
+        await adapter.SetModelAsync(id, "fake", "fake/upper", "high", default);
+        await adapter.SetModeAsync(id, "plan", default);
+        var file = Path.Combine(_dir, "plan.txt");
+        await adapter.SendPromptAsync(id, new PromptInput($"write: {file} x", null), default);
+        var asked = await log.WaitAsync(id, AgentEventKind.PermissionRequested);
+        await adapter.ReplyPermissionAsync(id, asked.Str("externalPermissionId"), AgentPermissionDecision.Approve, _dir, default);
+
+        await log.WaitAsync(id, AgentEventKind.SessionCompleted);
+        Assert.False(File.Exists(file));
+        Assert.Equal("PLAN MODE DOES NOT WRITE FILES", log.Text(id, AgentEventKind.MessageDelta, "delta"));
+        Assert.Contains("(high)", log.Text(id, AgentEventKind.ReasoningDelta, "delta"));
+    }
+
+    [Fact]
+    public async Task LoadSession_ReattachesInANewProcessWithoutReplayingEvents()
+    {
+        var (first, log, id) = await StartAsync();
+        await using (log)
+        {
+            await first.SendPromptAsync(id, new PromptInput("primer turno", null), default);
+            await log.WaitAsync(id, AgentEventKind.SessionCompleted);
+        }
+        await first.DisposeAsync();
+
+        var second = NewAdapter();
+        await using var log2 = new EventLog(second);
+        Assert.Null(await second.LoadSessionAsync("sess_desconocida", _dir, default));
+        var snapshot = await second.LoadSessionAsync(id, _dir, default);
+        Assert.NotNull(snapshot);
+        Assert.Equal(_dir, snapshot!.Session.Directory);
+        await second.SendPromptAsync(id, new PromptInput("segundo", null), default);
+
+        await log2.WaitAsync(id, AgentEventKind.SessionCompleted);
+        Assert.Equal("echo: segundo", log2.Text(id, AgentEventKind.MessageDelta, "delta"));
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var provider in _providers) await provider.DisposeAsync();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+}

@@ -1,0 +1,81 @@
+using System.Text.Json;
+using AgentPlatform.Agents.Abstractions;
+using AgentPlatform.Agents.Acp;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace AgentPlatform.Tests.Acp;
+
+public class AcpRulesTests
+{
+    [Fact]
+    public void Catalog_PutsRegistryFirstSkipsNativeOpenCodeAndKeepsExtras()
+    {
+        var ids = AcpCatalog.All.Select(e => e.Id).ToList();
+
+        Assert.Equal("claude-acp", ids[0]);
+        Assert.DoesNotContain("opencode", ids);
+        Assert.Contains("openclaw", ids);
+        Assert.False(AcpCatalog.All.Single(e => e.Id == "openhands-cli").AutoDetect);
+        Assert.Equal(["--experimental-acp"], AcpCatalog.All.Single(e => e.Id == "gemini").Args);
+    }
+
+    [Fact]
+    public void ProviderCatalog_WritesOnlyDeclaredVariables()
+    {
+        var qwen = AcpProviderCatalog.Resolve("QWEN-CODE")!;
+        var env = new Dictionary<string, string> { ["OPENAI_MODEL"] = "viejo" };
+        AcpProviderCatalog.ApplyProviderEnv(qwen, env, "sk-1", "http://127.0.0.1:9/v1", "");
+        Assert.Equal(new Dictionary<string, string>
+        {
+            ["OPENAI_API_KEY"] = "sk-1", ["OPENAI_BASE_URL"] = "http://127.0.0.1:9/v1", ["OPENAI_MODEL"] = "viejo",
+        }, env);
+
+        var vt = AcpProviderCatalog.Resolve("vtcode")!;
+        var built = AcpProviderCatalog.BuildOpenAiCompatibleEnv(vt, "http://127.0.0.1:9/v1", "sk-2", "m");
+        Assert.Equal("http://127.0.0.1:9/v1", built["OPENAI_BASE_URL"]);
+        Assert.False(built.ContainsKey("OPENAI_MODEL"));
+        Assert.Null(AcpProviderCatalog.Resolve("desconocido"));
+    }
+
+    [Fact]
+    public async Task AddAcpAgents_LayersSecretBundleConfigAndManifestEnv()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Acp:AutoDetect"] = "false",
+            ["Acp:DisabledAgents:0"] = "apagado",
+            ["Acp:Agents:0:Id"] = "vtcode",
+            ["Acp:Agents:0:Command"] = "/opt/tools/vt-launch.sh",
+            ["Acp:Agents:0:Env:VT_ACP_ENABLED"] = "0",
+            ["Acp:Agents:0:Env:SHARED"] = "config",
+            ["Acp:Agents:1:Id"] = "apagado",
+            ["Acp:Agents:1:Command"] = "apagado",
+            ["Connector:SecretBundles:vt-launch:SHARED"] = "bundle",
+            ["Connector:SecretBundles:vt-launch:OPENAI_API_KEY"] = "sk-bundle",
+            ["Connector:Directories:0"] = "/srv/proyectos",
+        }).Build();
+        await using var provider = new ServiceCollection().AddLogging().AddAcpAgents(configuration).BuildServiceProvider();
+
+        var adapter = (AcpAgentAdapter)Assert.Single(provider.GetServices<IAgentAdapter>());
+        var env = adapter.Options.Env;
+        Assert.Equal("sk-bundle", env["OPENAI_API_KEY"]);
+        Assert.Equal("config", env["SHARED"]);
+        Assert.Equal("1", env["VT_ACP_ENABLED"]);
+        Assert.Equal(["/srv/proyectos"], adapter.Options.Directories);
+        Assert.Equal("VT Code", adapter.Options.DisplayName);
+    }
+
+    [Theory]
+    [InlineData(AgentPermissionDecision.Approve, "a1")]
+    [InlineData(AgentPermissionDecision.Always, "a2")]
+    [InlineData(AgentPermissionDecision.Reject, "r2")]
+    public void PermissionMap_PrefersTheMatchingKindOverArrayOrder(AgentPermissionDecision decision, string expected)
+    {
+        var options = JsonDocument.Parse("""
+            [{"optionId":"a2","kind":"allow_always"},{"optionId":"r2","kind":"reject_always"},{"optionId":"a1","kind":"allow_once"}]
+            """).RootElement;
+        Assert.Equal(expected, AcpPermissionMap.SelectOption(decision, options));
+        Assert.Null(AcpPermissionMap.SelectOption(decision, JsonDocument.Parse("[]").RootElement));
+    }
+}
