@@ -7,11 +7,12 @@ var rest = args.Skip(1).ToArray();
 return name switch
 {
     "acp" => await FakeAcpAgent.RunAsync(rest),
+    "opencode" => await FakeOpenCodeServer.RunAsync(rest),
     _ => Usage(),
 };
 
 static int Usage()
 {
-    Console.Error.WriteLine("usage: AgentPlatform.Stubs <acp> [args]");
+    Console.Error.WriteLine("usage: AgentPlatform.Stubs <acp|opencode> [args]");
     return 2;
 }

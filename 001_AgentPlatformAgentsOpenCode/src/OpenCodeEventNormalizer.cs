@@ -429,7 +429,7 @@ public sealed class OpenCodeEventNormalizer
                     ?? raw.GetLong("exitCode")
                     ?? raw.GetLong("exit");
                 int? exitCode = exit is { } code ? (int)code : null;
-                yield return New(shellSessionId, AgentEventKind.CommandFinished, durable: true,
+                yield return New(shellSessionId, AgentEventKind.CommandCompleted, durable: true,
                     new CommandCompleted(shellId, exitCode));
                 // The held completion is released only when no shells remain and no new run has
                 // begun. Example: the run succeeds with two shells open; the first exit leaves 1
@@ -593,7 +593,7 @@ public sealed class OpenCodeEventNormalizer
         return new AgentEvent(
             EventId: eventId ?? Guid.NewGuid().ToString("N"),
             SessionId: sessionId,
-            Sequence: next,
+            Seq: next,
             Timestamp: DateTimeOffset.UtcNow,
             Kind: kind,
             Durable: durable,
