@@ -26,3 +26,9 @@ public sealed record ConfigureOpenHandsCommandPayload(string BaseUrl, string Api
 public sealed record SetAgentProviderCommandPayload(string AgentKind, string ApiKey, string BaseUrl, string Model);
 
 public sealed record CancelAgentInstallCommandPayload(string AgentKind);
+
+/// <summary>
+/// The connector's answer to a command (<c>command.result</c>): CommandId echoes the command, and
+/// MessageId lets the hub confirm the optimistic message of a sendPrompt.
+/// </summary>
+public sealed record CommandResultPayload(string CommandId, bool Success, string? Error, Guid? SessionId = null, Guid? MessageId = null);

@@ -289,5 +289,5 @@ public readonly record struct AcpInstallProgress(
     string Phase,
     int? Percent,
     string Message,
-    long? BytesDownloaded = null,
+    long? DownloadedBytes = null,
     long? TotalBytes = null);

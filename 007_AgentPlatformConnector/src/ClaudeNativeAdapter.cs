@@ -51,7 +51,7 @@ public sealed class ClaudeNativeAdapter(ClaudeNativeOptions options, ILogger log
     {
         var onPath = AcpCatalog.IsOnPath(_options.Command) || File.Exists(_options.Command);
         return Task.FromResult(onPath
-            ? AgentAuthStatus.Ready(message: "Claude CLI disponible.")
+            ? AgentAuthStatus.Ready(reason: "Claude CLI disponible.")
             : AgentAuthStatus.LoginRequired($"No se encontró {_options.Command}. Instálalo o inicia sesión.", _options.Command));
     }
 
@@ -101,7 +101,7 @@ public sealed class ClaudeNativeAdapter(ClaudeNativeOptions options, ILogger log
 
     public Task<IReadOnlyList<ProjectRef>> ListProjectsAsync(CancellationToken cancellationToken) =>
         Task.FromResult<IReadOnlyList<ProjectRef>>(_options.Directories
-            .Select(d => new ProjectRef(d, Path.GetFileName(d.TrimEnd('\\', '/')), d)).ToList());
+            .Select(d => new ProjectRef(d, Path.GetFileName(d.TrimEnd('\\', '/')), d, null)).ToList());
 
     public Task<IReadOnlyList<SessionRef>> ListSessionsAsync(SessionQuery query, CancellationToken cancellationToken)
     {
@@ -278,7 +278,7 @@ public sealed class ClaudeNativeAdapter(ClaudeNativeOptions options, ILogger log
                             break;
                         case ClaudeSignalKind.ToolResult:
                             _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow, AgentEventKind.ToolCompleted, true,
-                                JsonSerializer.SerializeToElement(new ToolCompleted(signal.ToolCallId ?? EventId(), signal.Text, null), Json)));
+                                JsonSerializer.SerializeToElement(new ToolCompleted(signal.ToolCallId ?? EventId(), signal.Text, null, Array.Empty<string>()), Json)));
                             break;
                         case ClaudeSignalKind.Usage:
                             // Each usage signal replaces the previous totals rather than adding to
@@ -453,8 +453,8 @@ public sealed class ClaudeNativeAdapter(ClaudeNativeOptions options, ILogger log
         // to a finished turn is dropped silently and the request no longer lists as pending.
         if (!_running.TryGetValue(sessionId, out var process) || process.HasExited) return;
 
-        // Only Once and Always count as allow; any other decision value is sent as a deny.
-        var allow = decision is AgentPermissionDecision.Once or AgentPermissionDecision.Always;
+        // Only Approve and Always count as allow; any other decision value is sent as a deny.
+        var allow = decision is AgentPermissionDecision.Approve or AgentPermissionDecision.Always;
         // On allow, the original tool input is echoed back as updatedInput; if it was missing or
         // unparsable SafeInput sends an empty object instead.
         object inner = allow

@@ -41,7 +41,7 @@ public static class ClaudeStreamParser
         {
             case "system":
                 signals.Add(new ClaudeSignal(
-                    ClaudeSignalKind.SessionInit,
+                    ClaudeSignalKind.Session,
                     SessionId: Str(root, "session_id"),
                     Subtype: Str(root, "subtype")));
                 break;
@@ -144,7 +144,7 @@ public static class ClaudeStreamParser
             cost = d;
 
         return new ClaudeSignal(
-            isError ? ClaudeSignalKind.ResultError : ClaudeSignalKind.ResultSuccess,
+            isError ? ClaudeSignalKind.Error : ClaudeSignalKind.Usage,
             Text: Str(root, "result"),
             IsError: isError,
             InputTokens: inTok,

@@ -74,7 +74,7 @@ public sealed class CliAgentAdapter(
     {
         var ok = AcpCatalog.IsOnPath(_options.Command) || File.Exists(_options.Command);
         return Task.FromResult(ok
-            ? AgentAuthStatus.Ready(message: "CLI disponible.")
+            ? AgentAuthStatus.Ready(reason: "CLI disponible.")
             : AgentAuthStatus.LoginRequired($"No se encontró el comando {_options.Command}.", _options.Command));
     }
 
@@ -247,7 +247,7 @@ public sealed class CliAgentAdapter(
                 _events.Writer.TryWrite(new AgentEvent(
                     Guid.NewGuid().ToString("N"), sessionId, 0, DateTimeOffset.UtcNow,
                     AgentEventKind.SessionCompleted, true,
-                    Payload(new SessionCompleted(process.ExitCode == 0 ? "succeeded" : "failed"))));
+                    Payload(new SessionCompleted(process.ExitCode == 0 ? "succeeded" : "failed", null))));
 
                 process.Dispose();
             }

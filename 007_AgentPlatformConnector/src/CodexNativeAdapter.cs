@@ -166,7 +166,7 @@ public sealed class CodexNativeAdapter : IAgentAdapter, IAsyncDisposable
 
 		// Status "running" is published before the process starts, so a client that subscribes
 		// afterwards still sees every later event in order.
-		_events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow, AgentEventKind.SessionStatusChanged, false,
+		_events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow, AgentEventKind.StatusChanged, false,
 			JsonSerializer.SerializeToElement(new StatusChanged("running"), Json)));
 
 		// Solo las imágenes viajan por -i; el resto de adjuntos se prepara junto al texto del prompt.
@@ -457,7 +457,7 @@ public sealed class CodexNativeAdapter : IAgentAdapter, IAsyncDisposable
 				items.Add((priority, new ModelInfo(
 					ProviderId: "openai",
 					ProviderName: "OpenAI",
-					Id: slug,
+					ModelId: slug,
 					Name: name ?? slug,
 					Variants: [])));
 			}

@@ -47,8 +47,8 @@ public static class CodexStreamParser
             {
                 output.Add(new CodexSignal(CodexSignalKind.ToolStarted,
                     ToolName: "command",
-                    ToolId: Str(item, "id"),
-                    ToolArgs: Str(item, "command")));
+                    ToolCallId: Str(item, "id"),
+                    InputJson: Str(item, "command")));
             }
             return output;
         }
@@ -74,11 +74,11 @@ public static class CodexStreamParser
                 {
                     // Exit code is null when the field is missing, not a number or outside the
                     // Int32 range.
-                    output.Add(new CodexSignal(CodexSignalKind.ToolResult,
+                    output.Add(new CodexSignal(CodexSignalKind.ToolCompleted,
                         Text: Str(item, "aggregated_output"),
                         ToolName: "command",
-                        ToolId: Str(item, "id"),
-                        ToolExitCode: Int(item, "exit_code")));
+                        ToolCallId: Str(item, "id"),
+                        ExitCode: Int(item, "exit_code")));
                 }
                 else if (string.Equals(itemType, "error", StringComparison.Ordinal))
                 {
@@ -100,7 +100,7 @@ public static class CodexStreamParser
                 inTok = Long(usage, "input_tokens");
                 outTok = Long(usage, "output_tokens");
             }
-            output.Add(new CodexSignal(CodexSignalKind.Result, InputTokens: inTok, OutputTokens: outTok));
+            output.Add(new CodexSignal(CodexSignalKind.Usage, InputTokens: inTok, OutputTokens: outTok));
             return output;
         }
 

@@ -1,16 +1,8 @@
 using System.Data.Common;
 using System.Net.Http.Json;
 using System.Text.Json;
-using AgentPlatform.Connector.Agents;
-using AgentPlatform.Connector.Agents.Runners;
 using AgentPlatform.Connector.Cloud;
-using AgentPlatform.Connector.Configuration;
 using AgentPlatform.Connector.Identity;
-using AgentPlatform.Connector.Infrastructure;
-using AgentPlatform.Connector.Local;
-using AgentPlatform.Connector.Services;
-using AgentPlatform.Connector.Sessions;
-using AgentPlatform.Connector.Tunnels;
 using AgentPlatform.Contracts;
 using AgentPlatform.Crypto;
 using Microsoft.Extensions.Logging;
@@ -27,7 +19,7 @@ public sealed partial class ConnectorRunner
     /// heartbeats show what's actually there, instead of an empty or
     /// hardcoded list.
     /// </summary>
-    private async Task RefreshCloudAgentListAsync(CancellationToken cancellationToken)
+    private async Task RefreshCloudAgentsAsync(CancellationToken cancellationToken)
     {
         // Without a token the Cloud calls would be unauthenticated, so nothing is refreshed and
         // the last known lists stay.
@@ -308,7 +300,7 @@ public sealed partial class ConnectorRunner
     /// Shape of the body returned by GET /api/connector/summary; Machine, Team and Workspace share
     /// one row type and may each be absent.
     /// </summary>
-    private sealed record CloudSummaryRow(
+    private sealed partial record CloudSummaryRow(
         int Devices,
         int Agents,
         int Projects,

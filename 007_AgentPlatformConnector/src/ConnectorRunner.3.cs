@@ -440,13 +440,13 @@ public sealed partial class ConnectorRunner
         var payload = JsonSerializer.Deserialize<ResolvePermissionCommandPayload>(command.Payload.GetRawText(), Json)
             ?? throw new InvalidOperationException("Invalid resolvePermission payload.");
         var adapter = Route(payload.AgentKind);
-        // Any value other than "reject" or "always" maps to AllowOnce, including null, empty or
+        // Any value other than "reject" or "always" maps to Approve, including null, empty or
         // unknown text. The match is case-insensitive.
         var decision = (payload.Decision ?? string.Empty).ToLowerInvariant() switch
         {
             "reject" => AgentPermissionDecision.Reject,
             "always" => AgentPermissionDecision.Always,
-            _ => AgentPermissionDecision.AllowOnce
+            _ => AgentPermissionDecision.Approve
         };
         try
         {
@@ -454,7 +454,7 @@ public sealed partial class ConnectorRunner
             await EnsureStreamAsync(adapter, payload.Directory ?? string.Empty, _runToken);
             await adapter.ReplyPermissionAsync(payload.SessionExternalId, payload.ExternalPermissionId, decision, payload.Directory, _runToken);
             await SendAsync("permission.resolution.result", new PermissionResolutionResultPayload(
-                payload.PermissionId, payload.ExternalPermissionId, true), _runToken);
+                payload.PermissionId, payload.ExternalPermissionId, true, null), _runToken);
             // Resync so the resolved permission is cleared from the transcript.
             await SendResyncForSessionAsync(adapter, payload.SessionExternalId, _runToken);
         }

@@ -5,7 +5,6 @@ using System.Text.Json;
 using AgentPlatform.Agents.Abstractions;
 using AgentPlatform.Agents.Acp;
 using AgentPlatform.Agents.OpenCode;
-using AgentPlatform.Connector.Local;
 using AgentPlatform.Contracts;
 using AgentPlatform.Crypto;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -56,7 +55,7 @@ public sealed partial class ConnectorRunner
             return;
         }
 
-        var kind = string.IsNullOrWhiteSpace(payload.Id) ? "custom" : payload.Id.Trim();
+        var kind = string.IsNullOrWhiteSpace(payload.AgentKind) ? "custom" : payload.AgentKind.Trim();
         var approved = await ApproveCustomCommandAsync(kind, payload);
         if (!approved)
         {
@@ -171,8 +170,8 @@ public sealed partial class ConnectorRunner
                         Id = kind,
                         DisplayName = kind,
                         Command = command,
-                        Args = entry.DefaultArgs,
-                        Directories = _directories.Snapshot(),
+                        Args = entry.Args,
+                        Directories = _directories.Items,
                         Env = extraEnv is null ? null : new Dictionary<string, string>(extraEnv, StringComparer.OrdinalIgnoreCase)
                     }, acpEventNormalizer!, loggerFactory.CreateLogger<AcpAgentAdapter>());
                 var available = await probe.HealthAsync(cts.Token);
@@ -188,8 +187,8 @@ public sealed partial class ConnectorRunner
                         Id = kind,
                         DisplayName = kind,
                         Command = command,
-                        Args = entry.DefaultArgs,
-                        Directories = _directories.Snapshot(),
+                        Args = entry.Args,
+                        Directories = _directories.Items,
                         Env = extraEnv is null ? null : new Dictionary<string, string>(extraEnv, StringComparer.OrdinalIgnoreCase)
                     }, acpEventNormalizer!, loggerFactory.CreateLogger<AcpAgentAdapter>());
                 _dynamicAdapters[kind] = adapter;
@@ -372,25 +371,6 @@ public sealed partial class ConnectorRunner
         await SendAsync("agent.measurement",
             new AgentMeasurementPayload(kind, success, status, message, (int)sw.Elapsed.TotalSeconds, resultSessionId),
             ct);
-    }
-
-    private async Task HandleConfigureOpenHandsAsync(CloudCommand command)
-    {
-        OpenHandsOptions? options = null;
-        try { options = JsonSerializer.Deserialize<OpenHandsOptions>(command.Payload, Json); }
-        catch (JsonException) { }
-
-        if (options is null || string.IsNullOrWhiteSpace(options.BaseUrl) ||
-            string.IsNullOrWhiteSpace(options.ApiKey) || string.IsNullOrWhiteSpace(options.Repository))
-        {
-            await TrySendCommandResultAsync(command.CommandId, false, "Faltan datos de configuración de OpenHands (BaseUrl/ApiKey/Repository).");
-            return;
-        }
-
-        PersistOpenHands(options);
-        logger.LogInformation("Connector: OpenHands re-sondeado desde {BaseUrl}", options.BaseUrl);
-        await HandleDetectAgentsAsync(null);
-        await TrySendCommandResultAsync(command.CommandId, true);
     }
 
     private void PersistOpenHands(OpenHandsOptions options)

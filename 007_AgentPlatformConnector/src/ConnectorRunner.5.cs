@@ -9,7 +9,6 @@ using System.Threading.Channels;
 using AgentPlatform.Agents.Abstractions;
 using AgentPlatform.Agents.Acp;
 using AgentPlatform.Agents.OpenCode;
-using AgentPlatform.Connector.Security;
 using AgentPlatform.Contracts;
 using static AgentPlatform.Contracts.Payloads;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -405,7 +404,7 @@ public sealed partial class ConnectorRunner
                                     buffer.Append(retryMessage);
                                 }
                                 break;
-                            case AgentEventKind.PromptCompleted:
+                            case AgentEventKind.SessionCompleted:
                                 completed = true;
                                 // Returning here, rather than breaking, ends the stream loop, so
                                 // WaitAsync finishes as soon as the turn completes.
@@ -484,7 +483,7 @@ public sealed partial class ConnectorRunner
                 return (false, needsLogin ? "requiere_login" : "no_arranca", Truncate(text), text);
             }
 
-            // Reaching here means PromptCompleted never arrived within the wait. The result is
+            // Reaching here means SessionCompleted never arrived within the wait. The result is
             // no_arranca, with a hint that depends on the kind.
             return (false, "no_arranca", isKilo
                 ? "Kilo no respondió. Verificá que el modelo configurado sea openai/gpt-5.5 y que ese proveedor tenga créditos. La clave puede ser válida pero sin saldo."
@@ -602,13 +601,13 @@ public sealed partial class ConnectorRunner
                         // The completion upsert passes "tool" and a null input. This relies on the
                         // store keeping the name and input recorded at ToolStarted for the same
                         // CallId.
-                        HistoryStore!.UpsertTool(@event.SessionId, done.CallId, "tool", null, "Completed", done.ExitCode, done.AffectedPaths, null, finishedAt: DateTimeOffset.UtcNow);
+                        HistoryStore!.UpsertTool(@event.SessionId, done.CallId, "tool", null, "Completed", done.ExitCode, done.AffectedPaths, null, completedAt: DateTimeOffset.UtcNow);
                     }
                     break;
                 case AgentEventKind.ToolFailed:
                     if (JsonSerializer.Deserialize<ToolFailed>(@event.Payload, Json) is { } failed)
                     {
-                        HistoryStore!.UpsertTool(@event.SessionId, failed.CallId, "tool", null, "Failed", error: failed.Error, finishedAt: DateTimeOffset.UtcNow);
+                        HistoryStore!.UpsertTool(@event.SessionId, failed.CallId, "tool", null, "Failed", error: failed.Error, completedAt: DateTimeOffset.UtcNow);
                     }
                     break;
             }

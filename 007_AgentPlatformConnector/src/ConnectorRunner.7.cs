@@ -42,6 +42,18 @@ public sealed partial class ConnectorRunner
             string.Equals(o.Value, value, StringComparison.Ordinal);
     }
 
+    /// <summary>The runner a launch spec resolves its secrets through.</summary>
+    private struct RunnerContext
+    {
+        public ConnectorRunner runner;
+    }
+
+    /// <summary>The settings document a node filter edits in place.</summary>
+    private struct JsonConfigDocument
+    {
+        public JsonObject root;
+    }
+
     private sealed class AgentLaunchSpec
     {
         public string kind;

@@ -8,12 +8,7 @@ using System.Runtime.InteropServices;
 using AgentPlatform.Agents.Abstractions;
 using AgentPlatform.Agents.Acp;
 using AgentPlatform.Agents.OpenCode;
-using AgentPlatform.Connector.Application;
 using AgentPlatform.Connector.Identity;
-using AgentPlatform.Connector.Options;
-using AgentPlatform.Connector.Protocol;
-using AgentPlatform.Connector.Storage;
-using AgentPlatform.Connector.Support;
 using AgentPlatform.Contracts;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;
@@ -174,47 +169,11 @@ public sealed partial class ConnectorRunner
         var sessionId = payload.SessionId ?? historyKey?.SessionId ?? Guid.Empty;
         var sender = this.e2eeSessionKeys.SenderDeviceId;
 
-        var messagePayloads = merged
-            .Select((message, index) =>
-            {
-                if (isEncrypted && !string.IsNullOrEmpty(message.Content))
-                {
-                    // The AAD ties the ciphertext to session, external ids, list position and
-                    // sender, so a sealed entry moved to another slot or session should fail to
-                    // open.
-                    var sealed_ = E2eeMessageSealing.Seal(historyKey!, new MessageAad(
-                        sessionId, payload.SessionExternalId, message.ExternalId, index, sender, message.Id), message.Content);
-
-                    // created_at never travels as cleartext anywhere on the encrypted path —
-                    // the API stamps it server-side and delivers it next to the ciphertext.
-                    return new HistoryMessagePayload(null, Nonce: sealed_.Nonce, Skipping: sealed_.Skipping,
-                        CipherText: sealed_.CipherText, Aad: sealed_.Aad, AuthorUserId: null, AuthorName: null);
-                }
-
-                // Cleartext entries without an author are attributed to this connector's device
-                // and public name; encrypted entries carry no author at all.
-                return new HistoryMessagePayload(
-                    message.Content, null, null, null, null,
-                    message.AuthorUserId ?? sender,
-                    message.AuthorName ?? this._publicName);
-            })
-            .ToList();
-
-        // Tool entries are indexed by their own list position, separate from message indices, and
-        // pass null as the message id in the AAD.
-        var toolPayloads = toolCalls.Select((tool, index) =>
-        {
-            if (isEncrypted && !string.IsNullOrEmpty(tool.Payload))
-            {
-                var sealed_ = E2eeMessageSealing.Seal(historyKey!, new MessageAad(
-                    sessionId, payload.SessionExternalId, tool.ExternalMessageId, index, sender, null), tool.Payload);
-
-                return new HistoryToolPayload(null, Nonce: sealed_.Nonce, Skipping: sealed_.Skipping,
-                    CipherText: sealed_.CipherText, Aad: sealed_.Aad);
-            }
-
-            return new HistoryToolPayload(tool.Payload);
-        }).ToList();
+        // HistoryContext seals each entry under the session key (bound to its position and type)
+        // when the session is encrypted, and sends it as cleartext otherwise.
+        var historyContext = new HistoryContext { Runner = this, encryptHistory = isEncrypted, sessionId = sessionId, sender = sender, historyKey = historyKey! };
+        var messagePayloads = merged.Select((message, index) => historyContext.CreateMessagePayload(message, index)).ToList();
+        var toolPayloads = toolCalls.Select((tool, index) => historyContext.CreateToolPayload(tool, index)).ToList();
 
         var result = new HistoryResultPayload(
             payload.SessionId,

@@ -520,7 +520,7 @@ public sealed partial class ConnectorRunner
 
             // signalState is false here; afterwards every known session key is republished so
             // newly listed devices receive wrapped copies.
-            await e2eeSessionKeys.SetDevicesAsync(payload.Devices, signalState: false, _deviceApproval, _runToken);
+            await e2eeSessionKeys.SetDevicesAsync(payload.Devices, requireApproval: false, _deviceApproval, _runToken);
             foreach (var material in e2eeSessionKeys.AllMaterials())
             {
                 await PublishSessionKeysAsync(material);

@@ -37,5 +37,5 @@ public sealed record ConnectorSnapshot
     public IReadOnlyList<ConnectorAgent> Agents { get; init; } = [];
     public IReadOnlyList<ConnectorCatalogAgent> Catalog { get; init; } = [];
     public IReadOnlyList<ConnectorAgent> DetectedAgents { get; init; } = [];
-    public ConnectorCloudSummary CloudSummary { get; init; } = new();
+    public ConnectorCloudSummary? CloudSummary { get; init; }
 }

@@ -41,20 +41,9 @@ public sealed class GrokNativeAdapter : IAgentAdapter, IAsyncDisposable
     public AgentCapabilities Capabilities { get; } = new(
         Sessions: true,
         Attachments: true,
-        SlashCommands: true,
-        PermissionRequests: true,
-        FormRequests: true,
-        ParallelChildren: false,
-        GitignoredFiles: false,
-        LongTimeline: false,
-        RemoteReconnect: false,
-        SkillDiscovery: true,
-        DocumentationDiscovery: false,
-        ModeSwitching: true,
-        Compaction: false,
-        Recap: false,
-        SubAgents: false,
-        PersistentTerminal: false);
+        Permissions: true,
+        Forms: true,
+        Compaction: false);
 
     public async Task<AgentHandshake> ProbeAsync(CancellationToken cancellationToken)
     {
@@ -74,7 +63,7 @@ public sealed class GrokNativeAdapter : IAgentAdapter, IAsyncDisposable
         // Presence of the executable is treated as Ready; actual CLI login state is not checked.
         var exists = AcpCatalog.IsOnPath(_options.Command) || File.Exists(_options.Command);
         return Task.FromResult(exists
-            ? AgentAuthStatus.Ready(message: "Grok CLI disponible.")
+            ? AgentAuthStatus.Ready(reason: "Grok CLI disponible.")
             : AgentAuthStatus.LoginRequired($"No se encontró {_options.Command}. Instálalo o inicia sesión.", $"{_options.Command} login"));
     }
 
@@ -283,7 +272,7 @@ public sealed class GrokNativeAdapter : IAgentAdapter, IAsyncDisposable
                                 sessionId,
                                 0,
                                 DateTimeOffset.UtcNow,
-                                AgentEventKind.TextDelta,
+                                AgentEventKind.MessageDelta,
                                 false,
                                 JsonSerializer.SerializeToElement(new MessageDelta(messageId, sig.Text ?? string.Empty), Json),
                                 null));

@@ -94,7 +94,7 @@ public static class GrokNdjsonParser
         // progress update.
         var done = string.Equals(status, "completed", StringComparison.Ordinal) || string.Equals(status, "failed", StringComparison.Ordinal);
         return new GrokSignal(
-            done ? GrokSignalKind.ToolCompleted : GrokSignalKind.ToolUpdated,
+            done ? GrokSignalKind.ToolCompleted : GrokSignalKind.ToolProgress,
             Text: UpdateText(root),
             ToolCallId: Str(root, "toolCallId"),
             InputJson: Raw(root, "rawOutput"),

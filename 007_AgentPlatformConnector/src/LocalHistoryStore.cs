@@ -72,6 +72,10 @@ public sealed class LocalHistoryStore
                 completed_at TEXT,
                 PRIMARY KEY (session_id, call_id)
             );
+            CREATE TABLE IF NOT EXISTS sessions (
+                session_id TEXT NOT NULL PRIMARY KEY,
+                title TEXT NOT NULL
+            );
             """;
         // CREATE TABLE IF NOT EXISTS leaves existing tables unchanged, so columns added later
         // still need EnsureColumn.
@@ -278,7 +282,7 @@ public sealed class LocalHistoryStore
         cmd.ExecuteNonQuery();
     }
 
-    public void UpsertTool(string sessionId, string callId, string toolName, string? input, string status, int? exitCode, IReadOnlyList<string>? affectedPaths, string? error, DateTimeOffset? completedAt)
+    public void UpsertTool(string sessionId, string callId, string toolName, string? input, string status, int? exitCode = null, IReadOnlyList<string>? affectedPaths = null, string? error = null, DateTimeOffset? completedAt = null)
     {
         using var connection = Open();
         // Purging happens on every write, but only for this session. Other sessions keep their old
@@ -314,6 +318,17 @@ public sealed class LocalHistoryStore
         // the first insert is kept.
         cmd.Parameters.AddWithValue("$t", DateTimeOffset.UtcNow.ToString("O"));
         cmd.Parameters.AddWithValue("$done", completedAt is null ? (object)DBNull.Value : completedAt.Value.ToString("O"));
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>Stores the title an agent generated for a conversation.</summary>
+    public void SetTitle(string sessionId, string title)
+    {
+        using var connection = Open();
+        using var cmd = connection.CreateCommand();
+        cmd.CommandText = "INSERT INTO sessions (session_id, title) VALUES ($s, $t) ON CONFLICT(session_id) DO UPDATE SET title = excluded.title;";
+        cmd.Parameters.AddWithValue("$s", sessionId);
+        cmd.Parameters.AddWithValue("$t", title);
         cmd.ExecuteNonQuery();
     }
 
@@ -388,3 +403,8 @@ public sealed class LocalHistoryStore
 /// GetSession.
 /// </summary>
 public sealed record HistoryMessage(string ExternalId, string Role, string? Content, int OrderIndex, DateTimeOffset CreatedAt, Guid? AuthorUserId = null, string? AuthorName = null);
+
+/// <summary>
+/// One tool row of the current day, decrypted. AffectedPathsJson is the stored JSON array of paths.
+/// </summary>
+public sealed record HistoryTool(string CallId, string ToolName, string? InputSummary, string Status, int? ExitCode, string? AffectedPathsJson, string? ErrorSummary);

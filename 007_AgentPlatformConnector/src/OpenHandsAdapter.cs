@@ -115,7 +115,7 @@ public sealed class OpenHandsAdapter : IAgentAdapter, IAsyncDisposable
         var state = _sessions.GetOrAdd(sessionId, id => new OpenHandsSession { Id = id });
         state.Status = "running";
         state.UpdatedAt = DateTimeOffset.UtcNow;
-        _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow, AgentEventKind.SessionStatusChanged, false,
+        _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow, AgentEventKind.StatusChanged, false,
             JsonSerializer.SerializeToElement(new StatusChanged("running"), Json)));
 
         var cts = new CancellationTokenSource();
@@ -177,17 +177,17 @@ public sealed class OpenHandsAdapter : IAgentAdapter, IAsyncDisposable
                             case OpenHandsSignalKind.Text:
                                 fullText.Append(sig.Text);
                                 _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow,
-                                    AgentEventKind.MessagePartDelta, false,
+                                    AgentEventKind.MessageDelta, false,
                                     JsonSerializer.SerializeToElement(new MessageDelta(messageId, sig.Text ?? string.Empty), Json)));
                                 break;
                             case OpenHandsSignalKind.ToolStarted:
                                 _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow,
-                                    AgentEventKind.ToolCallStarted, true,
+                                    AgentEventKind.ToolStarted, true,
                                     JsonSerializer.SerializeToElement(new ToolStarted(sig.ToolCallId ?? EventId(), sig.ToolName ?? "tool", sig.InputJson), Json)));
                                 break;
                             case OpenHandsSignalKind.ToolCompleted:
                                 _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow,
-                                    AgentEventKind.ToolCallCompleted, true,
+                                    AgentEventKind.ToolCompleted, true,
                                     JsonSerializer.SerializeToElement(new ToolCompleted(sig.ToolCallId ?? EventId(), sig.Text, sig.ExitCode, Array.Empty<string>()), Json)));
                                 break;
                             case OpenHandsSignalKind.Usage:
@@ -199,7 +199,7 @@ public sealed class OpenHandsAdapter : IAgentAdapter, IAsyncDisposable
                                 hadError = true;
                                 var errText = sig.Text ?? "OpenHands error";
                                 _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow,
-                                    AgentEventKind.ErrorOccurred, true,
+                                    AgentEventKind.Error, true,
                                     JsonSerializer.SerializeToElement(new ErrorPayload($"[{AgentErrorClassifier.Classify(errText)}] {errText}"), Json)));
                                 break;
                             case OpenHandsSignalKind.Status:
@@ -213,7 +213,7 @@ public sealed class OpenHandsAdapter : IAgentAdapter, IAsyncDisposable
                                 else if (!string.IsNullOrWhiteSpace(sig.Status))
                                 {
                                     _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow,
-                                        AgentEventKind.SessionStatusChanged, false,
+                                        AgentEventKind.StatusChanged, false,
                                         JsonSerializer.SerializeToElement(new StatusChanged(sig.Status), Json)));
                                 }
 
@@ -261,7 +261,7 @@ public sealed class OpenHandsAdapter : IAgentAdapter, IAsyncDisposable
                 state.Status = "idle";
                 _logger.LogWarning(ex, "OpenHands turn failed for {SessionId}", sessionId);
                 _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow,
-                    AgentEventKind.ErrorOccurred, true,
+                    AgentEventKind.Error, true,
                     JsonSerializer.SerializeToElement(new ErrorPayload($"[{AgentErrorClassifier.Classify(ex.Message)}] {ex.Message}"), Json)));
                 _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow,
                     AgentEventKind.SessionCompleted, true,

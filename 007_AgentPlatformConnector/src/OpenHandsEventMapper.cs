@@ -170,7 +170,7 @@ public static class OpenHandsEventMapper
                 id,
                 InputTokens: Long(usage, "prompt_tokens", "input_tokens"),
                 OutputTokens: Long(usage, "completion_tokens", "output_tokens"),
-                CostUsd: tokenCost));
+                Cost: tokenCost));
             return signals;
         }
 
@@ -183,7 +183,7 @@ public static class OpenHandsEventMapper
                 var state = StateFromExtras(root);
                 if (!string.IsNullOrWhiteSpace(state))
                 {
-                    signals.Add(new OpenHandsSignal(OpenHandsSignalKind.Status, id, StatusDetail: state));
+                    signals.Add(new OpenHandsSignal(OpenHandsSignalKind.Status, id, Status: state));
                 }
 
                 return signals;
@@ -193,7 +193,7 @@ public static class OpenHandsEventMapper
             signals.Add(new OpenHandsSignal(
                 OpenHandsSignalKind.ToolCompleted,
                 id,
-                Detail: detail,
+                Text: detail,
                 ToolName: action,
                 ToolCallId: Str(root, "tool_call_id") ?? Str(root, "call_id") ?? id,
                 ExitCode: Int(root, "exit_code")));
@@ -228,7 +228,7 @@ public static class OpenHandsEventMapper
 
                 // "finish" always emits the "finished" status, even when it carries no message
                 // text.
-                signals.Add(new OpenHandsSignal(OpenHandsSignalKind.Status, id, StatusDetail: "finished"));
+                signals.Add(new OpenHandsSignal(OpenHandsSignalKind.Status, id, Status: "finished"));
                 return signals;
             }
 
@@ -239,7 +239,7 @@ public static class OpenHandsEventMapper
                 id,
                 ToolName: action,
                 ToolCallId: Str(root, "tool_call_id") ?? Str(root, "call_id") ?? id,
-                ToolArgsJson: Raw(root, "args")));
+                InputJson: Raw(root, "args")));
             return signals;
         }
 
@@ -247,7 +247,7 @@ public static class OpenHandsEventMapper
         var topLevelState = Str(root, "state") ?? Str(root, "status") ?? StateFromExtras(root);
         if (!string.IsNullOrWhiteSpace(topLevelState))
         {
-            signals.Add(new OpenHandsSignal(OpenHandsSignalKind.Status, id, StatusDetail: topLevelState));
+            signals.Add(new OpenHandsSignal(OpenHandsSignalKind.Status, id, Status: topLevelState));
             return signals;
         }
 
@@ -301,14 +301,14 @@ public static class OpenHandsEventMapper
                     eventId,
                     ToolName: Str(root, "tool_name") ?? "tool",
                     ToolCallId: Str(root, "tool_call_id") ?? eventId,
-                    ToolArgsJson: Raw(root, "action")));
+                    InputJson: Raw(root, "action")));
                 return true;
 
             case "ObservationEvent":
                 signals.Add(new OpenHandsSignal(
                     OpenHandsSignalKind.ToolCompleted,
                     eventId,
-                    Detail: ExtractObservationText(root),
+                    Text: ExtractObservationText(root),
                     ToolName: Str(root, "tool_name") ?? "tool",
                     ToolCallId: Str(root, "tool_call_id") ?? eventId));
                 return true;
@@ -319,7 +319,7 @@ public static class OpenHandsEventMapper
                 signals.Add(new OpenHandsSignal(
                     OpenHandsSignalKind.Error,
                     eventId,
-                    Detail: Str(root, "error") ?? Str(root, "detail") ?? Str(root, "code") ?? "OpenHands error"));
+                    Text: Str(root, "error") ?? Str(root, "detail") ?? Str(root, "code") ?? "OpenHands error"));
                 return true;
 
             case "ConversationStateUpdateEvent":
@@ -328,7 +328,7 @@ public static class OpenHandsEventMapper
                 var state = Str(root, "value") ?? Str(root, "key");
                 if (!string.IsNullOrWhiteSpace(state))
                 {
-                    signals.Add(new OpenHandsSignal(OpenHandsSignalKind.Status, eventId, StatusDetail: state));
+                    signals.Add(new OpenHandsSignal(OpenHandsSignalKind.Status, eventId, Status: state));
                 }
 
                 return true;

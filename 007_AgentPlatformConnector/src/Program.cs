@@ -1,11 +1,7 @@
-using AgentPlatform.Connector.Identity;
-
 namespace AgentPlatform.Connector;
 
 public sealed partial class ConnectorRunner
 {
-    private sealed partial record CloudSummaryRow;
-
     /// <summary>
     /// Counts only, with no agent or device lists, unlike the team row, which carries both lists
     /// beside its totals.
@@ -15,39 +11,28 @@ public sealed partial class ConnectorRunner
         int Agents,
         int Projects,
         int Sessions);
+}
 
-    private sealed record CloudSummaryTeamRow(
-        int Devices,
-        int Agents,
-        int Projects,
-        int Sessions,
-        IReadOnlyList<CloudSummaryAgentRow> AgentList,
-        IReadOnlyList<CloudSummaryDeviceRow> DeviceList);
-
-    private sealed record CloudSummaryAgentRow(
-        string Kind,
-        string Name,
-        string Device,
-        bool Online,
-        Guid? DeviceId);
+public static class Program
+{
+    public static async Task Main(string[] args) => await CreateBuilder(args).Build().RunAsync();
 
     /// <summary>
-    /// Id is nullable, so a device row can exist without a cloud identifier.
+    /// The connector's host: appsettings.json and connector.settings.json beside the executable (the
+    /// file the runner persists agents, directories and secrets to), the connector services and the
+    /// worker that runs them.
     /// </summary>
-    private sealed record CloudSummaryDeviceRow(
-        Guid? Id,
-        string Name,
-        bool Online,
-        int AgentCount);
-
-    /// <summary>
-    /// Cancelled marks a pairing the user abandoned; PlanName defaults to null when the account
-    /// reports no plan.
-    /// </summary>
-    private sealed record PairingOutcome(
-        MachineIdentity Identity,
-        bool Cancelled,
-        string AccountName,
-        string AccountEmail,
-        string? PlanName = null);
+    public static HostApplicationBuilder CreateBuilder(string[] args)
+    {
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
+        {
+            Args = args,
+            ContentRootPath = AppContext.BaseDirectory,
+        });
+        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "connector.settings.json"), optional: true, reloadOnChange: true);
+        builder.Configuration.AddCommandLine(args);
+        builder.Services.AddConnectorCore(builder.Configuration);
+        builder.Services.AddHostedService<Worker>();
+        return builder;
+    }
 }

@@ -262,3 +262,11 @@ public static class UpdateIntegrity
         }
     }
 }
+
+/// <summary>Outcome of <see cref="UpdateIntegrity.VerifyFile"/>; Error says why a file was rejected.</summary>
+public sealed record UpdateIntegrityResult(bool IsValid, string? Error)
+{
+    public static UpdateIntegrityResult Ok { get; } = new(true, null);
+
+    public static UpdateIntegrityResult Fail(string error) => new(false, error);
+}
