@@ -8,11 +8,12 @@ return name switch
 {
     "acp" => await FakeAcpAgent.RunAsync(rest),
     "opencode" => await FakeOpenCodeServer.RunAsync(rest),
+    "cloud" => await FakeCloud.RunAsync(rest),
     _ => Usage(),
 };
 
 static int Usage()
 {
-    Console.Error.WriteLine("usage: AgentPlatform.Stubs <acp|opencode> [args]");
+    Console.Error.WriteLine("usage: AgentPlatform.Stubs <acp|opencode|cloud> [args]");
     return 2;
 }

@@ -1,0 +1,135 @@
+using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using AgentPlatform.Stubs;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace AgentPlatform.Tests;
+
+internal static class TestEnvironment
+{
+    /// <summary>The connector keeps its files under the user's folders: point HOME at a temporary one for the whole run.</summary>
+    [ModuleInitializer]
+    internal static void UseTemporaryHome()
+    {
+        // Not under the temp folder, which the OpenCode project filter treats as a system folder.
+        var home = Path.Combine(AppContext.BaseDirectory, "test-home");
+        if (Directory.Exists(home)) Directory.Delete(home, true);
+        Directory.CreateDirectory(Path.Combine(home, ".config"));
+        Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+    }
+}
+
+[CollectionDefinition("connector", DisableParallelization = true)]
+public sealed class ConnectorCollection;
+
+/// <summary>The stand-in cloud and the connector host as Main builds it, driven as the cloud would.</summary>
+public sealed class ConnectorHarness : IAsyncDisposable
+{
+    private readonly WebApplication _cloud;
+    public HttpClient Cloud { get; }
+    public string Dir { get; } = Directory.CreateTempSubdirectory("connector-test").FullName;
+    public IHost? Host { get; private set; }
+
+    private ConnectorHarness(WebApplication cloud)
+    {
+        _cloud = cloud;
+        Cloud = new HttpClient { BaseAddress = new Uri(cloud.Urls.First()) };
+    }
+
+    public static async Task<ConnectorHarness> StartAsync()
+    {
+        var cloud = FakeCloud.Build(["--port", "0"]);
+        await cloud.StartAsync();
+        return new ConnectorHarness(cloud);
+    }
+
+    public T Service<T>() where T : notnull => Host!.Services.GetRequiredService<T>();
+
+    public async Task StartConnectorAsync(params string[] args)
+    {
+        string[] defaults =
+        [
+            "--Connector:CloudUrl=" + Cloud.BaseAddress!.ToString().TrimEnd('/'),
+            "--Connector:CredentialFile=" + Path.Combine(Dir, "credential.bin"),
+            "--Connector:Directories:0=" + Dir,
+            "--Acp:AutoDetect=false",
+            "--Acp:Agents:0:Id=fake-acp",
+            "--Acp:Agents:0:Command=dotnet",
+            "--Acp:Agents:0:Args:0=" + EventLog.StubDll,
+            "--Acp:Agents:0:Args:1=acp",
+            "--Acp:Agents:0:Env:FAKE_API_KEY=test",
+            "--Acp:Agents:0:Env:FAKE_STATE_DIR=" + Path.Combine(Dir, "acp"),
+            "--Logging:LogLevel:Default=Warning",
+        ];
+        Host = AgentPlatform.Connector.Program.CreateBuilder([.. defaults, .. args]).Build();
+        await Host.StartAsync();
+    }
+
+    public async Task StopConnectorAsync()
+    {
+        if (Host is null) return;
+        await Host.StopAsync();
+        Host.Dispose();
+        Host = null;
+    }
+
+    /// <summary>The code of the newest pending pairing, waiting until the connector asked for one.</summary>
+    public async Task<string> PendingCodeAsync(int known = 0)
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            var pairings = await Cloud.GetFromJsonAsync<JsonElement>("/test/pairings");
+            var pending = pairings.EnumerateArray().Where(p => p.GetProperty("status").GetString() == "pending").ToList();
+            if (pairings.GetArrayLength() > known && pending.Count > 0)
+                return pending[^1].GetProperty("code").GetString()!;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException("the connector asked for no pairing code");
+    }
+
+    public async Task<int> PairingCountAsync() => (await Cloud.GetFromJsonAsync<JsonElement>("/test/pairings")).GetArrayLength();
+
+    public async Task PairAsync()
+    {
+        var code = await PendingCodeAsync();
+        (await Cloud.PostAsync($"/test/pairing/{code}/approve", null)).EnsureSuccessStatusCode();
+        await WaitAsync("connector.hello");
+    }
+
+    /// <summary>The first message of that type after the given sequence number (for command.result, answering commandId).</summary>
+    public async Task<(long Seq, JsonElement Payload)> WaitAsync(string type, string? commandId = null, long after = 0, int timeoutMs = 20000)
+    {
+        var query = $"/test/wait?type={Uri.EscapeDataString(type)}&after={after}&timeoutMs={timeoutMs}" + (commandId is null ? "" : "&commandId=" + commandId);
+        var response = await Cloud.GetAsync(query);
+        Assert.True(response.IsSuccessStatusCode, $"no {type} arrived");
+        var message = await response.Content.ReadFromJsonAsync<JsonElement>();
+        return (message.GetProperty("seq").GetInt64(), message.GetProperty("payload"));
+    }
+
+    public async Task<long> LastSeqAsync()
+    {
+        var all = await Cloud.GetFromJsonAsync<JsonElement>("/test/messages");
+        return all.GetArrayLength() == 0 ? 0 : all[all.GetArrayLength() - 1].GetProperty("seq").GetInt64();
+    }
+
+    public async Task<string> DispatchAsync(string type, object payload)
+    {
+        var response = await Cloud.PostAsJsonAsync("/test/dispatch", new { type, payload });
+        response.EnsureSuccessStatusCode();
+        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("commandId").GetString()!;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await StopConnectorAsync();
+        Cloud.Dispose();
+        await _cloud.DisposeAsync();
+        try { Directory.Delete(Dir, true); } catch (IOException) { }
+    }
+}
