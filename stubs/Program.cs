@@ -9,11 +9,15 @@ return name switch
     "acp" => await FakeAcpAgent.RunAsync(rest),
     "opencode" => await FakeOpenCodeServer.RunAsync(rest),
     "cloud" => await FakeCloud.RunAsync(rest),
+    "openhands" => await FakeOpenHandsServer.RunAsync(rest),
+    "claude" => await FakeCodingClis.ClaudeAsync(rest),
+    "codex" => await FakeCodingClis.CodexAsync(rest),
+    "grok" => await FakeCodingClis.GrokAsync(rest),
     _ => Usage(),
 };
 
 static int Usage()
 {
-    Console.Error.WriteLine("usage: AgentPlatform.Stubs <acp|opencode|cloud> [args]");
+    Console.Error.WriteLine("usage: AgentPlatform.Stubs <acp|opencode|cloud|openhands|claude|codex|grok> [args]");
     return 2;
 }

@@ -372,8 +372,8 @@ public sealed class CliAgentAdapter(
     public Task<IReadOnlyList<AgentPermissionPolicy>> GetPermissionPolicyAsync(string? directory, CancellationToken cancellationToken) =>
         Task.FromResult<IReadOnlyList<AgentPermissionPolicy>>(Array.Empty<AgentPermissionPolicy>());
 
-    private static SessionRef ToRef(CliSession s) =>
-        new(s.Id, s.Title, s.Cwd, "cli", null, s.Status, null, new TokenUsage(0, 0, 0, 0, 0, 0), DateTimeOffset.UtcNow, s.UpdatedAt);
+    private SessionRef ToRef(CliSession s) =>
+        new(s.Id, s.Title, s.Cwd, Kind, null, s.Status, null, new TokenUsage(0, 0, 0, 0, 0, 0), DateTimeOffset.UtcNow, s.UpdatedAt);
 
     /// <inheritdoc />
     public ValueTask DisposeAsync()

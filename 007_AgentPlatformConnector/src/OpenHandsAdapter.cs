@@ -148,7 +148,9 @@ public sealed class OpenHandsAdapter : IAgentAdapter, IAsyncDisposable
                     await _client.SendMessageAsync(remoteId, prompt.Text, cts.Token);
                 }
 
-                var seen = new HashSet<string>(StringComparer.Ordinal);
+                // Every poll returns the conversation's whole history, so the ids already emitted
+                // are kept per session: a later turn must not replay an earlier one.
+                var seen = state.Seen;
                 var idlePolls = 0;
                 var finished = false;
                 var hadError = false;
@@ -391,5 +393,6 @@ public sealed class OpenHandsAdapter : IAgentAdapter, IAsyncDisposable
         /// The remote conversation id. It stays null until the first prompt's create call succeeds.
         /// </summary>
         public string? ExternalId { get; set; }
+        public HashSet<string> Seen { get; } = new(StringComparer.Ordinal);
     }
 }

@@ -22,6 +22,11 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        // The stand-in claude, codex and grok go on PATH through their launchers.
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "AgentPlatform.sln"))) root = Path.GetDirectoryName(root)!;
+        Environment.SetEnvironmentVariable("AGENTPLATFORM_STUBS_DLL", EventLog.StubDll);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "launchers") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
 }
 
