@@ -207,7 +207,7 @@ public static class FakeAcpAgent
             await UpdateAsync(id, new JsonObject
             {
                 ["sessionUpdate"] = "agent_thought_chunk",
-                ["content"] = Text($"planning {words.Length} words ({session.Effort})"),
+                ["content"] = Text($"planning {words.Length} words ({session.Effort}, {session.Mode})"),
                 ["messageId"] = messageId,
             });
             for (var i = 0; i < words.Length; i++)

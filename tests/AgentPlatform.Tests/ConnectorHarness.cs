@@ -1,6 +1,8 @@
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using AgentPlatform.Contracts;
+using AgentPlatform.Crypto;
 using AgentPlatform.Stubs;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -129,6 +131,45 @@ public sealed class ConnectorHarness : IAsyncDisposable
         response.EnsureSuccessStatusCode();
         return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("commandId").GetString()!;
     }
+
+    /// <summary>The first message of that type after the sequence number that matches.</summary>
+    public async Task<(long Seq, JsonElement Payload)> WaitForAsync(string type, Func<JsonElement, bool> match, long after = 0, int timeoutMs = 20000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (DateTime.UtcNow < until)
+        {
+            var messages = await Cloud.GetFromJsonAsync<JsonElement>($"/test/messages?type={Uri.EscapeDataString(type)}&after={after}");
+            foreach (var m in messages.EnumerateArray())
+                if (match(m.GetProperty("payload"))) return (m.GetProperty("seq").GetInt64(), m.GetProperty("payload"));
+            await Task.Delay(50);
+        }
+        throw new TimeoutException($"no matching {type}");
+    }
+
+    // ---- a user's device, as the mobile app holds it ----
+
+    public DeviceKeyMaterial Device { get; } = E2eeDeviceKeys.Create("telefono");
+
+    /// <summary>Lists the device in the next welcome, so the connector wraps session keys for it.</summary>
+    public async Task UseDeviceAsync() =>
+        (await Cloud.PostAsJsonAsync("/test/welcome", new
+        {
+            e2eeDevices = new[] { new E2eeDevicePublicKey(Device.DeviceId, Device.KeyAgreementPublicKey, Device.SigningPublicKey, "Teléfono") },
+        })).EnsureSuccessStatusCode();
+
+    /// <summary>The session key the connector published for the device.</summary>
+    public async Task<byte[]> SessionKeyAsync(string externalId)
+    {
+        var (_, payload) = await WaitForAsync("connector.e2eeSessionKey", p => p.GetProperty("external_id").GetString() == externalId);
+        var wrapped = payload.GetProperty("key").Deserialize<WrappedSessionKey>(E2eeJson.Options)!;
+        return E2eeSessionKeys.Unwrap(wrapped, Device.KeyAgreementPrivateKey);
+    }
+
+    /// <summary>The payload of an agent event, decrypted with the session key when it travelled encrypted.</summary>
+    public static JsonElement Open(JsonElement agentEvent, byte[] key) =>
+        agentEvent.TryGetProperty("envelope", out var envelope) && envelope.ValueKind == JsonValueKind.Object
+            ? JsonDocument.Parse(E2eeMessages.DecryptString(envelope.Deserialize<EncryptedEnvelope>(E2eeJson.Options)!, key)).RootElement
+            : agentEvent.GetProperty("payload");
 
     public async ValueTask DisposeAsync()
     {

@@ -130,7 +130,7 @@ public sealed class AcpAgentTests : IAsyncDisposable
         await log.WaitAsync(id, AgentEventKind.SessionCompleted);
         Assert.False(File.Exists(file));
         Assert.Equal("PLAN MODE DOES NOT WRITE FILES", log.Text(id, AgentEventKind.MessageDelta, "delta"));
-        Assert.Contains("(high)", log.Text(id, AgentEventKind.ReasoningDelta, "delta"));
+        Assert.Contains("(high, plan)", log.Text(id, AgentEventKind.ReasoningDelta, "delta"));
     }
 
     [Fact]
