@@ -44,7 +44,7 @@ public sealed partial class ConnectorRunner
                         if (welcome?.Sessions is { } sessions) e2eeSessionKeys.SetSessions(sessions);
                         if (welcome?.E2eeDevices is { } devices)
                         {
-                            await e2eeSessionKeys.SetDevicesAsync(devices, false, _deviceApproval, _runToken);
+                            await e2eeSessionKeys.SetDevicesAsync(devices, e2eeOptions.Value.RequireDeviceApproval, _deviceApproval, _runToken);
                             // Keys may have arrived before the cloud allowed this device:
                             // publish them to every device that can read the session key now.
                             foreach (var material in e2eeSessionKeys.AllMaterials())

@@ -518,9 +518,10 @@ public sealed partial class ConnectorRunner
                 return;
             }
 
-            // signalState is false here; afterwards every known session key is republished so
-            // newly listed devices receive wrapped copies.
-            await e2eeSessionKeys.SetDevicesAsync(payload.Devices, requireApproval: false, _deviceApproval, _runToken);
+            // Devices not seen before are put to the local approval when E2EE:RequireDeviceApproval
+            // is set; afterwards every known session key is republished so newly listed devices
+            // receive wrapped copies.
+            await e2eeSessionKeys.SetDevicesAsync(payload.Devices, requireApproval: e2eeOptions.Value.RequireDeviceApproval, _deviceApproval, _runToken);
             foreach (var material in e2eeSessionKeys.AllMaterials())
             {
                 await PublishSessionKeysAsync(material);

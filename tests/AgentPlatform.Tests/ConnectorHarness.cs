@@ -51,6 +51,10 @@ public sealed class ConnectorHarness : IAsyncDisposable
 
     public static async Task<ConnectorHarness> StartAsync()
     {
+        // Each connector starts as on a new machine: no pinned devices and no session keys.
+        var state = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AgentPlatform")).FullName;
+        foreach (var file in new[] { "e2ee-device-pins.json", "e2ee-session-keys.bin" })
+            File.Delete(Path.Combine(state, file));
         var cloud = FakeCloud.Build(["--port", "0"]);
         await cloud.StartAsync();
         return new ConnectorHarness(cloud);
@@ -58,7 +62,9 @@ public sealed class ConnectorHarness : IAsyncDisposable
 
     public T Service<T>() where T : notnull => Host!.Services.GetRequiredService<T>();
 
-    public async Task StartConnectorAsync(params string[] args)
+    public Task StartConnectorAsync(params string[] args) => StartConnectorAsync(_ => { }, args);
+
+    public async Task StartConnectorAsync(Action<IServiceCollection> services, params string[] args)
     {
         string[] defaults =
         [
@@ -74,7 +80,9 @@ public sealed class ConnectorHarness : IAsyncDisposable
             "--Acp:Agents:0:Env:FAKE_STATE_DIR=" + Path.Combine(Dir, "acp"),
             "--Logging:LogLevel:Default=Warning",
         ];
-        Host = AgentPlatform.Connector.Program.CreateBuilder([.. defaults, .. args]).Build();
+        var builder = AgentPlatform.Connector.Program.CreateBuilder([.. defaults, .. args]);
+        services(builder.Services);
+        Host = builder.Build();
         await Host.StartAsync();
     }
 

@@ -34,14 +34,14 @@ public sealed class SessionJobFixture : IAsyncLifetime
     }
 }
 
-[Collection("connector")]
-public sealed class SessionJobTests(SessionJobFixture fixture) : IClassFixture<SessionJobFixture>
+/// <summary>Creating sessions, prompting them and reading their (decrypted) events as the user's device would.</summary>
+public abstract class SessionTestsBase(SessionJobFixture fixture)
 {
-    private ConnectorHarness H => fixture.H;
+    protected ConnectorHarness H => fixture.H;
 
-    private sealed record Session(Guid Id, string ExternalId, byte[] Key, string Directory);
+    protected sealed record Session(Guid Id, string ExternalId, byte[] Key, string Directory);
 
-    private async Task<Session> CreateAsync(string agentKind = "fake-acp")
+    protected async Task<Session> CreateAsync(string agentKind = "fake-acp")
     {
         var id = Guid.NewGuid();
         var directory = Directory.CreateDirectory(Path.Combine(H.Dir, "p" + id.ToString("N")[..6])).FullName;
@@ -53,7 +53,7 @@ public sealed class SessionJobTests(SessionJobFixture fixture) : IClassFixture<S
     }
 
     /// <summary>The session's events, decrypted, in the order they arrived.</summary>
-    private async Task<List<(AgentEventKind Kind, JsonElement Payload)>> EventsAsync(Session s)
+    protected async Task<List<(AgentEventKind Kind, JsonElement Payload)>> EventsAsync(Session s)
     {
         var all = await H.Cloud.GetFromJsonAsync<JsonElement>("/test/messages?type=session.event");
         return all.EnumerateArray().Select(m => m.GetProperty("payload"))
@@ -62,16 +62,16 @@ public sealed class SessionJobTests(SessionJobFixture fixture) : IClassFixture<S
             .ToList();
     }
 
-    private async Task<string> RepliedAsync(Session s) =>
+    protected async Task<string> RepliedAsync(Session s) =>
         string.Concat((await EventsAsync(s)).Where(e => e.Kind == AgentEventKind.MessageDelta).Select(e => e.Payload.GetProperty("delta").GetString()));
 
-    private async Task<JsonElement> PromptAsync(Session s, string text, int turn = 1, string kind = "fake-acp", PromptFilePayload[]? files = null, Guid? messageId = null)
+    protected async Task<JsonElement> PromptAsync(Session s, string text, int turn = 1, string kind = "fake-acp", PromptFilePayload[]? files = null, Guid? messageId = null)
     {
         var commandId = await H.DispatchAsync("command.sendPrompt", new SendPromptCommandPayload(s.Id, s.ExternalId, text, files, kind, s.Directory, MessageId: messageId));
         return (await H.WaitAsync("command.result", commandId)).Payload;
     }
 
-    private async Task<JsonElement> CompletedAsync(Session s, int turn = 1)
+    protected async Task<JsonElement> CompletedAsync(Session s, int turn = 1)
     {
         for (var i = 0; i < 400; i++)
         {
@@ -82,6 +82,11 @@ public sealed class SessionJobTests(SessionJobFixture fixture) : IClassFixture<S
         throw new TimeoutException("the turn did not end");
     }
 
+}
+
+[Collection("connector")]
+public sealed class SessionJobTests(SessionJobFixture fixture) : SessionTestsBase(fixture), IClassFixture<SessionJobFixture>
+{
     [Fact]
     public async Task CreateSession_WithoutAKindGoesToTheDefaultAgentAndPublishesItsKeyAndModels()
     {
@@ -184,6 +189,7 @@ public sealed class SessionJobTests(SessionJobFixture fixture) : IClassFixture<S
 
         await CompletedAsync(s);
         var events = await EventsAsync(s);
+        for (var i = 0; i < 200 && !events.Any(e => e.Kind == AgentEventKind.FormResolved); i++, events = await EventsAsync(s)) await Task.Delay(25);
         Assert.Contains(events, e => e.Kind == AgentEventKind.UserMessage && e.Payload.GetProperty("text").GetString() == "Contestaste:\n¿Color?: azul");
         Assert.Contains(events, e => e.Kind == AgentEventKind.FormResolved && e.Payload.GetProperty("formId").GetString() == formId);
         Assert.Contains("\"q1\":\"azul\"", await RepliedAsync(s));
