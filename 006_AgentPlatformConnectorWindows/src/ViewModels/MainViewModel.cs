@@ -319,7 +319,7 @@ public sealed class MainViewModel : ViewModelBase
     public string CloudUrl => _options.CloudUrl;
 
     public ConnectorState State => _snapshot.State;
-    public bool IsPairing => _snapshot.State == ConnectorState.Pairing;
+    public bool IsPairing => _snapshot.State == ConnectorState.PairingRequired;
     public bool IsPairingApproved => _snapshot.State == ConnectorState.PairingApproved;
     public bool IsConnected => _snapshot.State == ConnectorState.Connected;
     public bool IsConnecting => _snapshot.State == ConnectorState.Connecting;
@@ -330,7 +330,7 @@ public sealed class MainViewModel : ViewModelBase
     {
         ConnectorState.Connected => "Conectado",
         ConnectorState.Connecting => "Conectando",
-        ConnectorState.Pairing => "Emparejamiento requerido",
+        ConnectorState.PairingRequired => "Emparejamiento requerido",
         ConnectorState.PairingApproved => "Emparejamiento aprobado",
         _ => "Desconectado",
     };
@@ -339,7 +339,7 @@ public sealed class MainViewModel : ViewModelBase
     {
         ConnectorState.Connected => "Conectado",
         ConnectorState.Connecting => "Conectando",
-        ConnectorState.Pairing => "Emparejar",
+        ConnectorState.PairingRequired => "Emparejar",
         ConnectorState.PairingApproved => "Conectando",
         _ => "Sin conexión",
     };
@@ -348,7 +348,7 @@ public sealed class MainViewModel : ViewModelBase
     {
         ConnectorState.Connected => "Tu computador está en línea y listo.",
         ConnectorState.Connecting => "Estableciendo conexión segura.",
-        ConnectorState.Pairing => "Ingresa el código en otro dispositivo.",
+        ConnectorState.PairingRequired => "Ingresa el código en otro dispositivo.",
         ConnectorState.PairingApproved => "Conectando a tu cuenta.",
         _ => "Esperando conexión.",
     };
@@ -357,7 +357,7 @@ public sealed class MainViewModel : ViewModelBase
     {
         ConnectorState.Connected => Resolve("GreenBrush"),
         ConnectorState.Connecting => Resolve("AmberBrush"),
-        ConnectorState.Pairing => Resolve("AmberBrush"),
+        ConnectorState.PairingRequired => Resolve("AmberBrush"),
         ConnectorState.PairingApproved => Resolve("AmberBrush"),
         _ => Resolve("TextMutedBrush"),
     };
