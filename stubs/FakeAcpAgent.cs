@@ -41,6 +41,7 @@ public static class FakeAcpAgent
 
     public static async Task<int> RunAsync(string[] args)
     {
+        if (args.Contains("login")) return await LoginAsync();
         _out = Console.OpenStandardOutput();
         using var input = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
         while (await input.ReadLineAsync() is { } line)
@@ -94,9 +95,23 @@ public static class FakeAcpAgent
 
     private static JsonObject Initialize()
     {
+        // With FAKE_REQUIRE_AUTH=1 and no login yet, it offers a terminal login: this same program with "login".
         var methods = new JsonArray();
-        if (Environment.GetEnvironmentVariable("FAKE_REQUIRE_AUTH") == "1")
-            methods.Add(new JsonObject { ["id"] = "fake-login", ["name"] = "Fake login" });
+        if (Environment.GetEnvironmentVariable("FAKE_REQUIRE_AUTH") == "1" && !File.Exists(LoginMarker))
+            methods.Add(new JsonObject
+            {
+                ["id"] = "fake-login",
+                ["name"] = "Fake login",
+                ["_meta"] = new JsonObject
+                {
+                    ["terminal-auth"] = new JsonObject
+                    {
+                        ["command"] = Environment.ProcessPath,
+                        ["args"] = new JsonArray(typeof(FakeAcpAgent).Assembly.Location, "acp", "login"),
+                        ["label"] = "Fake login",
+                    },
+                },
+            });
         return new JsonObject
         {
             ["protocolVersion"] = 1,
@@ -104,6 +119,20 @@ public static class FakeAcpAgent
             ["agentCapabilities"] = new JsonObject { ["loadSession"] = true },
             ["authMethods"] = methods,
         };
+    }
+
+    private static string LoginMarker => Path.Combine(StateDir, "logged-in");
+
+    /// <summary>A device login: prints where to sign in and the code, then records the login.</summary>
+    private static async Task<int> LoginAsync()
+    {
+        var code = $"FAKE-{Random.Shared.Next(1000, 9999)}";
+        Console.WriteLine($"To sign in, open https://auth.example.test/device and enter the code: {code}");
+        await Task.Delay(500);
+        Directory.CreateDirectory(StateDir);
+        await File.WriteAllTextAsync(LoginMarker, code);
+        Console.WriteLine("Successfully logged in.");
+        return 0;
     }
 
     private static JsonObject NewSession(JsonElement p)

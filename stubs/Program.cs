@@ -2,6 +2,8 @@
 // The first argument names the stand-in; the rest are handed to it.
 using AgentPlatform.Stubs;
 
+// An agent whose licence was accepted is started with --accept-license before its subcommand.
+args = args.Where(a => a != "--accept-license").ToArray();
 var name = args.Length > 0 ? args[0] : string.Empty;
 var rest = args.Skip(1).ToArray();
 return name switch
@@ -13,11 +15,12 @@ return name switch
     "claude" => await FakeCodingClis.ClaudeAsync(rest),
     "codex" => await FakeCodingClis.CodexAsync(rest),
     "grok" => await FakeCodingClis.GrokAsync(rest),
+    "registry" => await FakeAgentRegistry.RunAsync(rest),
     _ => Usage(),
 };
 
 static int Usage()
 {
-    Console.Error.WriteLine("usage: AgentPlatform.Stubs <acp|opencode|cloud|openhands|claude|codex|grok> [args]");
+    Console.Error.WriteLine("usage: AgentPlatform.Stubs <acp|opencode|cloud|openhands|claude|codex|grok|registry> [args]");
     return 2;
 }

@@ -566,6 +566,13 @@ public sealed partial class ConnectorRunner
         // A catalog entry with no command cannot be launched, so it is treated as unavailable.
         if (entry is null || string.IsNullOrWhiteSpace(entry.Command))
             return null;
+        // A catalog agent that is not on this machine yet is installed first; the install
+        // registers it once it answers.
+        if (!AcpCatalog.IsOnPath(entry.Command))
+        {
+            StartInstallAsync(entry, ResolveSecrets(entry.Id, entry.Command));
+            return null;
+        }
 
         var adapter = new AcpAgentAdapter(
             new AcpAgentOptions

@@ -159,7 +159,8 @@ public sealed partial class ConnectorRunner
 
         _ = Task.Run(async () =>
         {
-            var progress = new Progress<string>(p => _ = TrySendInstallProgressAsync(kind, "downloading", null, p));
+            var job = new AgentInstallJob { Runner = this, kind = kind, CancellationSource = cts, entry = entry, extraEnv = extraEnv! };
+            var progress = new Progress<AcpInstallProgress>(job.ReportProgress);
             try
             {
                 var command = await CatalogInstaller.InstallAsync(entry, progress, cts.Token);
@@ -172,7 +173,7 @@ public sealed partial class ConnectorRunner
                         Command = command,
                         Args = entry.Args,
                         Directories = _directories.Items,
-                        Env = extraEnv is null ? null : new Dictionary<string, string>(extraEnv, StringComparer.OrdinalIgnoreCase)
+                        Env = new Dictionary<string, string>(extraEnv ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase)
                     }, acpEventNormalizer!, loggerFactory.CreateLogger<AcpAgentAdapter>());
                 var available = await probe.HealthAsync(cts.Token);
                 if (!available || !probe.SupportsAcp)
@@ -189,10 +190,13 @@ public sealed partial class ConnectorRunner
                         Command = command,
                         Args = entry.Args,
                         Directories = _directories.Items,
-                        Env = extraEnv is null ? null : new Dictionary<string, string>(extraEnv, StringComparer.OrdinalIgnoreCase)
+                        Env = new Dictionary<string, string>(extraEnv ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase)
                     }, acpEventNormalizer!, loggerFactory.CreateLogger<AcpAgentAdapter>());
                 _dynamicAdapters[kind] = adapter;
-                RemovePersistedAgent(kind);
+                // A kind removed earlier and installed again is enabled again; its definition is
+                // replaced by the persisted one below.
+                _removedAgents.TryRemove(kind, out _);
+                EnablePersistedAgent(kind);
                 PersistDynamicAdapter(adapter);
                 await TrySendInstallProgressAsync(kind, "registering", null, null);
                 await RegisterAgentAsync(adapter, _runToken, probeInBackground: true);

@@ -122,13 +122,14 @@ public sealed partial class ConnectorRunner
             lock (_settingsFileLock)
             {
                 var settingsPath = Path.Combine(AppContext.BaseDirectory, "connector.settings.json");
-                if (!File.Exists(settingsPath))
+                // Without a settings file there is no definition to drop, but the removal itself
+                // must still be written, or the agent comes back on the next start.
+                JsonObject root = new();
+                if (File.Exists(settingsPath))
                 {
-                    return;
+                    File.Copy(settingsPath, settingsPath + ".bak", overwrite: true);
+                    root = JsonNode.Parse(File.ReadAllText(settingsPath)) as JsonObject ?? new JsonObject();
                 }
-
-                File.Copy(settingsPath, settingsPath + ".bak", overwrite: true);
-                var root = JsonNode.Parse(File.ReadAllText(settingsPath)) as JsonObject ?? new JsonObject();
 
                 // Un agente registrado dinámicamente vive bajo cualquiera de las dos secciones según su protocolo.
                 foreach (var (sectionName, listName) in new[] { ("Acp", "Agents"), ("Connector", "CliAgents") })
@@ -366,12 +367,14 @@ public sealed partial class ConnectorRunner
             cts.CancelAfter(TimeSpan.FromSeconds(promptTimeout));
 
             // Reunimos el texto real de la respuesta leyendo el stream de eventos de la sesión:
-            // así distinguimos una respuesta genuina de un mensaje de error del adapter.
+            // así distinguimos una respuesta genuina de un mensaje de error del adapter. The events
+            // come through the connector's pump, which already reads the adapter's stream.
+            var events = ListenToEvents(adapter, directory, cts.Token);
             var reader = Task.Run(async () =>
             {
                 try
                 {
-                    await foreach (var evt in adapter.StreamEventsAsync(new EventStreamOptions(null), cts.Token))
+                    await foreach (var evt in events.ReadAllAsync(cts.Token))
                     {
                         // The stream carries events from every session of the adapter, so only
                         // events for the measurement session are kept.
@@ -386,7 +389,10 @@ public sealed partial class ConnectorRunner
                                 buffer.Append(JsonSerializer.Deserialize<MessageDelta>(evt.Payload, Json)?.Delta);
                                 break;
                             case AgentEventKind.MessageCompleted:
-                                buffer.Append(JsonSerializer.Deserialize<MessageCompleted>(evt.Payload, Json)?.Text);
+                                // The completed message repeats the deltas already gathered; it
+                                // counts only for adapters that stream none.
+                                if (buffer.Length == 0)
+                                    buffer.Append(JsonSerializer.Deserialize<MessageCompleted>(evt.Payload, Json)?.Text);
                                 break;
                             case AgentEventKind.Error:
                                 // El mensaje de error forma parte del texto que se devuelve como detalle.

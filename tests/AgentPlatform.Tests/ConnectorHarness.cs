@@ -55,6 +55,7 @@ public sealed class ConnectorHarness : IAsyncDisposable
         var state = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AgentPlatform")).FullName;
         foreach (var file in new[] { "e2ee-device-pins.json", "e2ee-session-keys.bin" })
             File.Delete(Path.Combine(state, file));
+        ForgetSettings();
         var cloud = FakeCloud.Build(["--port", "0"]);
         await cloud.StartAsync();
         return new ConnectorHarness(cloud);
@@ -72,12 +73,13 @@ public sealed class ConnectorHarness : IAsyncDisposable
             "--Connector:CredentialFile=" + Path.Combine(Dir, "credential.bin"),
             "--Connector:Directories:0=" + Dir,
             "--Acp:AutoDetect=false",
-            "--Acp:Agents:0:Id=fake-acp",
-            "--Acp:Agents:0:Command=dotnet",
-            "--Acp:Agents:0:Args:0=" + EventLog.StubDll,
-            "--Acp:Agents:0:Args:1=acp",
-            "--Acp:Agents:0:Env:FAKE_API_KEY=test",
-            "--Acp:Agents:0:Env:FAKE_STATE_DIR=" + Path.Combine(Dir, "acp"),
+            // A high index, so that agents the connector persists (from index 0) are not overlaid.
+            "--Acp:Agents:9:Id=fake-acp",
+            "--Acp:Agents:9:Command=dotnet",
+            "--Acp:Agents:9:Args:0=" + EventLog.StubDll,
+            "--Acp:Agents:9:Args:1=acp",
+            "--Acp:Agents:9:Env:FAKE_API_KEY=test",
+            "--Acp:Agents:9:Env:FAKE_STATE_DIR=" + Path.Combine(Dir, "acp"),
             "--Logging:LogLevel:Default=Warning",
         ];
         var builder = AgentPlatform.Connector.Program.CreateBuilder([.. defaults, .. args]);
@@ -179,9 +181,19 @@ public sealed class ConnectorHarness : IAsyncDisposable
             ? JsonDocument.Parse(E2eeMessages.DecryptString(envelope.Deserialize<EncryptedEnvelope>(E2eeJson.Options)!, key)).RootElement
             : agentEvent.GetProperty("payload");
 
+    /// <summary>The files the connector writes beside its executable, and the agents it installed.</summary>
+    private static void ForgetSettings()
+    {
+        foreach (var file in new[] { "connector.settings.json", "connector.settings.json.bak", "connector.loginstate.json" })
+            File.Delete(Path.Combine(AppContext.BaseDirectory, file));
+        var agents = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AgentPlatform", "agents");
+        if (Directory.Exists(agents)) Directory.Delete(agents, true);
+    }
+
     public async ValueTask DisposeAsync()
     {
         await StopConnectorAsync();
+        ForgetSettings();
         Cloud.Dispose();
         await _cloud.DisposeAsync();
         try { Directory.Delete(Dir, true); } catch (IOException) { }
