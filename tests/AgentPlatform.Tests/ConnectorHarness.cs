@@ -16,9 +16,12 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void UseTemporaryHome()
     {
-        // Not under the temp folder, which the OpenCode project filter treats as a system folder.
+        // HOME must not lie under the temp folder, which the OpenCode project filter treats as a
+        // system folder, wherever the checkout is: both get their own folders beside the tests.
         var home = Path.Combine(AppContext.BaseDirectory, "test-home");
         if (Directory.Exists(home)) Directory.Delete(home, true);
+        var temp = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "test-tmp")).FullName;
+        Environment.SetEnvironmentVariable("TMPDIR", temp);
         Directory.CreateDirectory(Path.Combine(home, ".config"));
         Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
         Environment.SetEnvironmentVariable("HOME", home);
