@@ -50,12 +50,4 @@ public static class FakeAgentRegistry
         return app;
     }
 
-    public static async Task<int> RunAsync(string[] args)
-    {
-        var app = Build(args);
-        await app.StartAsync();
-        Console.WriteLine("fake agent registry on " + app.Urls.First());
-        await app.WaitForShutdownAsync();
-        return 0;
-    }
 }

@@ -64,14 +64,6 @@ public sealed class FakeOpenCodeServer
         return app;
     }
 
-    public static async Task<int> RunAsync(string[] args)
-    {
-        var app = Build(args);
-        await app.StartAsync();
-        Console.WriteLine("fake OpenCode server on " + app.Urls.First());
-        await app.WaitForShutdownAsync();
-        return 0;
-    }
 
     private void Map(WebApplication app)
     {

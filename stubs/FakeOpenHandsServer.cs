@@ -57,14 +57,6 @@ public sealed class FakeOpenHandsServer
         return app;
     }
 
-    public static async Task<int> RunAsync(string[] args)
-    {
-        var app = Build(args);
-        await app.StartAsync();
-        Console.WriteLine("fake OpenHands server on " + app.Urls.First());
-        await app.WaitForShutdownAsync();
-        return 0;
-    }
 
     private static string Text(JsonNode? message) =>
         string.Join("\n", message?["content"]?.AsArray().Select(c => c?["text"]?.GetValue<string>()) ?? []).Trim();

@@ -9,15 +9,23 @@ var rest = args.Skip(1).ToArray();
 return name switch
 {
     "acp" => await FakeAcpAgent.RunAsync(rest),
-    "opencode" => await FakeOpenCodeServer.RunAsync(rest),
-    "cloud" => await FakeCloud.RunAsync(rest),
-    "openhands" => await FakeOpenHandsServer.RunAsync(rest),
+    "opencode" => await ServeAsync(FakeOpenCodeServer.Build(rest), "OpenCode server"),
+    "cloud" => await ServeAsync(FakeCloud.Build(rest), "cloud"),
+    "openhands" => await ServeAsync(FakeOpenHandsServer.Build(rest), "OpenHands server"),
     "claude" => await FakeCodingClis.ClaudeAsync(rest),
     "codex" => await FakeCodingClis.CodexAsync(rest),
     "grok" => await FakeCodingClis.GrokAsync(rest),
-    "registry" => await FakeAgentRegistry.RunAsync(rest),
+    "registry" => await ServeAsync(FakeAgentRegistry.Build(rest), "agent registry"),
     _ => Usage(),
 };
+
+static async Task<int> ServeAsync(WebApplication app, string what)
+{
+    await app.StartAsync();
+    app.Logger.LogInformation("Stand-in {What} on {Url}", what, app.Urls.First());
+    await app.WaitForShutdownAsync();
+    return 0;
+}
 
 static int Usage()
 {
