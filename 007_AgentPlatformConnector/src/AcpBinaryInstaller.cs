@@ -16,11 +16,14 @@ public sealed class AcpBinaryInstaller
     private readonly HttpClient _http;
     private readonly ILogger<AcpBinaryInstaller> _logger;
     private const string RegistryUrl = "https://cdn.agentclientprotocol.com/registry/v1/latest/registry.json";
+    private readonly string _registryUrl;
 
-    public AcpBinaryInstaller(HttpClient http, ILogger<AcpBinaryInstaller> logger)
+    /// <param name="registryUrl">Dirección completa del registry.json (Acp:RegistryUrl); sin ella, la del CDN.</param>
+    public AcpBinaryInstaller(HttpClient http, ILogger<AcpBinaryInstaller> logger, string? registryUrl = null)
     {
         _http = http;
         _logger = logger;
+        _registryUrl = string.IsNullOrWhiteSpace(registryUrl) ? RegistryUrl : registryUrl;
     }
 
     /// <summary>Normaliza el campo `cmd` del registro (que viene con slashes) a una ruta
@@ -238,7 +241,7 @@ public sealed class AcpBinaryInstaller
             return known;
         }
 
-        using HttpResponseMessage response = await _http.GetAsync(RegistryUrl, cancellationToken);
+        using HttpResponseMessage response = await _http.GetAsync(_registryUrl, cancellationToken);
         response.EnsureSuccessStatusCode();
         await using Stream stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         Registry? registry = await JsonSerializer.DeserializeAsync<Registry>(stream, Json, cancellationToken);

@@ -133,7 +133,8 @@ public static class ConnectorServiceCollectionExtensions
         // Both installers share the "acp-registry" client and its ten-minute timeout.
         services.AddSingleton(sp => new AcpBinaryInstaller(
             sp.GetRequiredService<IHttpClientFactory>().CreateClient("acp-registry"),
-            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<AcpBinaryInstaller>>()));
+            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<AcpBinaryInstaller>>(),
+            configuration.GetValue<string?>("Acp:RegistryUrl")));
         services.AddSingleton(sp => new PackageRunnerInstaller(
             sp.GetRequiredService<IHttpClientFactory>().CreateClient("acp-registry"),
             sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<PackageRunnerInstaller>>()));

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using AgentPlatform.Contracts;
 using AgentPlatform.Stubs;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace AgentPlatform.Tests.Connector;
 
@@ -183,16 +182,6 @@ public class AgentJobTests
         await h.WaitForAsync("project.detected", p => p.GetProperty("projects").EnumerateArray().Any(x => x.GetProperty("canonicalPath").GetString() == folder), before);
     }
 
-    /// <summary>Sends the requests of the "acp-registry" client to the stand-in registry.</summary>
-    private sealed class ToRegistry(Uri registry) : DelegatingHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            request.RequestUri = new UriBuilder(request.RequestUri!) { Scheme = registry.Scheme, Host = registry.Host, Port = registry.Port }.Uri;
-            return base.SendAsync(request, cancellationToken);
-        }
-    }
-
     /// <summary>A tar.gz holding one executable, named after the agent, that starts the stand-in ACP agent.</summary>
     private static void WriteAgentArchive(string dir, string id)
     {
@@ -217,7 +206,7 @@ public class AgentJobTests
         var registry = FakeAgentRegistry.Build(["--port", "0", "--dir", files, "--delay", cancel ? "200" : "0"]);
         await registry.StartAsync();
         await using var h = await ConnectorHarness.StartAsync();
-        await h.StartConnectorAsync(s => s.AddHttpClient("acp-registry").AddHttpMessageHandler(() => new ToRegistry(new Uri(registry.Urls.First()))));
+        await h.StartConnectorAsync("--Acp:RegistryUrl=" + registry.Urls.First() + "/registry/v1/latest/registry.json");
         await h.PairAsync();
 
         await h.DispatchAsync("command.detectAgents", new DetectAgentsCommandPayload(["mux"]));
@@ -227,6 +216,9 @@ public class AgentJobTests
         {
             await h.DispatchAsync("command.cancelAgentInstall", new CancelAgentInstallCommandPayload("mux"));
             await h.WaitForAsync("agent.installProgress", p => p.GetProperty("phase").GetString() == "cancelled");
+            var settings = Path.Combine(AppContext.BaseDirectory, "connector.settings.json");
+            Assert.DoesNotContain("mux", File.Exists(settings) ? File.ReadAllText(settings) : "");
+            Assert.Empty((await h.Cloud.GetFromJsonAsync<JsonElement>("/test/messages?type=agent.detected")).EnumerateArray().Where(m => Kind("mux")(m.GetProperty("payload"))));
         }
         else
         {
