@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -16,6 +17,9 @@ public sealed class OpenCodeEventStream
     private readonly OpenCodeConnectionState _state;
     private readonly OpenCodeServiceLocator _locator;
     private readonly ILogger<OpenCodeEventStream> _logger;
+    // Per folder, completed while a subscription to it is connected: the server does not keep
+    // the events of a folder nobody is listening to.
+    private readonly ConcurrentDictionary<string, TaskCompletionSource> _connected = new();
 
     public OpenCodeEventStream(
         IHttpClientFactory httpClientFactory,
@@ -30,6 +34,12 @@ public sealed class OpenCodeEventStream
         _logger = logger;
         _options = options.Value;
     }
+
+    /// <summary>Completes once a subscription to the folder is connected.</summary>
+    public Task ConnectedAsync(string directory) => Connection(directory).Task;
+
+    private TaskCompletionSource Connection(string directory) =>
+        _connected.GetOrAdd(directory, _ => new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously));
 
     public async IAsyncEnumerable<OpenCodeRawEvent> SubscribeAsync(
         string directory,
@@ -74,6 +84,7 @@ public sealed class OpenCodeEventStream
                 // The backoff resets only after a successful connect, so a stream that later drops
                 // retries at the initial delay.
                 delay = initialDelay;
+                Connection(directory).TrySetResult();
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
@@ -112,6 +123,8 @@ public sealed class OpenCodeEventStream
                 }
             }
 
+            // Waiters from now on wait for the next connection.
+            if (reader is not null) _connected.TryRemove(directory, out _);
             // Disposal is manual because these locals span the try block and the yielding loop;
             // reader first, client last.
             reader?.Dispose();

@@ -326,6 +326,8 @@ public sealed partial class ConnectorRunner
                 .ToList();
         }
 
+        // After a restart the session's folder has no pump yet: open it, as createSession does.
+        await EnsureStreamAsync(adapter, payload.ProjectDirectory, _runToken);
         // The session is loaded before sending, even when it is already open in the agent.
         await adapter.LoadSessionAsync(payload.ExternalId, payload.ProjectDirectory, _runToken);
         try

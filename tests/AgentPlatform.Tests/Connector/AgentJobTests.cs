@@ -166,6 +166,31 @@ public class AgentJobTests
     }
 
     [Fact]
+    public async Task OpenCodeSession_GetsItsEventsAfterTheConnectorRestarts()
+    {
+        var server = FakeOpenCodeServer.Build(["--port", "0"]);
+        await server.StartAsync();
+        await using var h = await ConnectorHarness.StartAsync();
+        await h.UseDeviceAsync();
+        await h.StartConnectorAsync("--OpenCode:BaseUrl=" + server.Urls.First());
+        await h.PairAsync();
+        var id = Guid.NewGuid();
+        var created = await h.DispatchAsync("command.createSession", new CreateSessionCommandPayload(id, "opencode", null, h.Dir, "prueba"));
+        Assert.True((await h.WaitAsync("command.result", created)).Payload.GetProperty("success").GetBoolean());
+        var externalId = (await h.WaitForAsync("session.upserted", p => p.GetProperty("cloudSessionId").GetString() == id.ToString())).Payload.GetProperty("externalId").GetString();
+        Func<JsonElement, bool> ofSession = p => p.GetProperty("sessionId").GetString() == externalId;
+        await h.StopConnectorAsync();
+        await h.StartConnectorAsync("--OpenCode:BaseUrl=" + server.Urls.First());
+        var before = (await h.WaitAsync("connector.hello", after: await h.LastSeqAsync())).Seq;
+
+        await h.DispatchAsync("command.sendPrompt", new SendPromptCommandPayload(id, externalId!, "hola", null, "opencode", h.Dir));
+
+        await h.WaitForAsync("session.event", p => ofSession(p) && p.GetProperty("kind").GetInt32() == (int)AgentEventKind.MessageDelta, before);
+        await h.WaitForAsync("session.completed", ofSession, before);
+        await server.DisposeAsync();
+    }
+
+    [Fact]
     public async Task AddProject_CreatesPersistsAndDetectsTheFolder()
     {
         await using var h = await PairedAsync();
