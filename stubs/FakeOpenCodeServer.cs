@@ -2,7 +2,8 @@
 // calls and the /api/event stream it listens to, on 127.0.0.1. A prompt is echoed back as text
 // deltas and ends with usage and a succeeded execution. Prompt directives: "write: <path> <text>"
 // (a write tool that asks permission first), "ask: <question> | a, b" (a form), "slow: <ms> <text>"
-// (paced deltas, to interrupt), "fail: <text>" (a failed step). Options: --port (default 4096),
+// (paced deltas, to interrupt), "fail: <text>" (a failed step), "shell: <command>" (runs the command
+// in a shell of the session that outlives the turn). Options: --port (default 4096),
 // --password (HTTP Basic auth, user "opencode"), --service-file (writes {url,password} there).
 using System.Collections.Concurrent;
 using System.Text;
@@ -30,6 +31,8 @@ public sealed class FakeOpenCodeServer
         public long Created = Now();
         public long Updated = Now();
         public CancellationTokenSource? Running;
+        public long Input, Output;
+        public decimal Cost;
         public readonly List<JsonObject> Messages = [];
     }
 
@@ -212,7 +215,9 @@ public sealed class FakeOpenCodeServer
                 text = rest.Length > 1 ? rest[1] : "";
             }
             var reply = "echo: " + text;
-            if (text.StartsWith("write:", StringComparison.Ordinal))
+            if (text.StartsWith("shell:", StringComparison.Ordinal))
+                StartShell(s, text[6..].Trim());
+            else if (text.StartsWith("write:", StringComparison.Ordinal))
                 reply = await WriteToolAsync(s, text[6..].Trim(), plan, cts.Token);
             else if (text.StartsWith("ask:", StringComparison.Ordinal))
                 reply = await AskAsync(s, text[4..].Trim(), cts.Token);
@@ -232,6 +237,7 @@ public sealed class FakeOpenCodeServer
             }
             Publish(s, "session.text.ended", new JsonObject { ["sessionID"] = s.Id, ["assistantMessageID"] = assistant, ["text"] = reply });
             AddMessage(s, assistant, "assistant", reply);
+            (s.Input, s.Output, s.Cost) = (s.Input + text.Split(' ').Length, s.Output + words.Length, s.Cost + words.Length * 0.001m);
             Publish(s, "session.usage.updated", new JsonObject
             {
                 ["sessionID"] = s.Id,
@@ -296,6 +302,20 @@ public sealed class FakeOpenCodeServer
         return done;
     }
 
+    private void StartShell(Session s, string command)
+    {
+        var shellId = "shl_" + Interlocked.Increment(ref _counter);
+        var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/bin/sh", ["-c", command]) { WorkingDirectory = s.Directory })!;
+        Publish(s, "session.shell.created", new JsonObject
+        {
+            ["sessionID"] = s.Id, ["info"] = new JsonObject { ["id"] = shellId, ["command"] = command, ["cwd"] = s.Directory },
+        });
+        _ = process.WaitForExitAsync().ContinueWith(_ => Publish(s, "session.shell.exited", new JsonObject
+        {
+            ["sessionID"] = s.Id, ["info"] = new JsonObject { ["id"] = shellId, ["exitCode"] = process.ExitCode },
+        }));
+    }
+
     private async Task<string> AskAsync(Session s, string directive, CancellationToken cancel)
     {
         var split = directive.Split('|', 2);
@@ -334,6 +354,7 @@ public sealed class FakeOpenCodeServer
     private static object ToJson(Session s) => new
     {
         id = s.Id, title = s.Title, projectID = s.ProjectId, directory = s.Directory, time = new { created = s.Created, updated = s.Updated },
+        tokens = new { input = s.Input, output = s.Output, reasoning = 0 }, cost = s.Cost,
     };
 
     private static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

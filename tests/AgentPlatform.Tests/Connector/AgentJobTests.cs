@@ -243,7 +243,7 @@ public class AgentJobTests
             await h.WaitForAsync("agent.installProgress", p => p.GetProperty("phase").GetString() == "cancelled");
             var settings = Path.Combine(AppContext.BaseDirectory, "connector.settings.json");
             Assert.DoesNotContain("mux", File.Exists(settings) ? File.ReadAllText(settings) : "");
-            Assert.Empty((await h.Cloud.GetFromJsonAsync<JsonElement>("/test/messages?type=agent.detected")).EnumerateArray().Where(m => Kind("mux")(m.GetProperty("payload"))));
+            Assert.DoesNotContain((await h.Cloud.GetFromJsonAsync<JsonElement>("/test/messages?type=agent.detected")).EnumerateArray(), m => Kind("mux")(m.GetProperty("payload")));
         }
         else
         {

@@ -196,18 +196,24 @@ public sealed class SessionJobTests(SessionJobFixture fixture) : SessionTestsBas
     }
 
     [Fact]
-    public async Task ResyncAndSyncSessions_ReportTheSessionsTheAgentsHold()
+    public async Task ResyncAndSyncSessions_ReportTheSessionsAsTheOpenCodeServerHoldsThem()
     {
-        var s = await CreateAsync();
+        var s = await CreateAsync("opencode");
+        await PromptAsync(s, "shell: sleep 3", kind: "opencode");
+        // The turn starts, then ends while its shell still runs: a StatusChanged each.
+        Func<JsonElement, bool> status = p => p.GetProperty("sessionId").GetString() == s.ExternalId && p.GetProperty("kind").GetInt32() == (int)AgentEventKind.StatusChanged;
+        await H.WaitForAsync("session.event", status, (await H.WaitForAsync("session.event", status)).Seq);
         var before = await H.LastSeqAsync();
 
-        await H.DispatchAsync("command.resync", new ResyncCommandPayload([new ResyncTargetPayload(s.Id, s.ExternalId, s.Directory, "fake-acp")]));
+        await H.DispatchAsync("command.resync", new ResyncCommandPayload([new ResyncTargetPayload(s.Id, s.ExternalId, s.Directory, "opencode")]));
         var (_, resynced) = await H.WaitForAsync("session.resynced", p => p.GetProperty("externalId").GetString() == s.ExternalId, before);
-        Assert.Equal("fake-acp", resynced.GetProperty("agent").GetString());
+        Assert.Equal(("opencode", "busy"), (resynced.GetProperty("agent").GetString(), resynced.GetProperty("status").GetString()));
 
+        await PromptAsync(s, "slow: 2000 otra vez", kind: "opencode");
         await H.DispatchAsync("command.syncSessions", new { });
-        await H.WaitForAsync("session.upserted", p => p.GetProperty("externalId").GetString() == s.ExternalId
+        var (_, upserted) = await H.WaitForAsync("session.upserted", p => p.GetProperty("externalId").GetString() == s.ExternalId
             && p.GetProperty("cloudSessionId").GetString() == s.Id.ToString(), before);
+        Assert.Equal(("busy", 3, 4), (upserted.GetProperty("status").GetString(), upserted.GetProperty("inputTokens").GetInt64(), upserted.GetProperty("outputTokens").GetInt64()));
     }
 
     [Fact]
