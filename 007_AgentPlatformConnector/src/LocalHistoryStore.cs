@@ -328,7 +328,7 @@ public sealed class LocalHistoryStore
         using var cmd = connection.CreateCommand();
         cmd.CommandText = "INSERT INTO sessions (session_id, title) VALUES ($s, $t) ON CONFLICT(session_id) DO UPDATE SET title = excluded.title;";
         cmd.Parameters.AddWithValue("$s", sessionId);
-        cmd.Parameters.AddWithValue("$t", title);
+        cmd.Parameters.AddWithValue("$t", Enc(title));
         cmd.ExecuteNonQuery();
     }
 
