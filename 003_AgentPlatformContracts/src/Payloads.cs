@@ -121,6 +121,7 @@ public sealed record SessionResyncPermission(
 /// shares) and the new device's <c>StartCreatingAgent</c> gate hangs on the 30s timeout
 /// because the ACP <c>session/new</c> response carries that synthetic id.
 /// </param>
+/// <param name="UpdateSha256">SHA-256 of the download at <c>UpdateUrl</c>, checked before it is installed.</param>
 public sealed record WelcomePayload(
     string Message,
     DateTimeOffset ServerTimeUtc,
@@ -130,7 +131,8 @@ public sealed record WelcomePayload(
     IReadOnlyList<E2eeDevicePublicKey>? E2eeDevices = null,
     IReadOnlyList<string>? RemovedAgents = null,
     IReadOnlyList<string>? AllowedAgents = null,
-    IReadOnlyList<SessionAlias>? Sessions = null);
+    IReadOnlyList<SessionAlias>? Sessions = null,
+    string? UpdateSha256 = null);
 
 /// <summary>
 /// Maps a connector-local <see cref="AcpConnector.CreateSession"/> wire id (<c>Guid</c>) to

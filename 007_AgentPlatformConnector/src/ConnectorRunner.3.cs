@@ -42,6 +42,7 @@ public sealed partial class ConnectorRunner
                         var welcome = JsonSerializer.Deserialize<WelcomePayload>(command.Payload.GetRawText(), Json);
                         // Sync the aliases for sessions known to the cloud onto the machine.
                         if (welcome?.Sessions is { } sessions) e2eeSessionKeys.SetSessions(sessions);
+                        if (welcome is { HeartbeatSeconds: > 0 }) _welcomeHeartbeatSeconds = welcome.HeartbeatSeconds;
                         if (welcome?.E2eeDevices is { } devices)
                         {
                             await e2eeSessionKeys.SetDevicesAsync(devices, e2eeOptions.Value.RequireDeviceApproval, _deviceApproval, _runToken);
@@ -59,7 +60,7 @@ public sealed partial class ConnectorRunner
                         if (welcome is not null) ReconcileRemovedAgents(welcome.RemovedAgents);
                         // The payload may be the JSON literal null, giving a null welcome. The
                         // policy is then applied with nulls rather than skipped.
-                        ApplyUpdatePolicy(welcome?.LatestConnectorVersion, welcome?.UpdateUrl, null);
+                        ApplyUpdatePolicy(welcome?.LatestConnectorVersion, welcome?.UpdateUrl, welcome?.UpdateSha256);
                     }
                     catch (JsonException)
                     {
@@ -76,7 +77,7 @@ public sealed partial class ConnectorRunner
 
                 case "connector.revoked":
                     logger.LogWarning("Cloud revoked this machine's credential. Switching to pairing...");
-                    identityStore.Clear();
+                    ClearCredential();
                     status.Revoked();
                     await cloudConnection.StopAsync();
                     break;

@@ -88,6 +88,7 @@ public sealed partial class ConnectorRunner
     private ILogger<ConnectorRunner> logger;
     private string? _machineId;
     private string? _token;
+    private int _welcomeHeartbeatSeconds;
     private IAgentAdapter? _adapter;
     private ResyncCommandPayload? _pendingResync;
     private bool _subscribed;
@@ -203,6 +204,14 @@ public sealed partial class ConnectorRunner
     /// clears the pairing locally, reverts to the unpaired state and stops the
     /// cloud connection.
     /// </summary>
+    /// <summary>Forgets the stored credential and the token and machine id taken from it.</summary>
+    private void ClearCredential()
+    {
+        identityStore.Clear();
+        _token = null;
+        _machineId = null;
+    }
+
     public async Task<bool> UnlinkAllDevicesAsync(CancellationToken cancellationToken = default)
     {
         // Without a token there is nothing to authenticate with, so the call reports failure and
@@ -227,7 +236,7 @@ public sealed partial class ConnectorRunner
                 {
                     // Already revoked server-side; clear the stale credential and carry on.
                     logger.LogWarning("El Cloud ya no reconoce este enlace; se limpia la credencial local.");
-                    identityStore.Clear();
+                    ClearCredential();
                     status.Revoked();
                     await cloudConnection.StopAsync();
                     return true;
@@ -246,7 +255,7 @@ public sealed partial class ConnectorRunner
         // Local credentials are cleared only after the cloud confirmed the unlink, so a failed
         // request never leaves the machine unpaired while still linked server-side.
         logger.LogWarning("Todos los equipos fueron dados de baja; se reinicia el enlace.");
-        identityStore.Clear();
+        ClearCredential();
         status.Revoked();
         await cloudConnection.StopAsync();
         return true;

@@ -159,6 +159,19 @@ public sealed class ConnectorHarness : IAsyncDisposable
         throw new TimeoutException($"no matching {type}");
     }
 
+    /// <summary>Waits until the condition holds, failing the test when it does not within the time.</summary>
+    public static async Task UntilAsync(Func<Task<bool>> done, int timeoutMs = 20000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!await done())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("the condition never held");
+            await Task.Delay(25);
+        }
+    }
+
+    public static Task UntilAsync(Func<bool> done, int timeoutMs = 20000) => UntilAsync(() => Task.FromResult(done()), timeoutMs);
+
     // ---- a user's device, as the mobile app holds it ----
 
     public DeviceKeyMaterial Device { get; } = E2eeDeviceKeys.Create("telefono");
