@@ -137,8 +137,6 @@ public static class FakeAcpAgent
 
     private static JsonObject NewSession(JsonElement p)
     {
-        if (Environment.GetEnvironmentVariable("FAKE_NO_SESSION_NEW") == "1")
-            throw new RpcException(-32601, "Method not found: session/new");
         var session = new Session { Id = $"sess_{Environment.ProcessId}_{Interlocked.Increment(ref _sessionCount)}", Cwd = Str(p, "cwd") ?? "" };
         Sessions[session.Id] = session;
         Save(session);
@@ -217,13 +215,7 @@ public static class FakeAcpAgent
                 return new JsonObject { ["stopReason"] = "refusal" };
             }
 
-            var delay = 0;
-            if (text.StartsWith("slow:", StringComparison.Ordinal))
-            {
-                var rest = text[5..].Trim().Split(' ', 2);
-                delay = int.Parse(rest[0]);
-                text = rest.Length > 1 ? rest[1] : "";
-            }
+            (text, var delay) = FakeCodingClis.Pacing(text);
 
             var reply = "echo: " + text;
             if (text.StartsWith("read:", StringComparison.Ordinal))

@@ -43,7 +43,8 @@ public static class FakeCodingClis
     private static string Reply(List<string> turns, string text) =>
         (turns.Count > 0 ? $"turn {turns.Count + 1}; previous: {turns[^1]}; " : "") + "echo: " + text;
 
-    private static (string Text, int Delay) Pacing(string text)
+    /// <summary>"slow: &lt;ms&gt; &lt;text&gt;" gives the text and the pause between its pieces; other text is not paced.</summary>
+    internal static (string Text, int Delay) Pacing(string text)
     {
         if (!text.StartsWith("slow:", StringComparison.Ordinal)) return (text, 0);
         var rest = text[5..].Trim().Split(' ', 2);

@@ -207,13 +207,7 @@ public sealed class FakeOpenCodeServer
                 Publish(s, "session.execution.failed", new JsonObject { ["sessionID"] = s.Id, ["error"] = error });
                 return;
             }
-            var delay = 0;
-            if (text.StartsWith("slow:", StringComparison.Ordinal))
-            {
-                var rest = text[5..].Trim().Split(' ', 2);
-                delay = int.Parse(rest[0]);
-                text = rest.Length > 1 ? rest[1] : "";
-            }
+            (text, var delay) = FakeCodingClis.Pacing(text);
             var reply = "echo: " + text;
             if (text.StartsWith("shell:", StringComparison.Ordinal))
                 StartShell(s, text[6..].Trim());

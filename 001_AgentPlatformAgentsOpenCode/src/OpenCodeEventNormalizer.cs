@@ -414,7 +414,7 @@ public sealed class OpenCodeEventNormalizer
 
                 if (shellSessionId is null)
                 {
-                    // A shell that never had an owner simply ends; no CommandFinished is sent
+                    // A shell that never had an owner simply ends; no CommandCompleted is sent
                     // because no CommandStarted was.
                     _unassignedShells.TryRemove(shellId, out _);
                     break;

@@ -172,7 +172,7 @@ public sealed partial class ConnectorRunner
                         DisplayName = kind,
                         Command = command,
                         Args = entry.Args,
-                        Directories = _directories.Items,
+                        Directories = _directories.Snapshot().ToList(),
                         Env = new Dictionary<string, string>(extraEnv ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase)
                     }, acpEventNormalizer!, loggerFactory.CreateLogger<AcpAgentAdapter>());
                 var available = await probe.HealthAsync(cts.Token);
@@ -189,7 +189,7 @@ public sealed partial class ConnectorRunner
                         DisplayName = kind,
                         Command = command,
                         Args = entry.Args,
-                        Directories = _directories.Items,
+                        Directories = _directories.Snapshot().ToList(),
                         Env = new Dictionary<string, string>(extraEnv ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase)
                     }, acpEventNormalizer!, loggerFactory.CreateLogger<AcpAgentAdapter>());
                 _dynamicAdapters[kind] = adapter;

@@ -367,8 +367,8 @@ public sealed partial class ConnectorRunner
             cts.CancelAfter(TimeSpan.FromSeconds(promptTimeout));
 
             // Reunimos el texto real de la respuesta leyendo el stream de eventos de la sesión:
-            // así distinguimos una respuesta genuina de un mensaje de error del adapter. The events
-            // come through the connector's pump, which already reads the adapter's stream.
+            // así distinguimos una respuesta genuina de un mensaje de error del adapter. Los eventos
+            // llegan por el bombeo del connector, que ya lee el stream del adapter.
             var events = ListenToEvents(adapter, directory, cts.Token);
             var reader = Task.Run(async () =>
             {

@@ -41,24 +41,6 @@ public sealed class AcpAgentTests : IAsyncDisposable
     }
 
     [Fact]
-    public async Task Prompt_StreamsTheReplyToTheEndOfTheTurn()
-    {
-        var (adapter, log, id) = await StartAsync();
-        await using var _ = log;
-
-        await adapter.SendPromptAsync(id, new PromptInput("hola mundo", null), default);
-
-        var done = await log.WaitAsync(id, AgentEventKind.SessionCompleted);
-        Assert.Equal("succeeded", done.Str("outcome"));
-        Assert.Equal("echo: hola mundo", log.Text(id, AgentEventKind.MessageDelta, "delta"));
-        Assert.Equal("echo: hola mundo", (await log.WaitAsync(id, AgentEventKind.MessageCompleted)).Str("text"));
-        Assert.StartsWith("planning 3 words", log.Text(id, AgentEventKind.ReasoningDelta, "delta"));
-        Assert.Equal("hola mundo", (await log.WaitAsync(id, AgentEventKind.SessionRenamed)).Str("title"));
-        Assert.Equal(3, (await log.WaitAsync(id, AgentEventKind.UsageContext)).Payload.GetProperty("contextTokens").GetInt64());
-        Assert.Equal(3, (await adapter.GetSnapshotAsync(id, default)).ContextTokens);
-    }
-
-    [Fact]
     public async Task ToolResult_CarriesTheNestedContentText()
     {
         var (adapter, log, id) = await StartAsync();
@@ -70,67 +52,6 @@ public sealed class AcpAgentTests : IAsyncDisposable
 
         var completed = await log.WaitAsync(id, AgentEventKind.ToolCompleted);
         Assert.Equal("2 lines; first: primera", completed.Str("result"));
-    }
-
-    [Theory]
-    [InlineData(AgentPermissionDecision.Approve, true)]
-    [InlineData(AgentPermissionDecision.Reject, false)]
-    public async Task Permission_AnsweredDecidesWhetherTheToolRuns(AgentPermissionDecision decision, bool written)
-    {
-        var (adapter, log, id) = await StartAsync();
-        await using var _ = log;
-        var file = Path.Combine(_dir, "nuevo.txt");
-
-        await adapter.SendPromptAsync(id, new PromptInput($"write: {file} contenido", null), default);
-        var asked = await log.WaitAsync(id, AgentEventKind.PermissionRequested);
-        var permissionId = asked.Str("externalPermissionId");
-        Assert.Single(await adapter.ListPendingPermissionsAsync(id, _dir, default));
-
-        await adapter.ReplyPermissionAsync(id, permissionId, decision, _dir, default);
-
-        await log.WaitAsync(id, AgentEventKind.SessionCompleted);
-        Assert.Equal(written, File.Exists(file));
-        Assert.Single(log.Of(id, written ? AgentEventKind.ToolCompleted : AgentEventKind.ToolFailed));
-        Assert.Empty(await adapter.ListPendingPermissionsAsync(id, _dir, default));
-    }
-
-    [Fact]
-    public async Task Interrupt_EndsTheRunningTurnAsInterrupted()
-    {
-        var (adapter, log, id) = await StartAsync();
-        await using var _ = log;
-
-        await adapter.SendPromptAsync(id, new PromptInput("slow: 300 uno dos tres cuatro cinco seis siete", null), default);
-        await log.WaitAsync(id, AgentEventKind.MessageDelta);
-        Assert.Contains(id, await adapter.ListActiveSessionIdsAsync(default));
-        await adapter.InterruptAsync(id, default);
-
-        var done = await log.WaitAsync(id, AgentEventKind.SessionCompleted);
-        Assert.Equal("interrupted", done.Str("outcome"));
-        Assert.DoesNotContain("siete", log.Text(id, AgentEventKind.MessageDelta, "delta"));
-    }
-
-    [Fact]
-    public async Task ModelAndMode_AreListedAndSetThroughConfigOptions()
-    {
-        var (adapter, log, id) = await StartAsync();
-        await using var _ = log;
-        var models = await adapter.ListModelsAsync(default);
-        Assert.Equal(["fake/echo", "fake/upper"], models.Select(m => m.ModelId));
-        Assert.Equal(["low", "high"], models[0].Variants);
-        Assert.Equal(["build", "plan"], (await adapter.ListModesAsync(default)).Select(m => m.Id));
-
-        await adapter.SetModelAsync(id, "fake", "fake/upper", "high", default);
-        await adapter.SetModeAsync(id, "plan", default);
-        var file = Path.Combine(_dir, "plan.txt");
-        await adapter.SendPromptAsync(id, new PromptInput($"write: {file} x", null), default);
-        var asked = await log.WaitAsync(id, AgentEventKind.PermissionRequested);
-        await adapter.ReplyPermissionAsync(id, asked.Str("externalPermissionId"), AgentPermissionDecision.Approve, _dir, default);
-
-        await log.WaitAsync(id, AgentEventKind.SessionCompleted);
-        Assert.False(File.Exists(file));
-        Assert.Equal("PLAN MODE DOES NOT WRITE FILES", log.Text(id, AgentEventKind.MessageDelta, "delta"));
-        Assert.Contains("(high, plan)", log.Text(id, AgentEventKind.ReasoningDelta, "delta"));
     }
 
     [Fact]

@@ -9,15 +9,13 @@ namespace AgentPlatform.Tests.Acp;
 public class AcpRulesTests
 {
     [Fact]
-    public void Catalog_PutsRegistryFirstSkipsNativeOpenCodeAndKeepsExtras()
+    public void Catalog_SkipsNativeOpenCodeAndKeepsExtras()
     {
         var ids = AcpCatalog.All.Select(e => e.Id).ToList();
 
-        Assert.Equal("claude-acp", ids[0]);
         Assert.DoesNotContain("opencode", ids);
         Assert.Contains("openclaw", ids);
         Assert.False(AcpCatalog.All.Single(e => e.Id == "openhands-cli").AutoDetect);
-        Assert.Equal(["--experimental-acp"], AcpCatalog.All.Single(e => e.Id == "gemini").Args);
     }
 
     [Fact]

@@ -43,12 +43,7 @@ public sealed class E2eeJobTests(SessionJobFixture fixture) : SessionTestsBase(f
     {
         var s = await CreateAsync("opencode");
         await PromptAsync(s, "ask: ¿Color? | rojo, azul", kind: "opencode");
-        string? formId = null;
-        while (formId is null)
-        {
-            formId = (await EventsAsync(s)).Where(e => e.Kind == AgentEventKind.FormRequested).Select(e => e.Payload.GetProperty("formId").GetString()).FirstOrDefault();
-            await Task.Delay(50);
-        }
+        var formId = (await EventAsync(s, AgentEventKind.FormRequested)).GetProperty("formId").GetString()!;
         var answer = E2eeMessages.EncryptString(s.Key, new EnvelopeContext(s.Id.ToString("D"), formId, H.Device.DeviceId, 1, 1, "form-answer"), """{"q1":"rojo"}""");
 
         await H.DispatchAsync("command.replyForm", new ReplyFormCommandPayload(s.Id, s.ExternalId, formId, "", s.Directory, "opencode", answer));

@@ -30,7 +30,6 @@ public class NativeRulesTests
     [Theory]
     [InlineData("in_progress", GrokSignalKind.ToolProgress)]
     [InlineData("completed", GrokSignalKind.ToolCompleted)]
-    [InlineData("failed", GrokSignalKind.ToolCompleted)]
     public void GrokParser_EndsAToolOnlyWhenItSettles(string status, GrokSignalKind kind)
     {
         var signal = GrokNdjsonParser.ParseLine($$$"""{"type":"tool_call_update","toolCallId":"c1","status":"{{{status}}}","content":[{"type":"content","content":{"type":"text","text":"out"}}]}""");

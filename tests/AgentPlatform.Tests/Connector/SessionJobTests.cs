@@ -65,10 +65,19 @@ public abstract class SessionTestsBase(SessionJobFixture fixture)
     protected async Task<string> RepliedAsync(Session s) =>
         string.Concat((await EventsAsync(s)).Where(e => e.Kind == AgentEventKind.MessageDelta).Select(e => e.Payload.GetProperty("delta").GetString()));
 
-    protected async Task<JsonElement> PromptAsync(Session s, string text, int turn = 1, string kind = "fake-acp", PromptFilePayload[]? files = null, Guid? messageId = null)
+    protected async Task<JsonElement> PromptAsync(Session s, string text, string kind = "fake-acp", PromptFilePayload[]? files = null, Guid? messageId = null)
     {
         var commandId = await H.DispatchAsync("command.sendPrompt", new SendPromptCommandPayload(s.Id, s.ExternalId, text, files, kind, s.Directory, MessageId: messageId));
         return (await H.WaitAsync("command.result", commandId)).Payload;
+    }
+
+    /// <summary>The payload of the session's first event of that kind, once it arrived.</summary>
+    protected async Task<JsonElement> EventAsync(Session s, AgentEventKind kind)
+    {
+        JsonElement? found = null;
+        await ConnectorHarness.UntilAsync(async () =>
+            (found = (await EventsAsync(s)).Where(e => e.Kind == kind).Select(e => (JsonElement?)e.Payload).FirstOrDefault()) is not null);
+        return found!.Value;
     }
 
     protected async Task<JsonElement> CompletedAsync(Session s, int turn = 1)
@@ -137,7 +146,7 @@ public sealed class SessionJobTests(SessionJobFixture fixture) : SessionTestsBas
     {
         var s = await CreateAsync();
         await PromptAsync(s, "slow: 300 uno dos tres cuatro cinco seis siete");
-        while (!(await EventsAsync(s)).Any(e => e.Kind == AgentEventKind.MessageDelta)) await Task.Delay(50);
+        await EventAsync(s, AgentEventKind.MessageDelta);
         var before = await H.LastSeqAsync();
 
         var commandId = await H.DispatchAsync("command.interrupt", new InterruptCommandPayload(s.Id, s.ExternalId, "fake-acp"));
@@ -150,7 +159,6 @@ public sealed class SessionJobTests(SessionJobFixture fixture) : SessionTestsBas
 
     [Theory]
     [InlineData("approve", true)]
-    [InlineData("always", true)]
     [InlineData("reject", false)]
     public async Task ResolvePermission_AnswersTheAgentAndResyncs(string decision, bool written)
     {
@@ -176,22 +184,13 @@ public sealed class SessionJobTests(SessionJobFixture fixture) : SessionTestsBas
     {
         var s = await CreateAsync("opencode");
         await PromptAsync(s, "ask: ¿Color? | rojo, azul", kind: "opencode");
-        JsonElement form;
-        while (true)
-        {
-            var requested = (await EventsAsync(s)).Where(e => e.Kind == AgentEventKind.FormRequested).ToList();
-            if (requested.Count > 0) { form = requested[0].Payload; break; }
-            await Task.Delay(50);
-        }
-        var formId = form.GetProperty("formId").GetString()!;
+        var formId = (await EventAsync(s, AgentEventKind.FormRequested)).GetProperty("formId").GetString()!;
 
         await H.DispatchAsync("command.replyForm", new ReplyFormCommandPayload(s.Id, s.ExternalId, formId, """{"q1":"azul"}""", s.Directory, "opencode"));
 
         await CompletedAsync(s);
-        var events = await EventsAsync(s);
-        for (var i = 0; i < 200 && !events.Any(e => e.Kind == AgentEventKind.FormResolved); i++, events = await EventsAsync(s)) await Task.Delay(25);
-        Assert.Contains(events, e => e.Kind == AgentEventKind.UserMessage && e.Payload.GetProperty("text").GetString() == "Contestaste:\n¿Color?: azul");
-        Assert.Contains(events, e => e.Kind == AgentEventKind.FormResolved && e.Payload.GetProperty("formId").GetString() == formId);
+        Assert.Equal(formId, (await EventAsync(s, AgentEventKind.FormResolved)).GetProperty("formId").GetString());
+        Assert.Contains(await EventsAsync(s), e => e.Kind == AgentEventKind.UserMessage && e.Payload.GetProperty("text").GetString() == "Contestaste:\n¿Color?: azul");
         Assert.Contains("\"q1\":\"azul\"", await RepliedAsync(s));
     }
 

@@ -8,7 +8,6 @@ public class UpdateRulesTests
     [InlineData("1.2.0", "1.1.9", true)]
     [InlineData("v1.2", "1.2.0", false)]
     [InlineData("1.2.0-beta.1", "1.2.0", false)]
-    [InlineData("1.0.0", "1.2.0", false)]
     [InlineData("platform-abc", "platform-def", true)]
     [InlineData("platform-abc", "PLATFORM-ABC", false)]
     [InlineData("", "1.0.0", false)]

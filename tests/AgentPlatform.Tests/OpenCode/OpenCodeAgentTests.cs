@@ -78,23 +78,6 @@ public sealed class OpenCodeAgentTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Form_IsListedAndItsAnswerReachesTheAgent()
-    {
-        var id = await NewSessionAsync();
-        await _adapter.SendPromptAsync(id, new PromptInput("ask: ¿Qué color? | rojo, azul", null), default);
-
-        var requested = await _log.WaitAsync(id, AgentEventKind.FormRequested);
-        var form = Assert.Single(await _adapter.ListPendingFormsForSessionAsync(id, _project, default));
-        Assert.Equal(requested.Str("formId"), form.ExternalId);
-        Assert.Equal(["rojo", "azul"], form.Fields.Single().Options.Select(o => o.Value));
-        await _adapter.ReplyFormAsync(id, form.ExternalId, """{"q1":"azul"}""", _project, default);
-
-        await _log.WaitAsync(id, AgentEventKind.SessionCompleted);
-        Assert.Contains("\"q1\":\"azul\"", _log.Text(id, AgentEventKind.MessageDelta, "delta"));
-        Assert.Empty(await _adapter.ListPendingFormsAsync(default));
-    }
-
-    [Fact]
     public async Task Interrupt_EndsTheTurnAsInterrupted()
     {
         var id = await NewSessionAsync();

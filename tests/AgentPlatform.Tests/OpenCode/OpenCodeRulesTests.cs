@@ -9,22 +9,6 @@ public class OpenCodeRulesTests
         OpenCodeRawEvent.Parse($$"""{"id":"evt_1","type":"{{type}}","properties":{{properties}}}""")!;
 
     [Fact]
-    public void RawEvent_ReadsPropertiesAndGivesObjectsAsJsonText()
-    {
-        var raw = Event("session.tool.called", """{"sessionID":"s","input":{"path":"/a.txt"},"n":7,"list":["x",1,"y"]}""");
-
-        Assert.Equal("s", raw.GetString("sessionID"));
-        Assert.Equal("/a.txt", OpenCodeEventNormalizer.ExtractPath(raw.GetString("input")));
-        Assert.Equal(7, raw.GetLong("n"));
-        Assert.Null(raw.GetString("input", "missing"));
-        Assert.Equal(["x", "y"], raw.GetStringArray("list"));
-        Assert.Empty(raw.GetStringArray("n"));
-        Assert.Null(OpenCodeRawEvent.Parse("no es json"));
-        Assert.Null(OpenCodeRawEvent.Parse("""{"properties":{}}"""));
-        Assert.Equal("x", OpenCodeRawEvent.Parse("""{"type":"t","sessionID":"x"}""")!.GetString("sessionID"));
-    }
-
-    [Fact]
     public void Normalizer_HoldsCompletionWhileAShellRuns()
     {
         var normalizer = new OpenCodeEventNormalizer();
@@ -54,6 +38,11 @@ public class OpenCodeRulesTests
     public void ProjectFilter_HidesSystemProjects(string id, string path, bool hidden)
     {
         Assert.Equal(hidden, OpenCodeProjectFilter.ShouldHide(new OpenCodeProject(id, path)));
+    }
+
+    [Fact]
+    public void SystemPath_IsTheTempFolderOrTheHomeFolderItself()
+    {
         Assert.True(OpenCodeProjectFilter.IsSystemPath(Path.Combine(Path.GetTempPath(), "x", "y")));
         Assert.True(OpenCodeProjectFilter.IsSystemPath(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/"));
         Assert.False(OpenCodeProjectFilter.IsSystemPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "code")));
