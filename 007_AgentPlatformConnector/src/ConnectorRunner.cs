@@ -198,12 +198,6 @@ public sealed partial class ConnectorRunner
         }
     }
 
-    /// <summary>
-    /// Asks the Cloud to unlink every device (<c>POST /api/connector/unlink-all</c>)
-    /// and, on success — or when the Cloud no longer recognises the credential —
-    /// clears the pairing locally, reverts to the unpaired state and stops the
-    /// cloud connection.
-    /// </summary>
     /// <summary>Forgets the stored credential and the token and machine id taken from it.</summary>
     private void ClearCredential()
     {
@@ -212,6 +206,12 @@ public sealed partial class ConnectorRunner
         _machineId = null;
     }
 
+    /// <summary>
+    /// Asks the Cloud to unlink every device (<c>POST /api/connector/unlink-all</c>)
+    /// and, on success — or when the Cloud no longer recognises the credential —
+    /// clears the pairing locally, reverts to the unpaired state and stops the
+    /// cloud connection.
+    /// </summary>
     public async Task<bool> UnlinkAllDevicesAsync(CancellationToken cancellationToken = default)
     {
         // Without a token there is nothing to authenticate with, so the call reports failure and

@@ -180,8 +180,9 @@ public class AgentJobTests
         var externalId = (await h.WaitForAsync("session.upserted", p => p.GetProperty("cloudSessionId").GetString() == id.ToString())).Payload.GetProperty("externalId").GetString();
         Func<JsonElement, bool> ofSession = p => p.GetProperty("sessionId").GetString() == externalId;
         await h.StopConnectorAsync();
+        var stopped = await h.LastSeqAsync();
         await h.StartConnectorAsync("--OpenCode:BaseUrl=" + server.Urls.First());
-        var before = (await h.WaitAsync("connector.hello", after: await h.LastSeqAsync())).Seq;
+        var before = (await h.WaitAsync("connector.hello", after: stopped)).Seq;
 
         await h.DispatchAsync("command.sendPrompt", new SendPromptCommandPayload(id, externalId!, "hola", null, "opencode", h.Dir));
 

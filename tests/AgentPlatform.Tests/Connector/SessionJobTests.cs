@@ -208,7 +208,7 @@ public sealed class SessionJobTests(SessionJobFixture fixture) : SessionTestsBas
         var (_, resynced) = await H.WaitForAsync("session.resynced", p => p.GetProperty("externalId").GetString() == s.ExternalId, before);
         Assert.Equal(("opencode", "busy"), (resynced.GetProperty("agent").GetString(), resynced.GetProperty("status").GetString()));
 
-        await PromptAsync(s, "slow: 2000 otra vez", kind: "opencode");
+        await PromptAsync(s, "slow: 1000 otra vez", kind: "opencode");
         await H.DispatchAsync("command.syncSessions", new { });
         var (_, upserted) = await H.WaitForAsync("session.upserted", p => p.GetProperty("externalId").GetString() == s.ExternalId
             && p.GetProperty("cloudSessionId").GetString() == s.Id.ToString(), before);
