@@ -335,11 +335,14 @@ public sealed partial class ConnectorRunner
             await SendCachedAuthStatusesAsync(cancellationToken);
 
             // After reconnect / re-enroll, re-register every active agent
-            // adapter so the cloud knows about each of them again.
+            // adapter so the cloud knows about each of them again, then read
+            // the cloud lists once more, since the early fetch ran before these.
             foreach (var active in _activeAgents.Values.ToList())
             {
                 await ReRegisterAgentAsync(active, cancellationToken);
             }
+            if (!_activeAgents.IsEmpty)
+                ScheduleCloudRefresh();
 
             // Start the loops once. On a later reconnect we skip it so they
             // don't stack up.

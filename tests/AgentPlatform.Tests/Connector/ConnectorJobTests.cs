@@ -86,5 +86,11 @@ public class ConnectorJobTests
 
         var status = h.Service<ConnectorStatus>();
         await ConnectorHarness.UntilAsync(() => status.Snapshot.CloudSummary?.Agents > 0, 5000);
+
+        (await h.Cloud.PostAsync("/test/revoke", null)).EnsureSuccessStatusCode();
+        var code = await h.PendingCodeAsync(known: 1);
+        (await h.Cloud.PostAsync($"/test/pairing/{code}/approve", null)).EnsureSuccessStatusCode();
+        await ConnectorHarness.UntilAsync(() => h.Service<MachineIdentityStore>().Load() is { } identity
+            && status.Snapshot.CloudSummary?.WorkspaceComputerList?.Any(c => c.Id == identity.MachineId.ToString() && c.AgentCount > 0) == true, 5000);
     }
 }
