@@ -24,6 +24,9 @@ public sealed class AcpConnection : IAsyncDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly Queue<string> _recentStderr = new();
     private readonly object _stderrGate = new();
+    // Requests, notifications and replies to the agent come from different threads; one message
+    // is written at a time.
+    private readonly SemaphoreSlim _writeGate = new(1, 1);
     private long _nextId;
     private volatile bool _disposed;
 
@@ -173,11 +176,19 @@ public sealed class AcpConnection : IAsyncDisposable
     private async Task WriteAsync(object message, CancellationToken cancellationToken)
     {
         var json = JsonSerializer.Serialize(message, JsonOptions);
-        await _stdin.WriteAsync(json.AsMemory(), cancellationToken);
-        // Each message must end in exactly one newline, because the agent reads one JSON message
-        // per line. The serializer writes no raw newlines, so a message never spans two lines.
-        await _stdin.WriteAsync('\n');
-        await _stdin.FlushAsync(cancellationToken);
+        await _writeGate.WaitAsync(cancellationToken);
+        try
+        {
+            await _stdin.WriteAsync(json.AsMemory(), cancellationToken);
+            // Each message must end in exactly one newline, because the agent reads one JSON message
+            // per line. The serializer writes no raw newlines, so a message never spans two lines.
+            await _stdin.WriteAsync('\n');
+            await _stdin.FlushAsync(cancellationToken);
+        }
+        finally
+        {
+            _writeGate.Release();
+        }
     }
 
     private async Task ReaderLoopAsync()

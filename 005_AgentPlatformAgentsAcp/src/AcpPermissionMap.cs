@@ -47,7 +47,8 @@ public static class AcpPermissionMap
             }
         }
 
-        // Nothing of the exact kind; fall back to the first option rather than hanging the turn.
-        return AcpJson.Str(options.EnumerateArray().First(), "optionId");
+        // Nothing of the exact kind; fall back to the first option rather than hanging the turn. A
+        // rejection never falls back, since the first option may grant; null answers "cancelled".
+        return tier == 2 ? null : AcpJson.Str(options.EnumerateArray().First(), "optionId");
     }
 }

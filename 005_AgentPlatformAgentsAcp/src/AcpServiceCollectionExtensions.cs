@@ -57,7 +57,7 @@ public static class AcpServiceCollectionExtensions
             var options = new AcpAgentOptions
             {
                 Id = entryId,
-                DisplayName = catalogEntry?.DisplayName ?? entry["DisplayName"] ?? entry.Key,
+                DisplayName = entry["DisplayName"] ?? catalogEntry?.DisplayName ?? entry.Key,
                 Command = entry["Command"] ?? string.Empty,
                 Args = entry.GetSection("Args").GetChildren().Select(c => c.Value ?? string.Empty).ToArray(),
                 Directories = agentDirs.Count > 0 ? agentDirs : sharedDirs,

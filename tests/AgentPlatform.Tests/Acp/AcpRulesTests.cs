@@ -3,6 +3,7 @@ using AgentPlatform.Agents.Abstractions;
 using AgentPlatform.Agents.Acp;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace AgentPlatform.Tests.Acp;
 
@@ -75,5 +76,24 @@ public class AcpRulesTests
             """).RootElement;
         Assert.Equal(expected, AcpPermissionMap.SelectOption(decision, options));
         Assert.Null(AcpPermissionMap.SelectOption(decision, JsonDocument.Parse("[]").RootElement));
+    }
+
+    [Fact]
+    public void PermissionMap_RejectNeverFallsBackToAnAllowOption()
+    {
+        var options = JsonDocument.Parse("""
+            [{"optionId":"a1","kind":"allow_once"},{"optionId":"a2","kind":"allow_always"}]
+            """).RootElement;
+        Assert.Null(AcpPermissionMap.SelectOption(AgentPermissionDecision.Reject, options));
+    }
+
+    [Fact]
+    public async Task Connection_WritesOneMessageAtATimeFromConcurrentCallers()
+    {
+        // The agent reads nothing for a moment, so the first message fills the pipe while the others wait.
+        var connection = AcpConnection.Start("sh", ["-c", "sleep 1; cat > /dev/null"], "", NullLogger.Instance);
+        await using var _ = connection;
+        var pad = new string('x', 100_000);
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => connection.NotifyAsync("session/cancel", new { pad }, default)));
     }
 }
