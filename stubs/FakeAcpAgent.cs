@@ -3,7 +3,8 @@
 // echo of the prompt), session/cancel, session/set_config_option, session/set_mode and
 // session/load (replaying the transcript it keeps under FAKE_STATE_DIR). Prompt directives:
 // "read: <path>" runs a tool call, "write: <path> <text>" asks session/request_permission first,
-// "slow: <ms> <text>" paces the reply, "fail: <text>" ends the turn as a provider refusal.
+// "slow: <ms> <text>" paces the reply, "fail: <text>" ends the turn as a provider refusal, "exit:"
+// ends the agent process.
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
@@ -201,6 +202,7 @@ public static class FakeAcpAgent
         session.Running = cts;
         session.Transcript.Add(["user", text]);
         var messageId = $"m{session.Turn}";
+        if (text == "exit:") Environment.Exit(3);
         try
         {
             if (text.StartsWith("fail:", StringComparison.Ordinal))

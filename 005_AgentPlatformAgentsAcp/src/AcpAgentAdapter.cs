@@ -383,6 +383,7 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
         // callers start only one process.
         if (_handshake is not null && _connection is not null) return;
         await _initGate.WaitAsync(cancellationToken);
+        AcpConnection? started = null;
         try
         {
             if (_handshake is not null && _connection is not null) return;
@@ -463,7 +464,7 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
 
             // Handlers are attached before "initialize", so notifications or requests sent during
             // the handshake are not lost.
-            var connection = AcpConnection.Start(command, launchArgs, null, _logger, _options.Env);
+            var connection = started = AcpConnection.Start(command, launchArgs, null, _logger, _options.Env);
             connection.Notification += OnNotification;
             connection.RequestHandler = OnAgentRequestAsync;
             connection.Exited += OnProcessExited;
@@ -546,6 +547,13 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
             _connection = connection;
             _handshake = new AgentHandshake(Kind, version ?? "acp", null, Capabilities);
             _logger.LogInformation("ACP agent {Kind} ready ({Name} {Version})", Kind, name ?? _options.Command, version ?? "?");
+        }
+        catch when (started is not null && _connection != started)
+        {
+            // A failed or cancelled handshake stops the process it started, so a retry leaves no
+            // orphan behind.
+            await started.DisposeAsync();
+            throw;
         }
         finally
         {
@@ -715,7 +723,7 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
         if (result.TryGetProperty("configOptions", out var cfg))
             _config = AcpConfigState.Parse(cfg);
 
-        var state = new SessionState { SessionId = id, Cwd = request.ProjectDirectory, Title = string.IsNullOrWhiteSpace(request.Title) ? "Sesión" : request.Title };
+        var state = new SessionState { SessionId = id, Cwd = request.ProjectDirectory, Title = string.IsNullOrWhiteSpace(request.Title) ? "Sesión" : request.Title, Connection = _connection };
         // Overwrites any state already created by early notifications for this id.
         _sessions[id] = state;
         return ToRef(state);
@@ -933,8 +941,10 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
         await EnsureConnectionAsync(cancellationToken);
         if (_connection is null) return null;
 
-        // Already known to this adapter instance — nothing to reattach to.
-        if (_sessions.TryGetValue(sessionId, out var existing) && !string.IsNullOrWhiteSpace(existing.Cwd))
+        // Already known to this agent process — nothing to reattach to. A session from a process
+        // that has since exited is loaded into the new one.
+        if (_sessions.TryGetValue(sessionId, out var existing) && !string.IsNullOrWhiteSpace(existing.Cwd)
+            && existing.Connection == _connection)
             return await GetSnapshotAsync(sessionId, cancellationToken);
 
         var cwd = !string.IsNullOrWhiteSpace(projectDirectory) ? projectDirectory : existing?.Cwd;
@@ -976,6 +986,7 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
                 _sessions[sessionId] = state;
             }
             state.Cwd = cwd;
+            state.Connection = _connection;
             if (result.TryGetProperty("configOptions", out var cfg))
                 _config = AcpConfigState.Parse(cfg);
 
@@ -1071,6 +1082,8 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
         public decimal Cost;
         public DateTimeOffset CreatedAt = DateTimeOffset.UtcNow;
         public DateTimeOffset UpdatedAt = DateTimeOffset.UtcNow;
+        /// <summary>The agent process that created or loaded the session.</summary>
+        public AcpConnection? Connection;
     }
 
     private sealed class PendingPermission

@@ -13,15 +13,16 @@ public sealed class AcpAgentTests : IAsyncDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("acp-test").FullName;
     private readonly List<ServiceProvider> _providers = [];
 
-    private AcpAgentAdapter NewAdapter()
+    private AcpAgentAdapter NewAdapter(string command = "dotnet", params string[] args)
     {
+        if (args.Length == 0) args = [EventLog.StubDll, "acp"];
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Acp:AutoDetect"] = "false",
             ["Acp:Agents:0:Id"] = "fake-acp",
-            ["Acp:Agents:0:Command"] = "dotnet",
-            ["Acp:Agents:0:Args:0"] = EventLog.StubDll,
-            ["Acp:Agents:0:Args:1"] = "acp",
+            ["Acp:Agents:0:Command"] = command,
+            ["Acp:Agents:0:Args:0"] = args[0],
+            ["Acp:Agents:0:Args:1"] = args[1],
             ["Acp:Agents:0:Directories:0"] = _dir,
             ["Acp:Agents:0:Env:FAKE_STATE_DIR"] = Path.Combine(_dir, "state"),
             ["Acp:Agents:0:Env:FAKE_API_KEY"] = "test",
@@ -75,6 +76,28 @@ public sealed class AcpAgentTests : IAsyncDisposable
 
         await log2.WaitAsync(id, AgentEventKind.SessionCompleted);
         Assert.Equal("echo: segundo", log2.Text(id, AgentEventKind.MessageDelta, "delta"));
+
+        // The agent process ends and the same adapter starts another: loading loads it there too.
+        await second.SendPromptAsync(id, new PromptInput("exit:", null), default);
+        await log2.WaitAsync(id, AgentEventKind.Error);
+        Assert.NotNull(await second.LoadSessionAsync(id, _dir, default));
+        await second.SendPromptAsync(id, new PromptInput("tercero", null), default);
+        await log2.WaitAsync(id, AgentEventKind.SessionCompleted, 2);
+        Assert.EndsWith("echo: tercero", log2.Text(id, AgentEventKind.MessageDelta, "delta"));
+    }
+
+    [Fact]
+    public async Task Connect_StopsTheAgentProcessWhenTheHandshakeIsCancelled()
+    {
+        var pidFile = Path.Combine(_dir, "pid");
+        var adapter = NewAdapter("sh", "-c", $"echo $$ > '{pidFile}'; exec sleep 30");
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => adapter.CreateSessionAsync(new CreateSessionRequest(_dir, _dir, "prueba"), cts.Token));
+
+        var pid = File.ReadAllText(pidFile).Trim();
+        Assert.True(SpinWait.SpinUntil(() => !Directory.Exists("/proc/" + pid), 2000));
     }
 
     public async ValueTask DisposeAsync()
