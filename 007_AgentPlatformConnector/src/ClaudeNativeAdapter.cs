@@ -216,9 +216,10 @@ public sealed class ClaudeNativeAdapter(ClaudeNativeOptions options, ILogger log
             var usage = new NormalizedUsage(0, 0, 0, 0, 0);
             var hadError = false;
 
+            Process? process = null;
             try
             {
-                var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
+                process = new Process { StartInfo = psi, EnableRaisingEvents = true };
                 if (!process.Start())
                 {
                     throw new InvalidOperationException($"No se pudo iniciar {_options.Command}");
@@ -306,7 +307,7 @@ public sealed class ClaudeNativeAdapter(ClaudeNativeOptions options, ILogger log
                 // End of this turn: close stdin so the interactive session exits cleanly.
                 try { process.StandardInput.Close(); } catch { }
                 await process.WaitForExitAsync();
-                _running.TryRemove(sessionId, out _);
+                _running.TryRemove(KeyValuePair.Create(sessionId, process));
                 state.Status = "idle";
                 state.UpdatedAt = DateTimeOffset.UtcNow;
 
@@ -324,7 +325,10 @@ public sealed class ClaudeNativeAdapter(ClaudeNativeOptions options, ILogger log
             {
                 // Status goes back to idle here but UpdatedAt is left untouched, unlike the
                 // success path.
-                _running.TryRemove(sessionId, out _);
+                // Only this turn's entry is removed, and its process is stopped and released.
+                if (process is not null) _running.TryRemove(KeyValuePair.Create(sessionId, process));
+                try { if (process is not null && !process.HasExited) process.Kill(entireProcessTree: true); } catch { }
+                process?.Dispose();
                 state.Status = "idle";
                 _logger.LogWarning(ex, "Claude native turn failed for {SessionId}", sessionId);
                 _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow, AgentEventKind.Error, true,

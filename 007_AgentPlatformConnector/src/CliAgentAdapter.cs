@@ -183,9 +183,10 @@ public sealed class CliAgentAdapter(
         _ = Task.Run(async () =>
         {
             var output = new StringBuilder();
+            Process? process = null;
             try
             {
-                var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
+                process = new Process { StartInfo = psi, EnableRaisingEvents = true };
                 if (!process.Start())
                 {
                     throw new InvalidOperationException($"No se pudo iniciar {_options.Command}");
@@ -222,9 +223,10 @@ public sealed class CliAgentAdapter(
                 // The process is awaited only after stdout ends, so ExitCode is valid for the
                 // completion, error and status events that follow.
                 await process.WaitForExitAsync();
-                _running.TryRemove(sessionId, out _);
+                _running.TryRemove(KeyValuePair.Create(sessionId, process));
 
-                state.Status = "idle";
+                // A newer turn on the same session that is still running keeps it running.
+                state.Status = _running.ContainsKey(sessionId) ? "running" : "idle";
                 state.UpdatedAt = DateTimeOffset.UtcNow;
                 // Completion is always emitted before SessionCompleted, even on a nonzero exit; an
                 // empty run completes with an empty string.
@@ -253,7 +255,10 @@ public sealed class CliAgentAdapter(
             }
             catch (Exception ex)
             {
-                _running.TryRemove(sessionId, out _);
+                // Only this turn's entry is removed, and its process is stopped and released.
+                if (process is not null) _running.TryRemove(KeyValuePair.Create(sessionId, process));
+                try { if (process is not null && !process.HasExited) process.Kill(entireProcessTree: true); } catch { }
+                process?.Dispose();
                 state.Status = "idle";
                 _logger.LogWarning(ex, "CLI agent {Kind} failed", Kind);
 

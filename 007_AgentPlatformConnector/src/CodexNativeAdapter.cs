@@ -244,9 +244,10 @@ public sealed class CodexNativeAdapter : IAgentAdapter, IAsyncDisposable
 			var messageId = "codex-" + Guid.NewGuid().ToString("N");
 			var fullText = new StringBuilder();
 			var hadError = false;
+			Process? process = null;
 			try
 			{
-				var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
+				process = new Process { StartInfo = psi, EnableRaisingEvents = true };
 				if (!process.Start()) throw new InvalidOperationException($"No se pudo iniciar {_options.Command}");
 				_running[sessionId] = process;
 				CliProcess.DrainStderr(process, _logger);
@@ -316,7 +317,7 @@ public sealed class CodexNativeAdapter : IAgentAdapter, IAsyncDisposable
 				// Exit is awaited only after standard output reaches end of stream, so ExitCode is
 				// valid for the success check below.
 				await process.WaitForExitAsync();
-				_running.TryRemove(sessionId, out _);
+				_running.TryRemove(KeyValuePair.Create(sessionId, process));
 				state.Status = "idle";
 				state.UpdatedAt = DateTimeOffset.UtcNow;
 				// MessageCompleted carries the concatenation of every text delta of this turn
@@ -335,7 +336,10 @@ public sealed class CodexNativeAdapter : IAgentAdapter, IAsyncDisposable
 			}
 			catch (Exception ex)
 			{
-				_running.TryRemove(sessionId, out _);
+				// Only this turn's entry is removed, and its process is stopped and released.
+				if (process is not null) _running.TryRemove(KeyValuePair.Create(sessionId, process));
+				try { if (process is not null && !process.HasExited) process.Kill(entireProcessTree: true); } catch { }
+				process?.Dispose();
 				state.Status = "idle";
 				_logger.LogWarning(ex, "Codex native turn failed for {SessionId}", sessionId);
 				_events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow,

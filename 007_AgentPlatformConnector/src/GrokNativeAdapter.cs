@@ -236,9 +236,10 @@ public sealed class GrokNativeAdapter : IAgentAdapter, IAsyncDisposable
             var messageId = "grok-" + Guid.NewGuid().ToString("N");
             var fullText = new StringBuilder();
             var hadError = false;
+            Process? process = null;
             try
             {
-                var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
+                process = new Process { StartInfo = psi, EnableRaisingEvents = true };
                 if (!process.Start())
                 {
                     throw new InvalidOperationException($"No se pudo iniciar {_options.Command}");
@@ -362,7 +363,7 @@ public sealed class GrokNativeAdapter : IAgentAdapter, IAsyncDisposable
                 // below. The MessageCompleted event carries the concatenated Text deltas with
                 // trailing whitespace trimmed; for example "Hi" and " there\n" give "Hi there".
                 await process.WaitForExitAsync();
-                _running.TryRemove(sessionId, out _);
+                _running.TryRemove(KeyValuePair.Create(sessionId, process));
                 state.Status = "idle";
                 state.UpdatedAt = DateTimeOffset.UtcNow;
                 _events.Writer.TryWrite(new AgentEvent(
@@ -395,7 +396,10 @@ public sealed class GrokNativeAdapter : IAgentAdapter, IAsyncDisposable
                 // MessageCompleted is sent, only an Error followed by a SessionCompleted with
                 // status "failed". Listeners waiting for a final event still get SessionCompleted
                 // on both paths.
-                _running.TryRemove(sessionId, out _);
+                // Only this turn's entry is removed, and its process is stopped and released.
+                if (process is not null) _running.TryRemove(KeyValuePair.Create(sessionId, process));
+                try { if (process is not null && !process.HasExited) process.Kill(entireProcessTree: true); } catch { }
+                process?.Dispose();
                 state.Status = "idle";
                 _logger.LogWarning(ex, "Grok native turn failed for {SessionId}", sessionId);
                 _events.Writer.TryWrite(new AgentEvent(

@@ -243,7 +243,7 @@ public sealed class OpenHandsAdapter : IAgentAdapter, IAsyncDisposable
                 // if an Error signal was seen.
                 state.Status = "idle";
                 state.UpdatedAt = DateTimeOffset.UtcNow;
-                _polling.TryRemove(sessionId, out _);
+                _polling.TryRemove(KeyValuePair.Create(sessionId, cts));
                 _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow,
                     AgentEventKind.MessageCompleted, true,
                     JsonSerializer.SerializeToElement(new MessageCompleted(messageId, fullText.ToString().TrimEnd()), Json)));
@@ -253,13 +253,13 @@ public sealed class OpenHandsAdapter : IAgentAdapter, IAsyncDisposable
             }
             catch (OperationCanceledException)
             {
-                _polling.TryRemove(sessionId, out _);
+                _polling.TryRemove(KeyValuePair.Create(sessionId, cts));
                 state.Status = "idle";
                 state.UpdatedAt = DateTimeOffset.UtcNow;
             }
             catch (Exception ex)
             {
-                _polling.TryRemove(sessionId, out _);
+                _polling.TryRemove(KeyValuePair.Create(sessionId, cts));
                 state.Status = "idle";
                 _logger.LogWarning(ex, "OpenHands turn failed for {SessionId}", sessionId);
                 _events.Writer.TryWrite(new AgentEvent(EventId(), sessionId, 0, DateTimeOffset.UtcNow,
@@ -330,7 +330,7 @@ public sealed class OpenHandsAdapter : IAgentAdapter, IAsyncDisposable
         Task.FromResult<SessionSnapshot?>(null);
 
     public Task<IReadOnlyList<AgentPermissionRequest>> ListPendingPermissionsAsync(string sessionId, string? directory, CancellationToken cancellationToken) =>
-        Task.FromResult<IReadOnlyList<AgentPermissionRequest>>(null!);
+        Task.FromResult<IReadOnlyList<AgentPermissionRequest>>([]);
 
     public Task ReplyPermissionAsync(string sessionId, string permissionId, AgentPermissionDecision decision, string? directory, CancellationToken cancellationToken) =>
         Task.CompletedTask;

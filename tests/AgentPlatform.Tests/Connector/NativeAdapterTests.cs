@@ -28,6 +28,10 @@ public sealed class NativeAdapterTests : IAsyncLifetime
             ["Connector:CliAgents:0:Id"] = "eco",
             ["Connector:CliAgents:0:Command"] = "echo",
             ["Connector:CliAgents:0:Args:0"] = "{prompt}",
+            ["Connector:CliAgents:1:Id"] = "sh",
+            ["Connector:CliAgents:1:Command"] = "sh",
+            ["Connector:CliAgents:1:Args:0"] = "-c",
+            ["Connector:CliAgents:1:Args:1"] = "{prompt}",
             ["Connector:SecretBundles:claude:FAKE_STATE_DIR"] = state,
             ["Connector:SecretBundles:codex:FAKE_STATE_DIR"] = state,
             ["Connector:SecretBundles:grok:FAKE_STATE_DIR"] = state,
@@ -118,6 +122,26 @@ public sealed class NativeAdapterTests : IAsyncLifetime
         Assert.DoesNotContain("ocho", log.Text(id, AgentEventKind.MessageDelta, "delta"));
     }
 
+    [Theory]
+    [InlineData("claude", "slow: 300 uno dos tres", "slow: 400 uno dos tres cuatro cinco seis siete ocho")]
+    [InlineData("codex", "slow: 300 uno dos tres", "slow: 400 uno dos tres cuatro cinco seis siete ocho")]
+    [InlineData("grok", "slow: 300 uno dos tres", "slow: 400 uno dos tres cuatro cinco seis siete ocho")]
+    [InlineData("sh", "echo uno; sleep 0.5", "sleep 3; echo ocho")]
+    public async Task Interrupt_StopsTheNewerTurnAfterAnOlderOneEnded(string kind, string older, string newer)
+    {
+        var (adapter, log, id) = await StartAsync(kind);
+        await using var _ = log;
+
+        await adapter.SendPromptAsync(id, new PromptInput(older), default);
+        await log.WaitAsync(id, AgentEventKind.MessageDelta, seconds: 30);
+        await adapter.SendPromptAsync(id, new PromptInput(newer), default);
+        await log.WaitAsync(id, AgentEventKind.SessionCompleted, seconds: 30);
+        await adapter.InterruptAsync(id, default);
+
+        Assert.Equal("failed", (await log.WaitAsync(id, AgentEventKind.SessionCompleted, 2, seconds: 30)).Str("outcome"));
+        Assert.DoesNotContain("ocho", log.Text(id, AgentEventKind.MessageDelta, "delta"));
+    }
+
     [Fact]
     public async Task CliAgent_RunsTheConfiguredProgramWithThePrompt()
     {
@@ -138,6 +162,7 @@ public sealed class NativeAdapterTests : IAsyncLifetime
         Assert.Equal("echo: run: echo segundo", await TurnAsync(adapter, log, id, "run: echo segundo", 2));
         Assert.Equal("segundo\n", (await log.WaitAsync(id, AgentEventKind.ToolCompleted)).Str("result"));
         Assert.All(log.Of(id, AgentEventKind.SessionCompleted), e => Assert.Equal("succeeded", e.Str("outcome")));
+        Assert.Empty(await adapter.ListPendingPermissionsAsync(id, null, default));
     }
 
     public async Task DisposeAsync()
