@@ -267,7 +267,7 @@ public sealed class AcpBinaryInstaller
             // Rooted or ".."-bearing entry names resolve outside the destination; those entries
             // are skipped without raising an error, so a crafted archive cannot write elsewhere.
             string target = Path.GetFullPath(Path.Combine(directory, entry.Name));
-            if (!target.StartsWith(Path.GetFullPath(directory), StringComparison.OrdinalIgnoreCase))
+            if (!target.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }

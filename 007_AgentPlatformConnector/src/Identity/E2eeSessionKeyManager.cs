@@ -49,12 +49,11 @@ public sealed class E2eeSessionKeyManager
     {
         var accepted = new Dictionary<string, string>(StringComparer.Ordinal);
         var acceptedSigning = new Dictionary<string, string>(StringComparer.Ordinal);
-        var trustCurrentList = _pins.IsFirstRun;
         foreach (var device in devices)
         {
             if (string.IsNullOrWhiteSpace(device.DeviceId) || string.IsNullOrWhiteSpace(device.KeyAgreementPublicKey))
                 continue;
-            var ok = await _pins.IsApprovedAsync(device, trustCurrentList ? false : requireApproval, approval, cancellationToken);
+            var ok = await _pins.IsApprovedAsync(device, requireApproval, approval, cancellationToken);
             if (ok)
             {
                 accepted[device.DeviceId] = device.KeyAgreementPublicKey;

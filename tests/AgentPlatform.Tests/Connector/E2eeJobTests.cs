@@ -146,4 +146,25 @@ public class E2eeDeviceTests
         Assert.Equal(approve, keys.EnumerateArray().Any(m => m.GetProperty("payload").GetProperty("key").GetProperty("recipientDeviceId").GetString() == tablet.DeviceId));
         Assert.Equal([tablet.DeviceId], approval.Asked);
     }
+
+    [Fact]
+    public async Task FirstStart_PinsOnlyTheFirstListedDevice()
+    {
+        await using var h = await ConnectorHarness.StartAsync();
+        var tablet = E2eeDeviceKeys.Create("tableta");
+        (await h.Cloud.PostAsJsonAsync("/test/welcome", new
+        {
+            e2eeDevices = new[]
+            {
+                new E2eeDevicePublicKey(h.Device.DeviceId, h.Device.KeyAgreementPublicKey, h.Device.SigningPublicKey, "Teléfono"),
+                new E2eeDevicePublicKey(tablet.DeviceId, tablet.KeyAgreementPublicKey, tablet.SigningPublicKey, "Tableta"),
+            },
+        })).EnsureSuccessStatusCode();
+        var approval = new RecordingDeviceApproval(false);
+        await h.StartConnectorAsync(services => services.AddSingleton<IDeviceApproval>(approval), "--E2EE:RequireDeviceApproval=true");
+        await h.PairAsync();
+
+        Assert.True(SpinWait.SpinUntil(() => approval.Asked.Count > 0, 10_000));
+        Assert.Equal([tablet.DeviceId], approval.Asked);
+    }
 }
