@@ -307,9 +307,6 @@ public sealed partial class ConnectorRunner
             : historyLine;
         // Who wrote it (the account that sends it).
         _promptAuthors[payload.ExternalId] = (payload.AuthorUserId, payload.AuthorName, HistoryDedupe.TextKey(historyText), HistoryDedupe.TextKey(promptText), DateTimeOffset.UtcNow);
-        // Record it locally too, so the next history refresh keeps it even if the agent's stored text differs.
-        HistoryStore.AddMessage(payload.ExternalId, $"user-{command.CommandId}", "user", historyText,
-            null, payload.AuthorUserId, payload.AuthorName);
 
         IReadOnlyList<PromptFile>? files = payload.Files is { Count: > 0 }
             ? payload.Files.Select(f => new PromptFile(f.Name, f.Mime, Convert.FromBase64String(f.Base64))).ToList()
@@ -331,6 +328,10 @@ public sealed partial class ConnectorRunner
         await EnsureStreamAsync(adapter, payload.ProjectDirectory, _runToken);
         // The session is loaded before sending, even when it is already open in the agent.
         await adapter.LoadSessionAsync(payload.ExternalId, payload.ProjectDirectory, _runToken);
+        // Record it locally too, so the next history refresh keeps it even if the agent's stored
+        // text differs. It is recorded only once the attachments are read and the session loaded.
+        HistoryStore.AddMessage(payload.ExternalId, $"user-{command.CommandId}", "user", historyText,
+            null, payload.AuthorUserId, payload.AuthorName);
         try
         {
             // If the send throws, the local history entry is removed and the exception propagates

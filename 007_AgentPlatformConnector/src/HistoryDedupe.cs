@@ -164,6 +164,8 @@ public static class HistoryDedupe
     {
         // Throws on duplicate ExternalIds in localMessages, so local ids must be unique.
         var merged = localMessages.ToDictionary(message => message.ExternalId, StringComparer.Ordinal);
+        // Rows the snapshot itself brought are real turns, never duplicates of a later one.
+        var fromSnapshot = new HashSet<string>(StringComparer.Ordinal);
         foreach (var snapshot in snapshotMessages)
         {
             // Any role other than "user", compared case-insensitively, is stored as "assistant"
@@ -172,8 +174,8 @@ public static class HistoryDedupe
                 ? "user"
                 : "assistant";
             var existing = merged.TryGetValue(snapshot.ExternalId, out var current) ? current : null;
-            var authorUserId = existing?.AuthorUserId;
-            var authorName = existing?.AuthorName;
+            var authorUserId = snapshot.AuthorUserId ?? existing?.AuthorUserId;
+            var authorName = string.IsNullOrWhiteSpace(snapshot.AuthorName) ? existing?.AuthorName : snapshot.AuthorName;
             if (role == "user")
             {
                 // The list is materialised before removing rows, because the dictionary cannot be
@@ -181,13 +183,14 @@ public static class HistoryDedupe
                 var duplicateRows = merged.Values
                     .Where(message => message.Role == "user"
                         && !string.Equals(message.ExternalId, snapshot.ExternalId, StringComparison.Ordinal)
+                        && !fromSnapshot.Contains(message.ExternalId)
                         && SameUserMessage(message.Content, snapshot.Content)
                         && (message.CreatedAt - snapshot.CreatedAt).Duration() < TimeSpan.FromMinutes(2))
                     .ToList();
                 foreach (var duplicate in duplicateRows)
                 {
-                    // An author already present on the same-id row takes precedence; a duplicate
-                    // fills it only when it is missing or blank.
+                    // An author already present on the snapshot or same-id row takes precedence; a
+                    // duplicate fills it only when it is missing or blank.
                     authorUserId ??= duplicate.AuthorUserId;
                     authorName = string.IsNullOrWhiteSpace(authorName) ? duplicate.AuthorName : authorName;
 
@@ -196,6 +199,7 @@ public static class HistoryDedupe
                 }
             }
 
+            fromSnapshot.Add(snapshot.ExternalId);
             merged[snapshot.ExternalId] = snapshot with {
                 AuthorUserId = authorUserId,
                 AuthorName = string.IsNullOrWhiteSpace(authorName) ? null : authorName,

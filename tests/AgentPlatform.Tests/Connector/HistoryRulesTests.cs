@@ -16,12 +16,18 @@ public class HistoryRulesTests
             new HistoryMessage("m-old", "user", "hola", 1, T.AddMinutes(-10)),
             new HistoryMessage("a1", "assistant", "viejo", 2, T),
         };
-        var snapshot = new[] { new HistoryMessage("u1", "user", "hola", 0, T.AddSeconds(30)), new HistoryMessage("a1", "assistant", "nuevo", 1, T) };
+        var other = Guid.NewGuid();
+        var snapshot = new[]
+        {
+            new HistoryMessage("u1", "user", "hola", 0, T.AddSeconds(30)), new HistoryMessage("a1", "assistant", "nuevo", 1, T),
+            new HistoryMessage("u2", "user", "hola", 2, T.AddSeconds(90), other, "Luis"),
+        };
 
         var merged = HistoryDedupe.MergeSnapshot(local, snapshot).ToDictionary(m => m.ExternalId);
 
-        Assert.Equal(["a1", "m-old", "u1"], merged.Keys.Order());
+        Assert.Equal(["a1", "m-old", "u1", "u2"], merged.Keys.Order());
         Assert.Equal((author, "Ana"), (merged["u1"].AuthorUserId, merged["u1"].AuthorName));
+        Assert.Equal((other, "Luis"), (merged["u2"].AuthorUserId, merged["u2"].AuthorName));
         Assert.Equal("nuevo", merged["a1"].Content);
     }
 

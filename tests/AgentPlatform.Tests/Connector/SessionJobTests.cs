@@ -123,6 +123,10 @@ public sealed class SessionJobTests(SessionJobFixture fixture) : SessionTestsBas
         Assert.Equal("echo: hola mundo attachment attachment://nota.txt 5 bytes", await RepliedAsync(s));
         var (messages, _) = H.Service<LocalHistoryStore>().GetSession(s.ExternalId);
         Assert.Equal(["hola mundo\n\n📎 nota.txt", "echo: hola mundo attachment attachment://nota.txt 5 bytes"], messages.Select(m => m.Content));
+
+        var broken = await PromptAsync(s, "adjunto roto", files: [new PromptFilePayload("roto.bin", "application/octet-stream", "no es base64")]);
+        Assert.False(broken.GetProperty("success").GetBoolean());
+        Assert.Equal(2, H.Service<LocalHistoryStore>().GetSession(s.ExternalId).Item1.Count);
     }
 
     [Fact]
