@@ -199,7 +199,8 @@ public sealed partial class ConnectorRunner
                     return;
                 }
             }
-            catch { }
+            // A failed notice still leaves the open login alone.
+            catch { return; }
 
             var resolved = AcpCatalog.ResolveExecutable(exe);
             var fileName = resolved;
@@ -261,8 +262,9 @@ public sealed partial class ConnectorRunner
             var sent = false;
             var succeeded = false;
 
-            process.OutputDataReceived += (_, e2) => HandleLoginChunk(e2.Data, "stdout");
-            process.ErrorDataReceived += (_, e2) => HandleLoginChunk(e2.Data, "stderr");
+            // stdout and stderr arrive on separate threads; one chunk is handled at a time.
+            process.OutputDataReceived += (_, e2) => { lock (buffer) HandleLoginChunk(e2.Data, "stdout"); };
+            process.ErrorDataReceived += (_, e2) => { lock (buffer) HandleLoginChunk(e2.Data, "stderr"); };
             process.Start();
             // The process is registered right after it starts so a concurrent request sees it.
             // Exited removes it again; this needs EnableRaisingEvents.
@@ -323,6 +325,10 @@ public sealed partial class ConnectorRunner
                     catch (Exception ex)
                     {
                         logger.LogDebug(ex, "Post-login prompt/auth refresh failed for {Kind}", acp.Kind);
+                    }
+                    finally
+                    {
+                        process.Dispose();
                     }
                 });
             };

@@ -301,9 +301,10 @@ public sealed partial class ConnectorRunner
             }
         }
 
-        internal void OnStandardOutput(object? sender, DataReceivedEventArgs e) => ProcessLine(e.Data);
+        // One line is handled at a time, so a success or prompt seen on both streams is acted on once.
+        internal void OnStandardOutput(object? sender, DataReceivedEventArgs e) { lock (buffer) ProcessLine(e.Data); }
 
-        internal void OnStandardError(object? sender, DataReceivedEventArgs e) => ProcessLine(e.Data);
+        internal void OnStandardError(object? sender, DataReceivedEventArgs e) { lock (buffer) ProcessLine(e.Data); }
 
         internal async Task MonitorOutputAsync()
         {
@@ -395,6 +396,9 @@ public sealed partial class ConnectorRunner
             // exit code would not be 0. That is why succeeded is checked before the exit code.
             if (succeeded || exitCode == 0)
             {
+                // Marked here too, so a clean exit without a success line also stops the 3-minute
+                // timeout.
+                succeeded = true;
                 runner._loginSucceeded[Cleanup.kind] = DateTimeOffset.UtcNow;
                 runner.SaveLoginState();
                 try
