@@ -88,6 +88,8 @@ public sealed class OpenCodeEventStream
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
+                response?.Dispose();
+                client?.Dispose();
                 yield break;
             }
             catch (Exception ex)
@@ -97,40 +99,45 @@ public sealed class OpenCodeEventStream
 
             // Yielding happens outside the try/catch because C# forbids yield return inside a try
             // block that has a catch clause.
-            if (failure is null && reader is not null)
+            try
             {
-                // MoveNextAsync is wrapped on its own so a read error ends this connection and
-                // falls through to the retry path instead of escaping to the caller.
-                await using var iterator = ReadEventsAsync(reader, cancellationToken).GetAsyncEnumerator(cancellationToken);
-                while (true)
+                if (failure is null && reader is not null)
                 {
-                    bool moved;
-                    try
+                    // MoveNextAsync is wrapped on its own so a read error ends this connection and
+                    // falls through to the retry path instead of escaping to the caller.
+                    await using var iterator = ReadEventsAsync(reader, cancellationToken).GetAsyncEnumerator(cancellationToken);
+                    while (true)
                     {
-                        moved = await iterator.MoveNextAsync();
+                        bool moved;
+                        try
+                        {
+                            moved = await iterator.MoveNextAsync();
+                        }
+                        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+                        {
+                            break;
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = ex;
+                            break;
+                        }
+                        if (!moved) break;
+                        yield return iterator.Current;
                     }
-                    catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-                    {
-                        break;
-                    }
-                    catch (Exception ex)
-                    {
-                        failure = ex;
-                        break;
-                    }
-                    if (!moved) break;
-                    yield return iterator.Current;
                 }
             }
-
-            // Waiters from now on wait for the next connection.
-            if (reader is not null) _connected.TryRemove(directory, out _);
-            // Disposal is manual because these locals span the try block and the yielding loop;
-            // reader first, client last.
-            reader?.Dispose();
-            stream?.Dispose();
-            response?.Dispose();
-            client?.Dispose();
+            finally
+            {
+                // Waiters from now on wait for the next connection.
+                if (reader is not null) _connected.TryRemove(directory, out _);
+                // Disposal is manual because these locals span the try block and the yielding
+                // loop; reader first, client last. It also runs when the caller leaves mid-stream.
+                reader?.Dispose();
+                stream?.Dispose();
+                response?.Dispose();
+                client?.Dispose();
+            }
 
             // Checked before logging so a caller-initiated stop does not log a spurious disconnect
             // warning.

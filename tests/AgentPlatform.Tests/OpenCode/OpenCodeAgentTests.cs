@@ -53,6 +53,21 @@ public sealed class OpenCodeAgentTests : IAsyncLifetime
         Assert.Equal("hola mundo", await _adapter.GenerateSessionTitleAsync(id, _project, default));
     }
 
+    [Fact]
+    public async Task EventStream_LeftMidStream_NoLongerCountsAsConnected()
+    {
+        var stream = _provider.GetRequiredService<OpenCodeEventStream>();
+        const string other = "/srv/proyectos/otro";
+        var events = stream.SubscribeAsync(other, default).GetAsyncEnumerator();
+        var next = events.MoveNextAsync();
+        await stream.ConnectedAsync(other);
+        await NewSessionAsync(other);
+        Assert.True(await next);
+
+        await events.DisposeAsync();
+        Assert.False(stream.ConnectedAsync(other).IsCompleted);
+    }
+
     [Theory]
     [InlineData(AgentPermissionDecision.Approve, true)]
     [InlineData(AgentPermissionDecision.Reject, false)]
