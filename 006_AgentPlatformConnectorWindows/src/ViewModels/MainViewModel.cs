@@ -61,7 +61,7 @@ public sealed class MainViewModel : ViewModelBase
         ShowHomeCommand = new RelayCommand(_ => SetView("home"));
         ShowLogsCommand = new RelayCommand(_ => SetView("logs"));
         ShowConfiguredAgentsCommand = new RelayCommand(_ => { SetView("home"); SetAgentTab("configured"); });
-        ShowCompatibleAgentsCommand = new RelayCommand(_ => { SetView("home"); SetAgentTab("detected"); });
+        ShowCompatibleAgentsCommand = new RelayCommand(_ => { SetView("home"); SetAgentTab("all"); });
         ShowDetectedAgentsCommand = new RelayCommand(_ => { SetView("home"); SetAgentTab("detected"); });
         ShowAllAgentsCommand = new RelayCommand(_ => { SetView("home"); SetAgentTab("all"); });
         OpenDevicesWebCommand = new RelayCommand(_ => _ = OpenWebAsync("/devices"));
@@ -440,7 +440,7 @@ public sealed class MainViewModel : ViewModelBase
     public bool ShowComputerHeader => ActiveComputers.Count > 0;
     public string SelectedComputerId { get => EffectiveComputerId; set { if (!string.Equals(value, _selectedComputerId, StringComparison.OrdinalIgnoreCase)) { _selectedComputerId = value; Raise(nameof(SelectedComputerId)); Raise(nameof(Agents)); Raise(nameof(HasAgents)); Raise(nameof(ConfiguredAgentsTabText)); Raise(nameof(DetectedAgents)); Raise(nameof(DetectedAgentCount)); Raise(nameof(DetectedAgentsTabText)); } } }
     public IReadOnlyList<ComputerTabItem> ComputerTabs { get { var selected = EffectiveComputerId; return ActiveComputers.Select(c => new ComputerTabItem(c.Id, c.Name, c.Online, c.AgentCount, string.Equals(c.Id, selected, StringComparison.OrdinalIgnoreCase))).ToList(); } }
-    private void SelectComputer(string? id) { if (string.IsNullOrWhiteSpace(id) || !ActiveComputers.Any(c => string.Equals(c.Id, id, StringComparison.OrdinalIgnoreCase))) return; _selectedComputerId = id; Raise(nameof(ComputerTabs)); Raise(nameof(Agents)); Raise(nameof(HasAgents)); }
+    private void SelectComputer(string? id) { if (string.IsNullOrWhiteSpace(id) || !ActiveComputers.Any(c => string.Equals(c.Id, id, StringComparison.OrdinalIgnoreCase))) return; SelectedComputerId = id; Raise(nameof(ComputerTabs)); }
 
     /// <summary>Agentes de la nube del scope actual, filtrados por el equipo seleccionado.</summary>
     private IReadOnlyList<ConnectorTeamAgent> ActiveCloudAgents
