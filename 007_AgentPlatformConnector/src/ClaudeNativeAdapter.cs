@@ -308,6 +308,8 @@ public sealed class ClaudeNativeAdapter(ClaudeNativeOptions options, ILogger log
                 try { process.StandardInput.Close(); } catch { }
                 await process.WaitForExitAsync();
                 _running.TryRemove(KeyValuePair.Create(sessionId, process));
+                // No process is left to answer this session's open permission requests.
+                foreach (var open in _permissions.Where(p => p.Value.SessionId == sessionId)) _permissions.TryRemove(open.Key, out _);
                 state.Status = "idle";
                 state.UpdatedAt = DateTimeOffset.UtcNow;
 

@@ -24,8 +24,9 @@ public sealed partial class ConnectorRunner
     private async Task OnCommandAsync(CloudCommand command)
     {
         // An outdated connector must not obey commands meant for a newer version (createSession/sendPrompt…).
-        // Only the welcome gets through, so the update policy it carries can still be applied.
-        if (status.Snapshot.UpdateRequired && command.Type != "connector.welcome")
+        // Only the welcome gets through, so the update policy it carries can still be applied, and
+        // a revocation, so a revoked credential is not kept.
+        if (status.Snapshot.UpdateRequired && command.Type is not ("connector.welcome" or "connector.revoked"))
         {
             logger.LogWarning("Connector desactualizado ({Current} < {Required}): se ignora el comando {Type}.",
                 ConnectorVersion(), status.Snapshot.UpdateVersion, command.Type);

@@ -165,7 +165,7 @@ public sealed partial class ConnectorRunner
             {
                 var command = await CatalogInstaller.InstallAsync(entry, progress, cts.Token);
                 logger.LogInformation("Instalación descargada para {Kind}: {Command}", kind, command);
-                var probe = new AcpAgentAdapter(
+                await using var probe = new AcpAgentAdapter(
                     new AcpAgentOptions
                     {
                         Id = kind,
@@ -410,7 +410,9 @@ public sealed partial class ConnectorRunner
         }
         catch (Exception ex)
         {
+            // Rethrown, so the configure command reports that the settings were not saved.
             logger.LogWarning("No se pudo persistir OpenHands: {Message}", ex.Message);
+            throw;
         }
     }
 

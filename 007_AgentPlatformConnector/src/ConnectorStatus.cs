@@ -58,7 +58,7 @@ public sealed class ConnectorStatus
         // After removal the flat agent fields fall back to the first remaining agent; with none
         // left they reset to offline and unauthenticated.
         var first = rest.FirstOrDefault();
-        return s with { Agents = rest, AgentKind = first?.Kind, AgentVersion = first?.Version, AgentOnline = first?.Online ?? false, AgentAuthenticated = first?.Authenticated ?? false, AgentAuthState = first?.AuthState, AgentAuthReason = first?.AuthReason, AgentAuthLoginCommand = first?.LoginCommand };
+        return s with { Agents = rest, AgentKind = first?.Kind, AgentVersion = first?.Version, AgentOnline = first?.Online ?? false, AgentAuthenticated = first is null ? false : first.Authenticated, AgentAuthState = first?.AuthState, AgentAuthReason = first?.AuthReason, AgentAuthLoginCommand = first?.LoginCommand };
     });
 
     /// <summary>The relay connection dropped: every known agent is no longer deliverable.</summary>

@@ -584,7 +584,7 @@ public sealed class GrokNativeAdapter : IAgentAdapter, IAsyncDisposable
         s.Status,
         null,
         new TokenUsage(0, 0, 0, 0, 0, 0m),
-        DateTimeOffset.UtcNow,
+        s.CreatedAt,
         s.UpdatedAt);
 
     public ValueTask DisposeAsync()
@@ -616,6 +616,7 @@ public sealed class GrokNativeAdapter : IAgentAdapter, IAsyncDisposable
         public string Cwd { get; set; } = string.Empty;
         public string Title { get; set; } = "Sesión";
         public string Status { get; set; } = "idle";
+        public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
         public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
         public string? Model { get; set; }
         public string? CliSessionId { get; set; }

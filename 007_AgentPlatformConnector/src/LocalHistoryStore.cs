@@ -263,9 +263,10 @@ public sealed class LocalHistoryStore
     private static string StartOfTodayUtc()
     {
         var now = DateTimeOffset.Now;
-        // The local midnight is built with the current local offset and then converted to UTC. At
-        // local 02:00 with offset +02:00, the start of the day is 22:00 UTC on the previous day.
-        var start = new DateTimeOffset(now.Date, TimeZoneInfo.Local.GetUtcOffset(now));
+        // The local midnight is built with the offset in force at midnight and then converted to
+        // UTC. At local 02:00 with offset +02:00, the start of the day is 22:00 UTC on the previous
+        // day.
+        var start = new DateTimeOffset(now.Date, TimeZoneInfo.Local.GetUtcOffset(now.Date));
         // Both this cutoff and started_at are UTC round-trip ("O") strings, so SQLite's text
         // comparison gives chronological order. Mixing offsets or formats would break the purge
         // and the read filter.

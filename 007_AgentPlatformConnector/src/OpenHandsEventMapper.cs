@@ -34,10 +34,9 @@ public static class OpenHandsEventMapper
             return null;
         }
 
-        var direct = Str(root, "session_id")
-            ?? Str(root, "conversation_id")
-            ?? Str(root, "conversationId")
-            ?? Str(root, "id");
+        // A blank id does not stop the search; the next key is tried.
+        var direct = new[] { Str(root, "session_id"), Str(root, "conversation_id"), Str(root, "conversationId"), Str(root, "id") }
+            .FirstOrDefault(id => !string.IsNullOrWhiteSpace(id));
         if (!string.IsNullOrWhiteSpace(direct))
         {
             return direct;

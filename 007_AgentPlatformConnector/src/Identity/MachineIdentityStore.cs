@@ -68,9 +68,8 @@ public sealed class MachineIdentityStore(IOptions<ConnectorOptions> options, ILo
 
     public void Save(MachineIdentity identity)
     {
-        // The path always has a directory part, because it is either an expanded configured path
-        // or a combined one under ApplicationData.
-        var directory = System.IO.Path.GetDirectoryName(Path)!;
+        // The full path always has a directory part, even for a configured bare file name.
+        var directory = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!;
         Directory.CreateDirectory(directory);
 
         var plain = JsonSerializer.SerializeToUtf8Bytes(identity, Json);
