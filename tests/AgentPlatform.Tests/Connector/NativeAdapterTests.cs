@@ -124,7 +124,7 @@ public sealed class NativeAdapterTests : IAsyncLifetime
 
     [Theory]
     [InlineData("claude", "slow: 300 uno dos tres", "slow: 400 uno dos tres cuatro cinco seis siete ocho")]
-    [InlineData("codex", "slow: 300 uno dos tres", "slow: 400 uno dos tres cuatro cinco seis siete ocho")]
+    [InlineData("codex", "run: echo uno; sleep 0.6", "slow: 3000 uno dos tres cuatro cinco seis siete ocho")]
     [InlineData("grok", "slow: 300 uno dos tres", "slow: 400 uno dos tres cuatro cinco seis siete ocho")]
     [InlineData("sh", "echo uno; sleep 0.5", "sleep 3; echo ocho")]
     public async Task Interrupt_StopsTheNewerTurnAfterAnOlderOneEnded(string kind, string older, string newer)
@@ -133,7 +133,7 @@ public sealed class NativeAdapterTests : IAsyncLifetime
         await using var _ = log;
 
         await adapter.SendPromptAsync(id, new PromptInput(older), default);
-        await log.WaitAsync(id, AgentEventKind.MessageDelta, seconds: 30);
+        await ConnectorHarness.UntilAsync(() => Task.FromResult(log.Of(id, AgentEventKind.MessageDelta).Count + log.Of(id, AgentEventKind.ToolStarted).Count > 0));
         await adapter.SendPromptAsync(id, new PromptInput(newer), default);
         await log.WaitAsync(id, AgentEventKind.SessionCompleted, seconds: 30);
         await adapter.InterruptAsync(id, default);
