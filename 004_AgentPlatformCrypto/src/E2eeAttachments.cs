@@ -20,9 +20,9 @@ public static class E2eeAttachments
         ReadOnlySpan<byte> plaintext,
         byte[]? nonce = null)
     {
-        nonce ??= RandomNumberGenerator.GetBytes(12);
-        if (nonce.Length != 12)
-            throw new ArgumentException($"El nonce debe tener {12} bytes.", nameof(nonce));
+        nonce ??= RandomNumberGenerator.GetBytes(E2eeProtocol.NonceSize);
+        if (nonce.Length != E2eeProtocol.NonceSize)
+            throw new ArgumentException($"El nonce debe tener {E2eeProtocol.NonceSize} bytes.", nameof(nonce));
 
         // The key is derived per file from the session key, so the same session key never encrypts
         // two files under one key unless the file id, name and mime all repeat.
@@ -31,7 +31,7 @@ public static class E2eeAttachments
         // decryption fail rather than yield the old bytes.
         var aad = Encoding.UTF8.GetBytes(BuildAad(sessionId, fileId, name, mime));
         var ciphertext = new byte[plaintext.Length];
-        var tag = new byte[16];
+        var tag = new byte[E2eeProtocol.TagSize];
         using (var aes = new AesGcm(key, tag.Length))
             aes.Encrypt(nonce, plaintext, ciphertext, tag, aad);
 
@@ -53,10 +53,10 @@ public static class E2eeAttachments
         var nonce = Convert.FromBase64String(attachment.Nonce);
         var blob = Convert.FromBase64String(attachment.Ciphertext);
         // A blob under 16 bytes cannot hold a tag; exactly 16 means an empty file.
-        if (nonce.Length != 12 || blob.Length < 16) throw new CryptographicException("Adjunto cifrado inválido.");
+        if (nonce.Length != E2eeProtocol.NonceSize || blob.Length < E2eeProtocol.TagSize) throw new CryptographicException("Adjunto cifrado inválido.");
 
-        var body = blob.AsSpan(0, blob.Length - 16);
-        var tag = blob.AsSpan(blob.Length - 16);
+        var body = blob.AsSpan(0, blob.Length - E2eeProtocol.TagSize);
+        var tag = blob.AsSpan(blob.Length - E2eeProtocol.TagSize);
         var plaintext = new byte[body.Length];
         using var aes = new AesGcm(key, tag.Length);
         // Throws a CryptographicException when the tag, key or associated data do not match; no
@@ -73,9 +73,9 @@ public static class E2eeAttachments
         // tuples give the same string.
         var info = Encoding.UTF8.GetBytes(string.Join('|',
             "agentplatform/e2ee/file-key/v1", sessionId, fileId, name, mime));
-        return HKDF.DeriveKey(HashAlgorithmName.SHA256, sessionKey.ToArray(), 32, salt, info);
+        return HKDF.DeriveKey(HashAlgorithmName.SHA256, sessionKey.ToArray(), E2eeProtocol.KeySize, salt, info);
     }
 
     private static string BuildAad(string sessionId, string fileId, string name, string mime) =>
-        string.Join('|', "v" + 1.ToString(), sessionId, fileId, name, mime);
+        string.Join('|', $"v{E2eeProtocol.Version}", sessionId, fileId, name, mime);
 }

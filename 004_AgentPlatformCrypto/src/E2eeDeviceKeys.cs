@@ -117,14 +117,14 @@ public static class E2eeDeviceKeys
     /// </summary>
     public static string DeviceIdentityPayload(string deviceId, string signingPublicKey,
         string keyAgreementPublicKey) =>
-        string.Join('|', "agentplatform/e2ee/device-signature/v1",
+        string.Join('|', E2eeProtocol.DeviceSignatureInfo,
             deviceId, signingPublicKey, keyAgreementPublicKey);
 
     /// <summary>
     /// The row id is written in "D" form so the signed text is identical on both sides.
     /// </summary>
     public static string ApprovalPayload(string action, Guid deviceRowId) =>
-        string.Join('|', "agentplatform/e2ee/device-approval/v1",
+        string.Join('|', E2eeProtocol.DeviceApprovalInfo,
             action, deviceRowId.ToString("D"));
 
     public static string SignDeviceIdentity(DeviceKeyMaterial device) =>

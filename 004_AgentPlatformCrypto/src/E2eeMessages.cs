@@ -12,13 +12,13 @@ public static class E2eeMessages
         byte[]? nonce = null)
     {
         // AES-256 needs a 32-byte session key; checked before any derivation.
-        if (sessionKey.Length != 32)
-            throw new ArgumentException($"La clave de sesión debe tener {32} bytes.", nameof(sessionKey));
+        if (sessionKey.Length != E2eeProtocol.KeySize)
+            throw new ArgumentException($"La clave de sesión debe tener {E2eeProtocol.KeySize} bytes.", nameof(sessionKey));
 
         // A caller-supplied nonce must never repeat for the same derived message key, or GCM loses
         // confidentiality and integrity.
-        nonce ??= RandomNumberGenerator.GetBytes(12);
-        if (nonce.Length != 12) throw new ArgumentException($"El nonce debe tener {12} bytes.", nameof(nonce));
+        nonce ??= RandomNumberGenerator.GetBytes(E2eeProtocol.NonceSize);
+        if (nonce.Length != E2eeProtocol.NonceSize) throw new ArgumentException($"El nonce debe tener {E2eeProtocol.NonceSize} bytes.", nameof(nonce));
 
         // Key depends on session, message id, epoch and content type; sender and sequence reach
         // only the associated data.
@@ -28,7 +28,7 @@ public static class E2eeMessages
             context.KeyEpoch, context.Sequence, context.ContentType));
 
         var ciphertext = new byte[plaintext.Length];
-        var tag = new byte[16];
+        var tag = new byte[E2eeProtocol.TagSize];
         using (var aes = new AesGcm(messageKey, tag.Length))
             aes.Encrypt(nonce, plaintext, ciphertext, tag, aad);
 
@@ -39,7 +39,7 @@ public static class E2eeMessages
         // The version 1 and algorithm string must match the check in Decrypt exactly; Signature
         // stays null until SignEnvelope.
         return new EncryptedEnvelope(
-            1, "P256-HKDF-SHA256-AES256GCM", context.SessionId, context.MessageId,
+            E2eeProtocol.Version, E2eeProtocol.Algorithm, context.SessionId, context.MessageId,
             context.SenderDeviceId, context.KeyEpoch, context.Sequence, context.ContentType,
             Convert.ToBase64String(nonce), Convert.ToBase64String(blob), null);
     }
@@ -86,8 +86,8 @@ public static class E2eeMessages
         EnvelopeContext? expected = null)
     {
         // Rejected before any key work, so unknown formats never reach derivation.
-        if (envelope.Version != 1 ||
-            !string.Equals(envelope.Algorithm, "P256-HKDF-SHA256-AES256GCM", StringComparison.Ordinal))
+        if (envelope.Version != E2eeProtocol.Version ||
+            !string.Equals(envelope.Algorithm, E2eeProtocol.Algorithm, StringComparison.Ordinal))
             throw new CryptographicException("Versión/algoritmo de sobre no soportado.");
 
         // When expected is given, every header field must match it exactly, which stops an
@@ -95,14 +95,14 @@ public static class E2eeMessages
         if (expected is not null && !Matches(envelope, expected))
             throw new CryptographicException("El contexto del sobre no coincide con el esperado.");
 
-        if (sessionKey.Length != 32)
-            throw new ArgumentException($"La clave de sesión debe tener {32} bytes.", nameof(sessionKey));
+        if (sessionKey.Length != E2eeProtocol.KeySize)
+            throw new ArgumentException($"La clave de sesión debe tener {E2eeProtocol.KeySize} bytes.", nameof(sessionKey));
 
         var nonce = Convert.FromBase64String(envelope.Nonce);
-        if (nonce.Length != 12) throw new CryptographicException("Nonce inválido.");
+        if (nonce.Length != E2eeProtocol.NonceSize) throw new CryptographicException("Nonce inválido.");
 
         var blob = Convert.FromBase64String(envelope.Ciphertext);
-        if (blob.Length < 16) throw new CryptographicException("Sobre inválido.");
+        if (blob.Length < E2eeProtocol.TagSize) throw new CryptographicException("Sobre inválido.");
 
         // The key and associated data are rebuilt from the envelope's own fields; any tampered
         // field makes the tag check fail.
@@ -113,8 +113,8 @@ public static class E2eeMessages
             envelope.SessionId, envelope.MessageId, envelope.SenderDeviceId,
             envelope.KeyEpoch, envelope.Sequence, envelope.ContentType));
 
-        var ciphertext = blob.AsSpan(0, blob.Length - 16);
-        var tag = blob.AsSpan(blob.Length - 16);
+        var ciphertext = blob.AsSpan(0, blob.Length - E2eeProtocol.TagSize);
+        var tag = blob.AsSpan(blob.Length - E2eeProtocol.TagSize);
         var plaintext = new byte[ciphertext.Length];
         using var aes = new AesGcm(messageKey, tag.Length);
         // Throws CryptographicException on a wrong key, tag or header; this does not check the
@@ -135,7 +135,7 @@ public static class E2eeMessages
         var salt = Encoding.UTF8.GetBytes(context.MessageId);
         var info = Encoding.UTF8.GetBytes(E2eeProtocol.BuildMessageKeyInfo(
             context.SessionId, context.MessageId, context.KeyEpoch, context.ContentType));
-        return HKDF.DeriveKey(HashAlgorithmName.SHA256, sessionKey.ToArray(), 32, salt, info);
+        return HKDF.DeriveKey(HashAlgorithmName.SHA256, sessionKey.ToArray(), E2eeProtocol.KeySize, salt, info);
     }
 
     private static bool Matches(EncryptedEnvelope envelope, EnvelopeContext expected)
