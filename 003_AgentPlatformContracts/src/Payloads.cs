@@ -95,7 +95,7 @@ public sealed record SessionResyncPermission(
 /// Relative URL of the connector binary download (e.g. <c>"/downloads/connector/win-x64"</c>).
 /// </param>
 /// <param name="E2eeDevices">
-/// X25519 static device public keys the connector should trust for new <see cref="MobileMessagePayload"/>
+/// P-256 key-agreement device public keys the connector should trust for new <see cref="MobileMessagePayload"/>
 /// envelopes. Refreshed on reconnect and pushed via <see cref="E2eeDevicesUpdatedPayload"/> when
 /// a Mobile device registers.
 /// </param>

@@ -27,6 +27,6 @@ public sealed class E2eeOptions
     /// <summary>Require explicit device approval for subsequent devices.</summary>
     public bool RequireDeviceApproval { get; set; } = true;
 
-    /// <summary>Require Ed25519 signatures on all encrypted envelopes.</summary>
+    /// <summary>Require ECDSA P-256 signatures on all encrypted envelopes.</summary>
     public bool RequireEnvelopeSignatures { get; set; } = true;
 }

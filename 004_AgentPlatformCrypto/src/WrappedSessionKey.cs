@@ -1,7 +1,7 @@
 namespace AgentPlatform.Crypto;
 
 /// <summary>
-/// Session key wrapped (encrypted) for a specific recipient using their X25519 public key.
+/// Session key wrapped (encrypted) for a specific recipient using their P-256 key-agreement public key.
 /// Only the intended recipient's private key can unwrap it.
 /// </summary>
 public sealed record WrappedSessionKey(
