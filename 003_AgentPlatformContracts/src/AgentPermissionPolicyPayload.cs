@@ -1,7 +1,7 @@
 namespace AgentPlatform.Contracts;
 
 /// <summary>
-/// fw-180: wire DTO that mirrors <c>AgentPlatform.Services.AgentPolicy</c> over the
+/// Wire DTO that mirrors <c>AgentPlatform.Services.AgentPolicy</c> over the
 /// Noise channel so a node can receive a per-dispatch snapshot and replay it locally
 /// via <c>AgentPlatform.Services.IPolicyEngine.PushForDispatch</c>. Kept in Contracts
 /// because both sides (node consumer, server producer) need the same shape; the
@@ -9,7 +9,7 @@ namespace AgentPlatform.Contracts;
 ///
 /// Empty Rules means "no restrictions" per AgentPolicy's documented convention; the
 /// producer is expected to pass an empty list when the agent has no ACL rows so
-/// a default agent (such as fw-179's permissive probe) still authorises uniformly.
+/// a default agent still authorises uniformly.
 /// </summary>
 public sealed record AgentPermissionPolicyPayload(
     string AgentId,

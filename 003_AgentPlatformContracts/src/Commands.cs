@@ -24,14 +24,14 @@ public sealed record SendPromptCommandPayload(
     // (and any encrypted attachments) locally. Additive + backwards-compatible.
     EncryptedEnvelope? E2eeEnvelope = null,
     IReadOnlyList<EncryptedAttachment>? E2eeFiles = null,
-    // AgentUi: the human's Hub user id, stamped on the turn's user message which
+    // The human's Hub user id, stamped on the turn's user message which
     // the Agent writes into its own SQLite. Backwards-compatible: omitted for
     // legacy/API-key turns, in which case the local user message is anonymous and
     // the Agent's local tail is unchanged.
     Guid? AuthorUserId = null,
-    // AgentUi: human-readable author name for group-chat rendering; optional.
+    // Human-readable author name for group-chat rendering; optional.
     string? AuthorName = null,
-    // AgentUi: Hub-generated id of the optimistically-saved local user message.
+    // Hub-generated id of the optimistically-saved local user message.
     // Passed through to the Agent so its per-prompt user message reuses this id
     // (turning the save-first optimistic message into a noop re-save). Optional;
     // pre-feature Hubs omit it and the Agent auto-generates its own user-message id

@@ -6,8 +6,7 @@ namespace AgentPlatform.Contracts;
 /// <strong>Authoritative state, no merge logic.</strong> The Mobile's local cache is fully
 /// replaced from this snapshot when a <c>ResyncedPayload</c> arrives, by design — the
 /// connector is the single source of truth for session state and history, the Mobile is a
-/// transitive view. See ADR-0006 and @src/connector/AgentPlatform.Connector/Acp/AcpConnector.cs
-/// (the producer side). Don't try to diff or merge.
+/// transitive view. Don't try to diff or merge.
 /// </para>
 /// <para>
 /// <strong>When the connector emits one:</strong>
@@ -145,7 +144,7 @@ public sealed record SessionAlias(Guid Id, string ExternalId);
 /// <summary>
 /// Payload for the <c>create_session</c> command the relay forwards from a Mobile's
 /// <c>/agent</c> segment. The Mobile does NOT pin the agent kind — the connector picks
-/// it from its <c>AgentCatalog</c> (see ADR-0011), which also resolves the per-agent
+/// it from its <c>AgentCatalog</c>, which also resolves the per-agent
 /// <c>rootPath</c> for cwd-only adapters. The Mobile today sends <c>Kind: ""</c> blank;
 /// the field is kept on the payload because the connector reads it as fallback when the
 /// catalog can't resolve (catalog gap, agent disabled by the user mid-resync, etc.).
