@@ -548,11 +548,11 @@ public sealed class OpenCodeEventNormalizer
                 break;
 
             case "permission.replied":
-                if (raw.GetString("sessionID") is { } repliedSid && raw.GetString("requestID") is { } requestId2)
+                if (raw.GetString("sessionID") is { } repliedSid && raw.GetString("requestID") is { } repliedRequestId)
                 {
                     yield return New(repliedSid, AgentEventKind.PermissionResolved, durable: true,
                         new PermissionResolved(
-                            requestId2,
+                            repliedRequestId,
                             raw.GetString("reply") ?? "reject"),
                         raw.Id);
                 }

@@ -72,7 +72,7 @@ public sealed class OpenCodeEventStream
                 client = _httpClientFactory.CreateClient(HttpClientName);
                 using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(_state.Url!), "/api/event"));
                 request.Headers.Accept.ParseAdd("text/event-stream");
-                request.Headers.TryAddWithoutValidation("x-opencode-directory", directory);
+                request.Headers.TryAddWithoutValidation(OpenCodeAgentAdapter.DirectoryHeader, directory);
 
                 // ResponseHeadersRead returns once headers arrive so the open-ended event body can
                 // be read as it streams instead of being buffered.
