@@ -905,7 +905,7 @@ public sealed class AcpAgentAdapter : IAgentAdapter, IAsyncDisposable
     public async IAsyncEnumerable<AgentEvent> StreamEventsAsync(EventStreamOptions options, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
     {
         // Completing the channel on disposal also ends any stream already running.
-        if (System.Threading.Volatile.Read(ref _disposed) != 0)
+        if (Volatile.Read(ref _disposed) != 0)
             yield break;
         await foreach (var evt in _events.Reader.ReadAllAsync(cancellationToken))
             yield return evt;

@@ -118,9 +118,8 @@ public static class AcpServiceCollectionExtensions
     {
         // Each call registers one more IAgentAdapter singleton, so every agent shows up when
         // resolving IEnumerable<IAgentAdapter>.
-        var captured = options;
         services.AddSingleton<IAgentAdapter>(sp => new AcpAgentAdapter(
-            captured,
+            options,
             sp.GetRequiredService<AcpEventNormalizer>(),
             sp.GetRequiredService<ILogger<AcpAgentAdapter>>()));
     }
