@@ -39,7 +39,7 @@ public sealed partial class ConnectorRunner
             var evt = new AgentEvent(
                 Guid.NewGuid().ToString("N"), form.SessionId, 0, DateTimeOffset.UtcNow,
                 AgentEventKind.FormRequested, true, JsonSerializer.SerializeToElement(payload, Json));
-            await SendAsync("session.event", evt, cancellationToken);
+            await SendAsync(ConnectorMessageTypes.SessionEvent, evt, cancellationToken);
             logger.LogInformation("Form {FormId} pending for session {SessionId}", form.ExternalId, form.SessionId);
         }
     }
@@ -84,7 +84,7 @@ public sealed partial class ConnectorRunner
     private async Task SendInventoryAsync(CancellationToken cancellationToken)
     {
         var kinds = InventoryKinds();
-        await SendAsync("agent.inventory", new AgentInventoryPayload(kinds), cancellationToken);
+        await SendAsync(ConnectorMessageTypes.AgentInventory, new AgentInventoryPayload(kinds), cancellationToken);
         logger.LogInformation("Agent inventory sent: {Kinds}", string.Join(", ", kinds));
     }
 
@@ -98,7 +98,7 @@ public sealed partial class ConnectorRunner
         {
             try
             {
-                await SendAsync("agent.authstatus",
+                await SendAsync(ConnectorMessageTypes.AgentAuthStatus,
                     new AgentAuthStatusPayload(kind, true, "ready", "Login completado.", null, Array.Empty<string>()),
                     cancellationToken);
             }
@@ -145,7 +145,7 @@ public sealed partial class ConnectorRunner
         status!.AgentAuth(auth.Authenticated, auth.State, auth.Reason, auth.LoginCommand);
         status!.AgentAuth(adapter.Kind, auth.Authenticated, auth.State, auth.Reason, auth.LoginCommand);
 
-        await SendAsync("agent.authstatus", new AgentAuthStatusPayload(
+        await SendAsync(ConnectorMessageTypes.AgentAuthStatus, new AgentAuthStatusPayload(
             adapter.Kind, auth.Authenticated, auth.State, auth.Reason, auth.LoginCommand, auth.Providers ?? Array.Empty<string>()),
             cancellationToken);
         logger.LogInformation("Auth status for {Kind}: {State}", adapter.Kind, auth.State);
@@ -192,7 +192,7 @@ public sealed partial class ConnectorRunner
                 // to finish the open one instead.
                 if (_activeLogins.TryGetValue(acp.Kind, out var existing) && !existing.HasExited)
                 {
-                    await SendAsync("agent.loginPrompt", new AgentLoginPromptPayload(
+                    await SendAsync(ConnectorMessageTypes.AgentLoginPrompt, new AgentLoginPromptPayload(
                         acp.Kind, null, null,
                         "Ya hay un login de este agente en curso. Completalo en la ventana abierta y volve a probar.",
                         "waiting"), ct);
@@ -371,7 +371,7 @@ public sealed partial class ConnectorRunner
                 log($"sending prompt url={url} code={(code is null ? "<none>" : "<redacted>")}");
                 _ = Task.Run(async () =>
                 {
-                    try { await SendAsync("agent.loginPrompt", prompt, ct); }
+                    try { await SendAsync(ConnectorMessageTypes.AgentLoginPrompt, prompt, ct); }
                     catch (Exception ex) { logger.LogDebug("Could not send login prompt for {Kind}: {Message}", acp.Kind, ex.Message); }
                 });
             }
@@ -490,7 +490,7 @@ public sealed partial class ConnectorRunner
                 true,
                 JsonSerializer.SerializeToElement(new AgentPlatform.Contracts.Payloads.UserMessage(
                     localId, answerDisplay, payload.AuthorUserId, null), Json));
-            await SendAsync("session.event", userMsgEvt, _runToken);
+            await SendAsync(ConnectorMessageTypes.SessionEvent, userMsgEvt, _runToken);
             // Bookkeeping happens only after the agent accepted the reply, so a failed reply
             // leaves the form eligible to be published again.
             _knownForms.TryRemove(payload.FormId, out _);
@@ -507,7 +507,7 @@ public sealed partial class ConnectorRunner
                 AgentEventKind.FormResolved,
                 true,
                 JsonSerializer.SerializeToElement(new FormResolved(payload.FormId, false), Json));
-            await SendAsync("session.event", resolvedEvt, _runToken);
+            await SendAsync(ConnectorMessageTypes.SessionEvent, resolvedEvt, _runToken);
         }
         catch (Exception ex)
         {

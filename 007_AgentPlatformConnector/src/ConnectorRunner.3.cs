@@ -26,7 +26,7 @@ public sealed partial class ConnectorRunner
         // An outdated connector must not obey commands meant for a newer version (createSession/sendPrompt…).
         // Only the welcome gets through, so the update policy it carries can still be applied, and
         // a revocation, so a revoked credential is not kept.
-        if (status.Snapshot.UpdateRequired && command.Type is not ("connector.welcome" or "connector.revoked"))
+        if (status.Snapshot.UpdateRequired && command.Type is not (CloudCommandTypes.Welcome or CloudCommandTypes.Revoked))
         {
             logger.LogWarning("Connector desactualizado ({Current} < {Required}): se ignora el comando {Type}.",
                 ConnectorVersion(), status.Snapshot.UpdateVersion, command.Type);
@@ -36,7 +36,7 @@ public sealed partial class ConnectorRunner
         {
             switch (command.Type)
             {
-                case "connector.welcome":
+                case CloudCommandTypes.Welcome:
                     logger.LogInformation("Cloud welcome received");
                     try
                     {
@@ -76,122 +76,122 @@ public sealed partial class ConnectorRunner
                     }
                     break;
 
-                case "connector.revoked":
+                case CloudCommandTypes.Revoked:
                     logger.LogWarning("Cloud revoked this machine's credential. Switching to pairing...");
                     ClearCredential();
                     status.Revoked();
                     await cloudConnection.StopAsync();
                     break;
 
-                case "connector.refreshAccount":
+                case CloudCommandTypes.RefreshAccount:
                     // The account's plan changed in the cloud: re-sync. (Ignored before pairing completes.)
                     if (identityStore.Load() is { } pairedIdentity)
                         await RefreshAccountAsync(pairedIdentity, CancellationToken.None);
                     break;
 
-                case "command.createSession":
+                case CloudCommandTypes.CreateSession:
                     await HandleCreateSessionAsync(command);
                     break;
 
-                case "command.sendPrompt":
+                case CloudCommandTypes.SendPrompt:
                     await HandleSendPromptAsync(command);
                     break;
 
-                case "command.setModel":
+                case CloudCommandTypes.SetModel:
                     await HandleSetModelAsync(command);
                     break;
 
-                case "command.setMode":
+                case CloudCommandTypes.SetMode:
                     await HandleSetModeAsync(command);
                     break;
 
-                case "command.interrupt":
+                case CloudCommandTypes.Interrupt:
                     await HandleInterruptAsync(command);
                     break;
 
-                case "command.resync":
+                case CloudCommandTypes.Resync:
                     await HandleResyncAsync(command);
                     break;
 
-                case "command.syncSessions":
+                case CloudCommandTypes.SyncSessions:
                     // One-shot, triggered by the phone: imports sessions created outside this machine
                     // without blocking the command loop.
                     _ = Task.Run(() => SyncDiscoveredSessionsAsync(_runToken), _runToken);
                     break;
 
-                case "command.resolvePermission":
+                case CloudCommandTypes.ResolvePermission:
                     await HandleResolvePermissionAsync(command);
                     break;
 
-                case "command.detectAgents":
+                case CloudCommandTypes.DetectAgents:
                     // Detection can be slow: do not block the socket loop.
                     _ = Task.Run(() => HandleDetectAgentsAsync(command), _runToken);
                     break;
 
-                case "command.agentLogin":
+                case CloudCommandTypes.AgentLogin:
                     await HandleAgentLoginAsync(command);
                     break;
 
-                case "command.addAgent":
+                case CloudCommandTypes.AddAgent:
                     await HandleAddAgentAsync(command);
                     // Publish right away so the new agent shows up in the cloud.
                     RefreshCloudAgentsAsync(_runToken);
                     break;
 
-                case "command.removeAgent":
+                case CloudCommandTypes.RemoveAgent:
                     await HandleRemoveAgentAsync(command);
                     RefreshCloudAgentsAsync(_runToken);
                     break;
 
-                case "command.e2eeDevices":
+                case CloudCommandTypes.E2eeDevices:
                     await HandleE2eeDevicesAsync(command);
                     break;
 
-                case "command.ensureE2eeSessionKey":
+                case CloudCommandTypes.EnsureE2eeSessionKey:
                     await HandleEnsureE2eeSessionKeyAsync(command);
                     break;
 
-                case "command.migrateLegacy":
+                case CloudCommandTypes.MigrateLegacy:
                     await HandleMigrateLegacyAsync(command);
                     break;
 
-                case "command.addProject":
+                case CloudCommandTypes.AddProject:
                     await HandleAddProjectAsync(command);
                     break;
 
-                case "command.measureAgent":
+                case CloudCommandTypes.MeasureAgent:
                     await HandleMeasureAgentAsync(command);
                     break;
 
-                case "command.testAgent":
+                case CloudCommandTypes.TestAgent:
                     await HandleTestAgentAsync(command);
                     break;
 
-                case "command.acceptAgentLicense":
+                case CloudCommandTypes.AcceptAgentLicense:
                     await HandleAcceptAgentLicenseAsync(command);
                     break;
 
-                case "command.configureOpenHands":
+                case CloudCommandTypes.ConfigureOpenHands:
                     await HandleConfigureOpenHandsAsync(command);
                     break;
 
-                case "command.setAgentProvider":
+                case CloudCommandTypes.SetAgentProvider:
                     await HandleSetAgentProviderAsync(command);
                     break;
 
-                case "command.cancelAgentInstall":
+                case CloudCommandTypes.CancelAgentInstall:
                     await HandleCancelAgentInstallAsync(command);
                     break;
 
-                case "command.replyForm":
+                case CloudCommandTypes.ReplyForm:
                     await HandleReplyFormAsync(command);
                     break;
 
-                case "command.getHistory":
+                case CloudCommandTypes.GetHistory:
                     await HandleGetHistoryAsync(command);
                     break;
 
-                case "connector.ping":
+                case CloudCommandTypes.Ping:
                     break;
 
                 default:
@@ -242,7 +242,7 @@ public sealed partial class ConnectorRunner
             new CreateSessionRequest(payload.ProjectExternalId, payload.ProjectDirectory, payload.Title),
             _runToken);
         logger.LogInformation("Agent session created: {ExternalId} in {Ms} ms", session.ExternalId, stopwatch.ElapsedMilliseconds);
-        await SendAsync("session.upserted", new SessionUpsertedPayload(
+        await SendAsync(ConnectorMessageTypes.SessionUpserted, new SessionUpsertedPayload(
             payload.SessionId.ToString(), session.ExternalId, session.Title, session.Agent, session.Model,
             null, null, null, 0, 0, 0, 0, null, null), _runToken);
         // Send the session E2EE key envelope so the app can decrypt the session.
@@ -449,8 +449,8 @@ public sealed partial class ConnectorRunner
         // unknown text. The match is case-insensitive.
         var decision = (payload.Decision ?? string.Empty).ToLowerInvariant() switch
         {
-            "reject" => AgentPermissionDecision.Reject,
-            "always" => AgentPermissionDecision.Always,
+            PermissionDecisions.Reject => AgentPermissionDecision.Reject,
+            PermissionDecisions.Always => AgentPermissionDecision.Always,
             _ => AgentPermissionDecision.Approve
         };
         try
@@ -458,7 +458,7 @@ public sealed partial class ConnectorRunner
             // Make sure the stream for the permission's directory is open before replying.
             await EnsureStreamAsync(adapter, payload.Directory ?? string.Empty, _runToken);
             await adapter.ReplyPermissionAsync(payload.SessionExternalId, payload.ExternalPermissionId, decision, payload.Directory, _runToken);
-            await SendAsync("permission.resolution.result", new PermissionResolutionResultPayload(
+            await SendAsync(ConnectorMessageTypes.PermissionResolutionResult, new PermissionResolutionResultPayload(
                 payload.PermissionId, payload.ExternalPermissionId, true, null), _runToken);
             // Resync so the resolved permission is cleared from the transcript.
             await SendResyncForSessionAsync(adapter, payload.SessionExternalId, _runToken);
@@ -468,7 +468,7 @@ public sealed partial class ConnectorRunner
             // A failure is reported through permission.resolution.result with false and the
             // message, not as a command result. The exception is not rethrown.
             logger.LogWarning("Permission {ExternalPermissionId} could not be resolved in the agent: {Message}", payload.ExternalPermissionId, ex.Message);
-            await SafeSendAsync("permission.resolution.result", new PermissionResolutionResultPayload(
+            await SafeSendAsync(ConnectorMessageTypes.PermissionResolutionResult, new PermissionResolutionResultPayload(
                 payload.PermissionId, payload.ExternalPermissionId, false, ex.Message), _runToken);
         }
     }
@@ -482,7 +482,7 @@ public sealed partial class ConnectorRunner
             // A session counts as working if the agent lists it as active or it has pending
             // shells. The shell probe is skipped when the session is already active.
             var isWorking = active.Contains(externalSessionId) || await HasPendingShellsAsync(adapter, externalSessionId, snapshot.Session.Directory, cancellationToken);
-            await SendAsync("session.resynced", BuildResyncPayload(snapshot, isWorking), cancellationToken);
+            await SendAsync(ConnectorMessageTypes.SessionResynced, BuildResyncPayload(snapshot, isWorking), cancellationToken);
         }
         catch (Exception ex)
         {

@@ -130,7 +130,7 @@ public sealed partial class ConnectorRunner
 
         RemovePersistedAgent(kind);
         status.AgentRemoved(kind);
-        try { await SendAsync("agent.state.changed", new AgentStateChangedPayload(kind, "disconnected"), _runToken); }
+        try { await SendAsync(ConnectorMessageTypes.AgentStateChanged, new AgentStateChangedPayload(kind, "disconnected"), _runToken); }
         catch { }
         logger.LogInformation("Agente {Kind} eliminado del equipo", kind);
         await TrySendCommandResultAsync(command.CommandId, true);
@@ -140,7 +140,7 @@ public sealed partial class ConnectorRunner
     {
         try
         {
-            await SendAsync("agent.installProgress",
+            await SendAsync(ConnectorMessageTypes.AgentInstallProgress,
                 new AgentInstallProgressPayload(kind, phase, percent, message, null, null),
                 _runToken);
         }
@@ -323,7 +323,7 @@ public sealed partial class ConnectorRunner
 
         if (success) { StatusHub.AgentDetected(kind, null); } else { StatusHub.AgentRemoved(kind); }
         logger.LogInformation("Measured agent {Kind}: {Status} ({Seconds}s)", kind, status, (int)sw.Elapsed.TotalSeconds);
-        await SendAsync("agent.measurement",
+        await SendAsync(ConnectorMessageTypes.AgentMeasurement,
             new AgentMeasurementPayload(kind, success, status, message, (int)sw.Elapsed.TotalSeconds, resultSessionId),
             ct);
         ScheduleCloudRefresh();
@@ -372,7 +372,7 @@ public sealed partial class ConnectorRunner
 
         if (success) { StatusHub.AgentDetected(kind, null); } else { StatusHub.AgentRemoved(kind); }
 
-        await SendAsync("agent.measurement",
+        await SendAsync(ConnectorMessageTypes.AgentMeasurement,
             new AgentMeasurementPayload(kind, success, status, message, (int)sw.Elapsed.TotalSeconds, resultSessionId),
             ct);
     }

@@ -200,7 +200,7 @@ public sealed partial class ConnectorRunner
                     ? "El agente requiere login manual. Ejecutá `" + Adapter.LoginCommand + "` en una terminal y volvé a intentar."
                     : message;
                 await Runner.SendAsync(
-                    "agent.loginPrompt",
+                    ConnectorMessageTypes.AgentLoginPrompt,
                     new AgentLoginPromptPayload(Adapter.Kind, null, null, text, "failed"),
                     Runner._runToken);
             }
@@ -295,7 +295,7 @@ public sealed partial class ConnectorRunner
                 // The send is fire-and-forget because this runs on the process output callback, so
                 // any send failure is not observed here.
                 _ = runner.SendAsync(
-                    "agent.loginPrompt",
+                    ConnectorMessageTypes.AgentLoginPrompt,
                     new AgentLoginPromptPayload(Cleanup.kind, url, code, null, "url"),
                     Cleanup.Refresh.Token);
             }
@@ -324,7 +324,7 @@ public sealed partial class ConnectorRunner
                     output = buffer.ToString();
                 }
                 await Cleanup.Refresh.Runner.SendAsync(
-                    "agent.loginPrompt",
+                    ConnectorMessageTypes.AgentLoginPrompt,
                     new AgentLoginPromptPayload(Cleanup.kind, null, null, Truncate(LoginOutputRedactor.Redact(output)), "waiting"),
                     Cleanup.Refresh.Token);
             }
@@ -356,7 +356,7 @@ public sealed partial class ConnectorRunner
                 }
                 sent = true;
                 await Cleanup.Refresh.Runner.SendAsync(
-                    "agent.loginPrompt",
+                    ConnectorMessageTypes.AgentLoginPrompt,
                     new AgentLoginPromptPayload(
                         Cleanup.kind,
                         null,
@@ -420,7 +420,7 @@ public sealed partial class ConnectorRunner
                 try
                 {
                     await runner.SendAsync(
-                        "agent.loginPrompt",
+                        ConnectorMessageTypes.AgentLoginPrompt,
                         new AgentLoginPromptPayload(Cleanup.kind, null, null, Truncate(LoginOutputRedactor.Redact(output)), "failed"),
                         refresh.Token);
                 }

@@ -94,7 +94,7 @@ public sealed partial class ConnectorRunner
             // Sends without awaiting so install progress callbacks never block; a send that fails
             // is not observed here.
             _ = Runner.SendAsync(
-                "agent.installProgress",
+                ConnectorMessageTypes.AgentInstallProgress,
                 new AgentInstallProgressPayload(kind, p.Phase, p.Percent, p.Message, p.DownloadedBytes, p.TotalBytes),
                 CancellationSource.Token);
         }

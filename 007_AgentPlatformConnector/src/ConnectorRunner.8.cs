@@ -90,7 +90,7 @@ public sealed partial class ConnectorRunner
                         else
                         {
                             string message = $"Ejecutá `{fileName} {string.Join(' ', arguments)}` en una terminal y volvé a intentar.";
-                            await SendAsync("agent.loginPrompt", new AgentLoginPromptPayload(acp.Kind, null, null, message, "manual"), _runToken);
+                            await SendAsync(ConnectorMessageTypes.AgentLoginPrompt, new AgentLoginPromptPayload(acp.Kind, null, null, message, "manual"), _runToken);
                         }
 
                         return;
@@ -102,7 +102,7 @@ public sealed partial class ConnectorRunner
                         return;
                     }
 
-                    await SendAsync("agent.loginPrompt", new AgentLoginPromptPayload(acp.Kind, null, null, "Solicitando autenticación con '" + context.methodId + "'. Si se abre un navegador, completá el inicio de sesión.", "waiting"), _runToken);
+                    await SendAsync(ConnectorMessageTypes.AgentLoginPrompt, new AgentLoginPromptPayload(acp.Kind, null, null, "Solicitando autenticación con '" + context.methodId + "'. Si se abre un navegador, completá el inicio de sesión.", "waiting"), _runToken);
                     // StartLogin runs in the background, so the handler returns without waiting
                     // for the browser flow to finish.
                     _ = Task.Run(context.StartLogin);
@@ -118,7 +118,7 @@ public sealed partial class ConnectorRunner
                 string prompt = acp.HasKnownLogin
                     ? "El agente está instalado, pero no se pudo iniciar su login (" + acp.LoginCommand + "). Iniciá sesión desde la aplicación de su proveedor y volvé a intentar."
                     : "Este agente no tiene un login automatizable desde la app. Iniciá sesión desde su propia aplicación y volvé a intentar.";
-                await SendAsync("agent.loginPrompt", new AgentLoginPromptPayload(acp.Kind, null, null, prompt, "manual"), _runToken);
+                await SendAsync(ConnectorMessageTypes.AgentLoginPrompt, new AgentLoginPromptPayload(acp.Kind, null, null, prompt, "manual"), _runToken);
                 // Status is sent even after a manual prompt so the cloud shows the current state
                 // rather than a pending one.
                 await SendAuthStatusAsync(adapter, _runToken);

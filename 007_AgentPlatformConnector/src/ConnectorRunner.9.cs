@@ -187,6 +187,6 @@ public sealed partial class ConnectorRunner
             snapshotContextTokens,
             models);
 
-        await this.SendAsync("history.result", result, this._runToken);
+        await this.SendAsync(ConnectorMessageTypes.HistoryResult, result, this._runToken);
     }
 }

@@ -325,13 +325,13 @@ public sealed partial class ConnectorRunner
 
             // Registration frames: hello, cloud agents (not awaited), device,
             // inventory and cached auth statuses.
-            await SafeSendAsync("connector.hello", new HelloPayload(ConnectorVersion(), OsName(), Arch(), DeviceFingerprint(), DefaultProjectRootPath()), cancellationToken);
+            await SafeSendAsync(ConnectorMessageTypes.Hello, new HelloPayload(ConnectorVersion(), OsName(), Arch(), DeviceFingerprint(), DefaultProjectRootPath()), cancellationToken);
             // Deliberately not awaited, so a slow or failing cloud-agents fetch cannot hold back
             // the device, inventory and auth frames that follow; its result and any fault are
             // dropped.
             RefreshCloudAgentsAsync(cancellationToken);
             await SendE2eeDeviceAsync(cancellationToken);
-            await SafeSendAsync("agent.inventory", new AgentInventoryPayload(InventoryKinds()), cancellationToken);
+            await SafeSendAsync(ConnectorMessageTypes.AgentInventory, new AgentInventoryPayload(InventoryKinds()), cancellationToken);
             await SendCachedAuthStatusesAsync(cancellationToken);
 
             // After reconnect / re-enroll, re-register every active agent
@@ -396,7 +396,7 @@ public sealed partial class ConnectorRunner
         {
             // Unlike the initial pass, these sends are not wrapped individually; the first failure
             // skips the remaining registrations and lands in the catch below.
-            await SendAsync("connector.hello", new HelloPayload(ConnectorVersion(), OsName(), Arch(), DeviceFingerprint(), DefaultProjectRootPath()), _runToken);
+            await SendAsync(ConnectorMessageTypes.Hello, new HelloPayload(ConnectorVersion(), OsName(), Arch(), DeviceFingerprint(), DefaultProjectRootPath()), _runToken);
             await SendE2eeDeviceAsync(_runToken);
 
             // Cover EVERY active adapter, not just the default one.
@@ -424,7 +424,7 @@ public sealed partial class ConnectorRunner
             var material = e2eeDeviceStore.GetOrCreate();
             // The device name falls back to "Connector" when the machine name is blank, and the
             // identity is signed over the generated material.
-            await SendAsync("connector.e2eeDevice", new E2eeDevicePayload(
+            await SendAsync(ConnectorMessageTypes.E2eeDevice, new E2eeDevicePayload(
                 material.DeviceId,
                 "connector",
                 string.IsNullOrWhiteSpace(Environment.MachineName) ? "Connector" : Environment.MachineName,
@@ -658,7 +658,7 @@ public sealed partial class ConnectorRunner
             // Marked encrypted before the migrated payload is sent; if the send fails the session
             // stays marked while the cloud reports failure through the catch.
             e2eeSessionKeys.MarkEncrypted(payload.ExternalId);
-            await SendAsync("connector.e2eeMigrated", new E2eeMigratedPayload(payload.SessionId, migrated, migratedTools, migratedPermissions), _runToken);
+            await SendAsync(ConnectorMessageTypes.E2eeMigrated, new E2eeMigratedPayload(payload.SessionId, migrated, migratedTools, migratedPermissions), _runToken);
             await TrySendCommandResultAsync(command.CommandId, true, null, payload.SessionId);
             logger.LogInformation("Legacy history migrated for session {SessionId} ({Count} mensajes)", payload.SessionId, migrated.Count);
         }

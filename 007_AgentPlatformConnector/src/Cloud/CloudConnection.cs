@@ -40,7 +40,7 @@ public sealed class CloudConnection(ILogger<CloudConnection> logger) : IAsyncDis
 
         // With no subscriber this returns a completed task, so the hub callback always gets a
         // non-null task.
-        _connection.On<CloudCommand>("Dispatch", command => CommandReceived?.Invoke(command) ?? Task.CompletedTask);
+        _connection.On<CloudCommand>(HubMethodNames.ConnectorDispatch, command => CommandReceived?.Invoke(command) ?? Task.CompletedTask);
 
         _connection.Reconnecting += error =>
         {
@@ -92,7 +92,7 @@ public sealed class CloudConnection(ILogger<CloudConnection> logger) : IAsyncDis
             throw new InvalidOperationException("Cloud connection is not established.");
         }
 
-        await _connection.SendAsync("Receive", envelope, cancellationToken);
+        await _connection.SendAsync(HubMethodNames.ConnectorReceive, envelope, cancellationToken);
     }
 
     public async ValueTask DisposeAsync()

@@ -30,8 +30,8 @@ public sealed class PairingConnection(ILogger<PairingConnection> logger) : IAsyn
             .Build();
 
         // Hub method names are case-sensitive, so they must match exactly what the server sends.
-        _connection.On<PairingApprovedPayload>("pairingApproved", payload => Approved?.Invoke(payload) ?? Task.CompletedTask);
-        _connection.On("pairingCancelled", () => Cancelled?.Invoke() ?? Task.CompletedTask);
+        _connection.On<PairingApprovedPayload>(HubMethodNames.PairingApproved, payload => Approved?.Invoke(payload) ?? Task.CompletedTask);
+        _connection.On(HubMethodNames.PairingCancelled, () => Cancelled?.Invoke() ?? Task.CompletedTask);
 
         await _connection.StartAsync(cancellationToken);
         _logger.LogInformation("Pairing connection established; waiting for approval");
