@@ -37,11 +37,11 @@ public sealed partial class ConnectorRunner
             return;
         }
 
-        var (messages, toolCalls) = this.HistoryStore.GetSession(payload.SessionExternalId);
+        var (messages, toolCalls) = HistoryStore.GetSession(payload.SessionExternalId);
 
         // The mirror only catches up when a run ends. Emit this turn's finished messages from
         // the agent's live snapshot too, so the web sees user messages and progress promptly.
-        var agent = string.IsNullOrWhiteSpace(payload.AgentKind) ? null : this.FindAdapter(payload.AgentKind);
+        var agent = string.IsNullOrWhiteSpace(payload.AgentKind) ? null : FindAdapter(payload.AgentKind);
         long snapshotInput = 0;
         long snapshotOutput = 0;
         long snapshotReasoning = 0;
@@ -57,7 +57,7 @@ public sealed partial class ConnectorRunner
         {
             try
             {
-                var snapshot = await agent.GetSnapshotAsync(payload.SessionExternalId, this._runToken);
+                var snapshot = await agent.GetSnapshotAsync(payload.SessionExternalId, _runToken);
                 snapshotDirectory = snapshot.Session.Directory;
                 snapshotInput = snapshot.Session.Usage.Input;
                 snapshotOutput = snapshot.Session.Usage.Output;
@@ -77,19 +77,19 @@ public sealed partial class ConnectorRunner
             }
             catch (Exception exception)
             {
-                this.logger.LogDebug("Could not merge live snapshot for {Session}: {Message}",
+                logger.LogDebug("Could not merge live snapshot for {Session}: {Message}",
                     payload.SessionExternalId, exception.Message);
             }
 
             try
             {
-                var list = await agent.ListModelsAsync(this._runToken);
+                var list = await agent.ListModelsAsync(_runToken);
                 models = list.Select(m => new ModelInfoPayload(
                     m.ProviderId, m.ProviderName, m.ModelId, m.Name, m.Variants, m.ContextLimit)).ToList();
             }
             catch (Exception exception)
             {
-                this.logger.LogDebug("Could not list models for {Session}: {Message}",
+                logger.LogDebug("Could not list models for {Session}: {Message}",
                     payload.SessionExternalId, exception.Message);
             }
         }
@@ -107,19 +107,19 @@ public sealed partial class ConnectorRunner
             {
                 try
                 {
-                    var titled = await opencode.GenerateSessionTitleAsync(externalSessionId, directory, this._runToken);
+                    var titled = await opencode.GenerateSessionTitleAsync(externalSessionId, directory, _runToken);
 
                     if (!string.IsNullOrWhiteSpace(titled))
                     {
-                        this.HistoryStore.SetTitle(externalSessionId, titled.Trim());
+                        HistoryStore.SetTitle(externalSessionId, titled.Trim());
                     }
                 }
                 catch (Exception exception)
                 {
-                    this.logger.LogDebug("Could not generate title for {Session}: {Message}",
+                    logger.LogDebug("Could not generate title for {Session}: {Message}",
                         externalSessionId, exception.Message);
                 }
-            }, this._runToken);
+            }, _runToken);
         }
 
         // Stored and snapshot rows are merged, sorted by creation time with the old order index as
@@ -143,7 +143,7 @@ public sealed partial class ConnectorRunner
                 continue;
             }
 
-            this.HistoryStore.UpsertMessage(
+            HistoryStore.UpsertMessage(
                 payload.SessionExternalId,
                 message.ExternalId,
                 message.Role,
@@ -160,18 +160,17 @@ public sealed partial class ConnectorRunner
 
         // The session counts as encrypted only when key material is found and flagged Encrypted; a
         // missing key sends every entry as cleartext.
-        var isEncrypted = this.e2eeSessionKeys.TryGetByExternal(payload.SessionExternalId, out var historyKeyMaterial)
+        var isEncrypted = e2eeSessionKeys.TryGetByExternal(payload.SessionExternalId, out var historyKeyMaterial)
             && historyKeyMaterial.Encrypted;
 
-        var historyKey = historyKeyMaterial;
         // Falls back to the session id held with the key, then to Guid.Empty; whichever is chosen
         // goes into the AAD.
-        var sessionId = payload.SessionId ?? historyKey?.SessionId ?? Guid.Empty;
-        var sender = this.e2eeSessionKeys.SenderDeviceId;
+        var sessionId = payload.SessionId ?? historyKeyMaterial?.SessionId ?? Guid.Empty;
+        var sender = e2eeSessionKeys.SenderDeviceId;
 
         // HistoryContext seals each entry under the session key (bound to its position and type)
         // when the session is encrypted, and sends it as cleartext otherwise.
-        var historyContext = new HistoryContext { Runner = this, encryptHistory = isEncrypted, sessionId = sessionId, sender = sender, historyKey = historyKey! };
+        var historyContext = new HistoryContext { Runner = this, encryptHistory = isEncrypted, sessionId = sessionId, sender = sender, historyKey = historyKeyMaterial! };
         var messagePayloads = merged.Select((message, index) => historyContext.CreateMessagePayload(message, index)).ToList();
         var toolPayloads = toolCalls.Select((tool, index) => historyContext.CreateToolPayload(tool, index)).ToList();
 
@@ -187,6 +186,6 @@ public sealed partial class ConnectorRunner
             snapshotContextTokens,
             models);
 
-        await this.SendAsync(ConnectorMessageTypes.HistoryResult, result, this._runToken);
+        await SendAsync(ConnectorMessageTypes.HistoryResult, result, _runToken);
     }
 }
