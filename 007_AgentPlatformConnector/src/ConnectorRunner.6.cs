@@ -37,7 +37,7 @@ public sealed partial class ConnectorRunner
         public static Func<CloudSummaryAgentRow, ConnectorTeamAgent>? SummaryAgentToTeamAgent;
         public static Func<CloudSummaryAgentRow, ConnectorTeamAgent>? SummaryAgentToTeam;
         public static Func<CloudSummaryDeviceRow, ConnectorComputer>? SummaryDeviceToComputer;
-        public static Func<CloudSummaryDeviceRow, ConnectorComputer>? SummaryDeviceToComputerAlt;
+        public static Func<CloudSummaryDeviceRow, ConnectorComputer>? SummaryDeviceToComputerSummary;
         public static Func<AgentPermissionRule, AgentPermissionRulePayload>? PermissionRuleToPayload;
         public static Func<AgentPermissionPolicy, AgentPermissionPolicyPayload>? PermissionPolicyToPayload;
         public static Func<ModelInfo, ModelInfoPayload>? ModelInfoToPayload;
@@ -101,7 +101,7 @@ public sealed partial class ConnectorRunner
         /// </summary>
         internal ConnectorCatalogAgent FirstOfGroup(IGrouping<string, ConnectorCatalogAgent> g) => g.First();
 
-        internal string GetName2(ConnectorCatalogAgent r) => r.Name;
+        internal string GetName(ConnectorCatalogAgent r) => r.Name;
 
         internal ConnectorTeamAgent ToTeamAgentRow(CloudSummaryAgentRow a)
             => new ConnectorTeamAgent(
@@ -245,7 +245,7 @@ public sealed partial class ConnectorRunner
     /// Watches a login process: forwards a login URL/code as soon as one appears, falls back
     /// to the raw output after 15 s, gives up after 3 minutes and reports the exit result.
     /// </summary>
-    private sealed class AsyncStateHost
+    private sealed class LoginProcessWatcher
     {
         public StringBuilder buffer = null!;
         public bool succeeded;

@@ -235,7 +235,7 @@ public sealed partial class ConnectorRunner
         }
     }
 
-    private sealed class AdapterClosure
+    private sealed class AdapterKindMatcher
     {
         public IAgentAdapter adapter;
 
