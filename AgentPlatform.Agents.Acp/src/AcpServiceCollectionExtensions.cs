@@ -20,10 +20,10 @@ public static class AcpServiceCollectionExtensions
         IConfiguration configuration,
         List<string>? sharedDirectories = null)
     {
-        services.Configure<AcpOptions>(configuration.GetSection("Acp"));
+        services.Configure<AcpOptions>(configuration.GetSection(AcpOptions.SectionName));
         services.AddSingleton<AcpEventNormalizer>();
 
-        var section = configuration.GetSection("Acp");
+        var section = configuration.GetSection(AcpOptions.SectionName);
         // Disabled ids are matched case-insensitively against both configured and detected agents;
         // blank entries are ignored.
         var disabled = new HashSet<string>(
