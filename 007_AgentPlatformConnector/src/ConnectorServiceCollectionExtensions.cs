@@ -9,6 +9,7 @@ using AgentPlatform.Connector.Identity;
 using AgentPlatform.Crypto;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace AgentPlatform.Connector;
 
@@ -25,7 +26,7 @@ public static class ConnectorServiceCollectionExtensions
         services.AddSingleton(sandboxGuard);
         // A missing "Connector" section yields default options rather than null, so later reads of
         // Claude, Codex and Grok settings go through this fallback.
-        var connectorOptions = configuration.GetSection("Connector").Get<ConnectorOptions>() ?? new ConnectorOptions();
+        var connectorOptions = configuration.GetSection(ConnectorOptions.SectionName).Get<ConnectorOptions>() ?? new ConnectorOptions();
         var connectorDirects = new ConnectorDirectories(connectorOptions.Directories);
         services.AddSingleton(connectorDirects);
         services.AddAcpAgents(configuration, connectorDirects.Items);
@@ -49,7 +50,7 @@ public static class ConnectorServiceCollectionExtensions
             // Each entry adds another IAgentAdapter registration; consumers resolving
             // IEnumerable<IAgentAdapter> see all of them, in registration order.
             services.AddSingleton<IAgentAdapter>(sp => new CliAgentAdapter(
-                cliOptions, sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<CliAgentAdapter>>(),
+                cliOptions, sp.GetRequiredService<ILogger<CliAgentAdapter>>(),
                 sandboxGuard, connectorOptions.ResolveForCommand(command)));
         }
         // First-class native CLI adapters registered only when the binary is on PATH.
@@ -64,7 +65,7 @@ public static class ConnectorServiceCollectionExtensions
             };
             services.AddSingleton<IAgentAdapter>(sp => new ClaudeNativeAdapter(
                 claudeOptions,
-                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ClaudeNativeAdapter>>(),
+                sp.GetRequiredService<ILogger<ClaudeNativeAdapter>>(),
                 sandboxGuard,
                 connectorOptions.ResolveForCommand("claude")));
         }
@@ -81,7 +82,7 @@ public static class ConnectorServiceCollectionExtensions
             };
             services.AddSingleton<IAgentAdapter>(sp => new CodexNativeAdapter(
                 codexOptions,
-                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<CodexNativeAdapter>>(),
+                sp.GetRequiredService<ILogger<CodexNativeAdapter>>(),
                 sandboxGuard,
                 connectorOptions.ResolveForCommand("codex")));
         }
@@ -98,7 +99,7 @@ public static class ConnectorServiceCollectionExtensions
             };
             services.AddSingleton<IAgentAdapter>(sp => new GrokNativeAdapter(
                 grokOptions,
-                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<GrokNativeAdapter>>(),
+                sp.GetRequiredService<ILogger<GrokNativeAdapter>>(),
                 sandboxGuard,
                 connectorOptions.ResolveForCommand("grok")));
         }
@@ -120,24 +121,24 @@ public static class ConnectorServiceCollectionExtensions
             services.AddSingleton<IAgentAdapter>(sp => new OpenHandsAdapter(
                 openHandsOptions,
                 sp.GetRequiredService<OpenHandsRestClient>(),
-                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<OpenHandsAdapter>>()));
+                sp.GetRequiredService<ILogger<OpenHandsAdapter>>()));
         }
         // These IOptions bindings are separate from the eager snapshot above; a service injecting
         // IOptions<ConnectorOptions> binds its own instance from the same section.
-        services.Configure<ConnectorOptions>(configuration.GetSection("Connector"));
-        services.Configure<E2eeOptions>(configuration.GetSection("E2EE"));
-        services.AddHttpClient("cloud");
+        services.Configure<ConnectorOptions>(configuration.GetSection(ConnectorOptions.SectionName));
+        services.Configure<E2eeOptions>(configuration.GetSection(E2eeOptions.SectionName));
+        services.AddHttpClient(PairingClient.HttpClientName);
         // ACP registry and binary acquisition share one named HTTP client with a
         // generous timeout for large downloads.
         services.AddHttpClient("acp-registry", client => client.Timeout = TimeSpan.FromMinutes(10));
         // Both installers share the "acp-registry" client and its ten-minute timeout.
         services.AddSingleton(sp => new AcpBinaryInstaller(
             sp.GetRequiredService<IHttpClientFactory>().CreateClient("acp-registry"),
-            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<AcpBinaryInstaller>>(),
+            sp.GetRequiredService<ILogger<AcpBinaryInstaller>>(),
             configuration.GetValue<string?>("Acp:RegistryUrl")));
         services.AddSingleton(sp => new PackageRunnerInstaller(
             sp.GetRequiredService<IHttpClientFactory>().CreateClient("acp-registry"),
-            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<PackageRunnerInstaller>>()));
+            sp.GetRequiredService<ILogger<PackageRunnerInstaller>>()));
         // Registration order below does not determine construction order; each singleton is built
         // on first resolve.
         services.AddSingleton<MachineIdentityStore>();
