@@ -312,6 +312,16 @@ public sealed partial class ConnectorRunner
         bool CanViewTeam,
         CloudSummaryTeamRow? Workspace);
 
+    /// <summary>
+    /// Counts only, with no agent or device lists, unlike the team row, which carries both lists
+    /// beside its totals.
+    /// </summary>
+    private sealed record CloudSummaryScopeRow(
+        int Devices,
+        int Agents,
+        int Projects,
+        int Sessions);
+
     private sealed record CloudSummaryTeamRow(
         int Devices,
         int Agents,

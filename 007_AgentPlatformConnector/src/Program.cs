@@ -1,18 +1,5 @@
 namespace AgentPlatform.Connector;
 
-public sealed partial class ConnectorRunner
-{
-    /// <summary>
-    /// Counts only, with no agent or device lists, unlike the team row, which carries both lists
-    /// beside its totals.
-    /// </summary>
-    private sealed record CloudSummaryScopeRow(
-        int Devices,
-        int Agents,
-        int Projects,
-        int Sessions);
-}
-
 public static class Program
 {
     public static async Task Main(string[] args) => await CreateBuilder(args).Build().RunAsync();
