@@ -84,8 +84,7 @@ public sealed partial class ConnectorRunner
             try
             {
                 var list = await agent.ListModelsAsync(_runToken);
-                models = list.Select(m => new ModelInfoPayload(
-                    m.ProviderId, m.ProviderName, m.ModelId, m.Name, m.Variants, m.ContextLimit)).ToList();
+                models = list.Select(ConnectorSelectors.Instance.ToModelInfoPayload).ToList();
             }
             catch (Exception exception)
             {
